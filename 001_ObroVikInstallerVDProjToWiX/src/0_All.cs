@@ -358,6 +358,7 @@ namespace ObroVik.Installer.VDProjToWiX {
     /// = 56; Ok is 0, so OkCancel equals 1.
     /// </summary>
     internal enum MessageBoxExButtons {
+        None = 0,
         Ok = 0,
         Cancel = 1,
         Yes = 2,

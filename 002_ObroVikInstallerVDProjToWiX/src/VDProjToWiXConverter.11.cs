@@ -65,7 +65,7 @@ namespace ObroVik.Installer.VDProjToWiX {
 			public FileProperties Owner = null;
 			public bool Transitive=false;
 			public string ProjectOutputGroupRegister=string.Empty;
-			public WiXProjectOutputGroups ProjectOutputGroupValue=WiXProjectOutputGroups.None;
+			public WiXProjectOutputGroups ProjectOutputGroupValue;
 			public string SourcePath=string.Empty;
 			public string TargetName=string.Empty;
 			public string Tag=string.Empty;

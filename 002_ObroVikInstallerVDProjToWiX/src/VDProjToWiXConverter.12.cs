@@ -30,7 +30,7 @@ namespace ObroVik.Installer.VDProjToWiX
           }
           else if (attr.Name.ToLower() == "sequence")
           {
-            this.Sequence = Convert.ToInt32(attr.Value);
+            this.Sequence = System.Convert.ToInt32(attr.Value);
           }
           else if (attr.Name.ToLower() == "displayname")
           {
@@ -38,11 +38,11 @@ namespace ObroVik.Installer.VDProjToWiX
           }
           else if (attr.Name.ToLower() == "usedynamicproperties")
           {
-            this.UseDynamicProperties = Convert.ToBoolean(attr.Value);
+            this.UseDynamicProperties = System.Convert.ToBoolean(attr.Value);
           }
           else if (attr.Name.ToLower() == "isdependency")
           {
-            this.IsDependency = Convert.ToBoolean(attr.Value);
+            this.IsDependency = System.Convert.ToBoolean(attr.Value);
           }
           else if (attr.Name.ToLower() == "sourcepath")
           {

@@ -18,7 +18,7 @@ namespace ObroVik.Installer.VDProjToWiX {
       if (xmlContent != null && xmlContent.HasChildNodes) {
         XmlElement packageElement = null;
 
-        if (ParseCommonProperties(out packageElement)) {
+        if (ParseCommonProperties(ref packageElement)) {
           OutputWindowHelper.WriteLine("Parsing configurations...");
           ParseConfigurations();
           OutputWindowHelper.WriteLine("Parsing project outputs...");
@@ -197,7 +197,7 @@ namespace ObroVik.Installer.VDProjToWiX {
                     OutputWindowHelper.Write(string.Format("The project name is '{0}'.",
                       fileItem.ProjectOutputNameOriginal));
                     fileItem.ProjectReferenceName = NormalizeProjectOutputName(projectParams[0], fileItem.ProjectOutputGuid,
-                      fileItem.Folder, fileItem.ProjectOutputGroupValue, out fileItem.ProjectVariableName, out fileItem.ProjectReferenceTag);
+                      fileItem.Folder, fileItem.ProjectOutputGroupValue, ref fileItem.ProjectVariableName, ref fileItem.ProjectReferenceTag);
                     fileItem.ProjectOutputPath = projectParams[1];
                     string tempProjectOutputTargetFile = projectParams[2].Trim();
                     if (!string.IsNullOrEmpty(tempProjectOutputTargetFile)) {

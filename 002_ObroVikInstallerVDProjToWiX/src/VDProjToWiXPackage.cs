@@ -1152,7 +1152,7 @@ namespace ObroVik.Installer.VDProjToWiX
                 {
                     if (msgBox != null)
                     {
-                        MessageBoxExManager.DeleteMessageBox("DeleteComponent");
+                        MessageBoxExManager.DeleteMessageBox("CheckForUpdatesMessageBox");
                     }
                 }
                 if (result == DialogResult.Yes)
@@ -1282,7 +1282,7 @@ namespace ObroVik.Installer.VDProjToWiX
             {
                 if (application != null)
                 {
-                    return new IntPtr(application.MainWindow.HWnd);
+                    return application.MainWindow.HWnd;
                 }
                 return IntPtr.Zero;
             }

@@ -135,7 +135,7 @@ namespace ObroVik.Installer.VDProjToWiX
               {
                 strUIPropertyAction = strUIPropertyAction + 
                                       "    <Custom Action=\"" + action.Id + 
-                                      "\" Sequence=\"" + Convert.ToString(startDialogCount) + "\" />" + 
+                                      "\" Sequence=\"" + System.Convert.ToString(startDialogCount) + "\" />" + 
                                       Environment.NewLine;
                 startDialogCount++;
               }
@@ -896,7 +896,7 @@ namespace ObroVik.Installer.VDProjToWiX
     {
       try
       {
-        return Convert.ToBoolean(value);
+        return System.Convert.ToBoolean(value);
       }
       catch
       {
@@ -912,7 +912,7 @@ namespace ObroVik.Installer.VDProjToWiX
     {
       try
       {
-        return Convert.ToInt32(value);
+        return System.Convert.ToInt32(value);
       }
       catch
       {

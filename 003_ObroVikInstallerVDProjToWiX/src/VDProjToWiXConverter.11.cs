@@ -762,7 +762,7 @@ namespace ObroVik.Installer.VDProjToWiX
 					{
 						// Convert.ToInt32 throws FormatException on non-numeric text, and the
 						// exception leaves the constructor.
-						this.Sequence = Convert.ToInt32(xmlAttrib.Value);
+						this.Sequence = System.Convert.ToInt32(xmlAttrib.Value);
 					}
 					else if (xmlAttrib.Name.ToLower() == "displayname")
 					{
@@ -772,11 +772,11 @@ namespace ObroVik.Installer.VDProjToWiX
                     {
                         // Convert.ToBoolean accepts only "True" or "False" in any case, with
                         // surrounding spaces ignored. Any other text throws FormatException.
-                        this.UseDynamicProperties = Convert.ToBoolean(xmlAttrib.Value);
+                        this.UseDynamicProperties = System.Convert.ToBoolean(xmlAttrib.Value);
                     }
 					else if (xmlAttrib.Name.ToLower() == "isdependency")
 					{
-						this.IsDependency = Convert.ToBoolean(xmlAttrib.Value);
+						this.IsDependency = System.Convert.ToBoolean(xmlAttrib.Value);
 					}
 					else if (xmlAttrib.Name.ToLower() == "sourcepath")
 					{

@@ -125,7 +125,7 @@ namespace ObroVik.Installer.VDProjToWiX
 
                                 CreateFileFromTemplate(installUtilConfig, ResData.VSDNETCFG_v4.Replace("$supportedRuntimeVersion$", managedRuntimeVersion));
 
-                                ArrayList frameworkVersions = this.GetFrameworkVersions();
+                                ArrayList frameworkVersions = GetFrameworkVersions();
                                 if (frameworkVersions.Count > 0)
                                 {
                                     string localVersion = (string)frameworkVersions[frameworkVersions.Count - 1];

@@ -33,10 +33,10 @@ namespace ObroVik.Installer.VDProjToWiX {
   /// <summary>
   ///   VS Package class that converts Visual Studio setup projects to WiX projects
   /// </summary>
-  [OBDELIXPackageRegistration(UseManagedResourcesOnly = true)]
-  [OBDELIXProvideAutoLoad("{F1536EF8-92EC-443C-9ED7-FDADF150DA82}")]
-  [OBDELIXInstalledProductRegistration("#110", "#112", "", IconResourceID = 400, LanguageIndependentName = "VDProj to WiX Converter")]
-  [OBDELIXProvideMenuResource("Menus.ctmenu", 1)]
+  [ADXPackageRegistration(UseManagedResourcesOnly = true)]
+  [ADXProvideAutoLoad("{F1536EF8-92EC-443C-9ED7-FDADF150DA82}")]
+  [ADXInstalledProductRegistration("#110", "#112", "", IconResourceID = 400, LanguageIndependentName = "VDProj to WiX Converter")]
+  [ADXProvideMenuResource("Menus.ctmenu", 1)]
   [Guid("a942260d-76bc-4952-2015-e3893d15c982")]
   public sealed partial class VDProjToWiXPackage : Package, IWin32Window, IOleCommandTarget {
     #region Fields
@@ -221,9 +221,9 @@ namespace ObroVik.Installer.VDProjToWiX {
 
           if (array != null) {
             if (1 == array.Length) {
-              Project item = array.GetValue(0) as Project;
-              if (null != item && item.Kind == "{67294A52-A4F0-11D2-AA88-00C04F688DDE}") {
-                string configFileName = (string)item.UniqueName;
+              Project activeProject = array.GetValue(0) as Project;
+              if (null != activeProject && activeProject.Kind == "{67294A52-A4F0-11D2-AA88-00C04F688DDE}") {
+                string configFileName = (string)activeProject.UniqueName;
                 if (!Path.IsPathRooted(configFileName))
                   configFileName = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(application.Solution.FullName), configFileName));
                 if (File.Exists(configFileName) && Path.GetExtension(configFileName).Equals(".vdproj", StringComparison.InvariantCultureIgnoreCase))
@@ -1023,7 +1023,7 @@ namespace ObroVik.Installer.VDProjToWiX {
           }
         } finally {
           if (null != messageBoxEx) {
-            MessageBoxExManager.DeleteMessageBox("DeleteComponent");
+            MessageBoxExManager.DeleteMessageBox("CheckForUpdatesMessageBox");
           }
         }
         
@@ -1150,7 +1150,7 @@ namespace ObroVik.Installer.VDProjToWiX {
     public IntPtr Handle {
       get {
         if ( null != application)
-          return new IntPtr(application.MainWindow.HWnd);
+          return application.MainWindow.HWnd;
         return IntPtr.Zero;
       }
     }
