@@ -1,8 +1,7 @@
 /*
  * Declares the interop surface and constant sets the converter works with. The COM interfaces
  * cover the global assembly cache: IAssemblyCache reads and changes it, IAssemblyEnum walks it,
- * and IAssemblyName reads an assembly's identity. Two further interfaces, IEnumSetupInstances and
- * ISetupInstance, list installed development-environment instances. The enumerators are
+ * and IAssemblyName reads an assembly's identity. The enumerators are
  * pull-style: each call hands back the next item, which then reports its name, version or path.
  * Most cache methods use PreserveSig, so failures come back as HRESULT ints rather than
  * exceptions. The remaining enums mirror Windows Installer bit values and the converter's own
@@ -380,55 +379,6 @@ namespace ObroVik.Installer.VDProjToWiX {
         /// is read.
         /// </summary>
         public const uint cmdidConvertToWiXProject = 0x100;
-    }
-}
-
-namespace Microsoft.VisualStudio.Setup.Configuration {
-    using System.Runtime.InteropServices;
-
-    /// <summary>
-    /// TypeIdentifier marks the interface for type equivalence, so it matches other definitions
-    /// with the same GUID; without PreserveSig, a failing HRESULT surfaces as a COMException.
-    /// </summary>
-    [ComImport()]
-    [Guid("6380BCFF-41D3-4B2E-8B2E-BF8A6810C848")]
-    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeIdentifier()]
-    public interface IEnumSetupInstances {
-        
-        /// <summary>
-        /// Fills rgelt with up to celt instances and reports how many in pceltFetched, so rgelt
-        /// must be at least celt long; a loop fetching one at a time stops when pceltFetched is 0.
-        /// </summary>
-        void Next(
-                    [In()]
-                    [MarshalAs(UnmanagedType.U4)] int celt, 
-                    [Out()]
-                    [MarshalAs(UnmanagedType.LPArray, ArraySubType=UnmanagedType.Interface)] 
-                    ISetupInstance[] rgelt, 
-                    [MarshalAs(UnmanagedType.U4)] out int pceltFetched);
-        
-        void Reset();
-    }
-    
-    /// <summary>
-    /// Each getter returns a BSTR converted to a .NET string, and failures throw rather than return
-    /// codes.
-    /// </summary>
-    [ComImport()]
-    [Guid("B41463C3-8866-43B5-BC33-2B0676F7F42E")]
-    [TypeIdentifier()]
-    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    public interface ISetupInstance {
-        
-        [return: MarshalAs(UnmanagedType.BStr)]
-        string GetInstanceId();
-        
-        [return: MarshalAs(UnmanagedType.BStr)]
-        string GetInstallationPath();
-        
-        [return: MarshalAs(UnmanagedType.BStr)]
-        string GetInstallationVersion();
     }
 }
 

@@ -16,7 +16,6 @@ using System.Xml;
 using System.Diagnostics;
 using System.Globalization;
 using ObroVik.Installer.VDProjToWiX;
-using ObroVik.Installer.Utils;
 using System.Linq;
 
 namespace ObroVik.Installer.VDProjToWiX
