@@ -1294,7 +1294,7 @@ namespace ObroVik.Installer.VDProjToWiX
             {
                 if (application != null)
                 {
-                    return Path.GetFileName(application.RegistryRoot.Replace("Exp", string.Empty));
+                    return Path.GetFileName(application.RegistryRoot.Replace("Exp", string.Empty).Replace('\\', Path.DirectorySeparatorChar));
                 }
                 return string.Empty;
             }

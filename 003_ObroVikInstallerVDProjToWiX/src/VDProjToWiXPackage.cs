@@ -1164,7 +1164,7 @@ namespace ObroVik.Installer.VDProjToWiX {
     public string VSVersion {
       get {
         if (null != application)
-          return Path.GetFileName(application.RegistryRoot.Replace("Exp", string.Empty));
+          return Path.GetFileName(application.RegistryRoot.Replace("Exp", string.Empty).Replace('\\', Path.DirectorySeparatorChar));
         else
           return string.Empty;
       }
