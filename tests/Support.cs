@@ -20,6 +20,12 @@ namespace VDProjToWiX.Tests
 
         public static readonly string Root = FindRoot();
 
+        static Repo()
+        {
+            // The update check of every package the tests load asks this machine, not the vendor.
+            SetValue(Registry.CurrentUser, ProductSettingsRegKey, "UpdateUrl", "http://127.0.0.1:9/version");
+        }
+
         private static string FindRoot()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
