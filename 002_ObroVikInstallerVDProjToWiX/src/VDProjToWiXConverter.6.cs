@@ -296,7 +296,7 @@ namespace ObroVik.Installer.VDProjToWiX
             bool alwaysCreate = false;
             bool createTransitiveComponents = false;
             string folderName = string.Empty;
-            string retargetableFolderType = string.Empty;
+            string retargetableFolderType = folderType;
             string condition = string.Empty;
             string property = string.Empty;
             string defaultLocation = string.Empty;

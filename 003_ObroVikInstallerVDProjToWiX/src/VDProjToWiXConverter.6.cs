@@ -318,7 +318,7 @@ namespace ObroVik.Installer.VDProjToWiX
             bool alwaysCreate = false;
             bool transitive = false;
             string folderName = string.Empty;
-            string guid = string.Empty;
+            string guid = folderType;
             string condition = string.Empty;
             string property = string.Empty;
             string defLocation = string.Empty;
