@@ -33,6 +33,7 @@ namespace ObroVik.Installer.VDProjToWiX
             this.wxsDocument.LoadXml(wxsXml);
             this.wxsNsmgr = new XmlNamespaceManager(this.wxsDocument.NameTable);
             this.wxsNsmgr.AddNamespace("wix", WixNamespaceUri);
+            this.wxsNsmgr.AddNamespace("iis", WiXConsts.WiXIISNamespaceUri);
         }
 
         public XmlDocument WxsDocument
