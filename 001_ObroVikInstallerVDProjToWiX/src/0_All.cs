@@ -456,16 +456,16 @@ namespace WindowsInstaller {
         Create = 3,
         CreateDirect = 4,
         /// <summary>
-        /// PatchFile = 8 lies above the 0 to 4 modes, so OR-ing it onto one keeps both readable,
-        /// e.g. Transact | PatchFile = 9.
+        /// PatchFile = 16 (the value for the Unicode MsiOpenDatabase) lies above the 0 to 4 modes,
+        /// so OR-ing it onto one keeps both readable, e.g. Transact | PatchFile = 17.
         /// </summary>
-        PatchFile = 8,
+        PatchFile = 16,
     }
 
     /// <summary>
-    /// Bits up to 0x80 apply to every control, while bits from 12 up are reused with different
-    /// meanings per control type, which is why Transparent, RemovableVolume, Sorted and ImageHandle
-    /// all equal 1 &lt;&lt; 16 = 65536; Enum.ToString on such a value prints only one name.
+    /// Bits up to 0x80 apply to every control, while bits from 16 up are reused with different
+    /// meanings per control type, which is why Transparent, MultiLine, Progress95, RemovableVolume,
+    /// Sorted and ImageHandle all equal 1 &lt;&lt; 16 = 65536; Enum.ToString on such a value prints only one name.
     /// </summary>
     [Flags()]
     internal enum MsiControlAttribute {
@@ -501,15 +501,15 @@ namespace WindowsInstaller {
         
         UsersLanguage = 1 << 20,
         
-        MultiLine = (1 << 12),
+        MultiLine = (1 << 16),
         
         PasswordInput = (1 << 21),
         
         /// <summary>
-        /// Same bit as MultiLine, 1 &lt;&lt; 12 = 4096; the control type decides which meaning
+        /// Same bit as MultiLine, 1 &lt;&lt; 16 = 65536; the control type decides which meaning
         /// applies.
         /// </summary>
-        Progress95 = (1 << 12),
+        Progress95 = (1 << 16),
         
         RemovableVolume = 1 << 16,
         
