@@ -49,6 +49,21 @@ namespace VDProjToWiX.Tests
             }
         }
 
+        [Theory, InlineData("2012"), InlineData("2015")]
+        public void Setup_project_of_the_unmodeled_kind_is_offered_and_converted(string edition)
+        {
+            string sln = Path.Combine(Repo.CopyOf("sample"), "Sample.sln");
+            File.WriteAllText(sln, File.ReadAllText(sln).Replace("{54435603-DBB4-11D2-8724-00A0C9A8B90C}", "{67294A52-A4F0-11D2-AA88-00C04F688DDE}"));
+            using (var host = new StandInHost(edition, sln, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ObroVik.Installer.VDProjToWiX.VS" + edition + ".dll")))
+            {
+                host.LoadPackage();
+                host.Select("SampleSetup");
+                MenuCommandStatus(host, visible: true, enabled: true);
+                host.Exec();
+                Assert.True(host.Solution.AllProjects.Any(p => p.Name == "SampleSetup_wix"), host.Report());
+            }
+        }
+
         private static void MenuCommandStatus(StandInHost host, bool visible, bool enabled)
         {
             var command = host.Menu.QueryCommand();

@@ -47,6 +47,27 @@ namespace VDProjToWiX.Tests
         }
 
         [Theory, InlineData("2012"), InlineData("2015")]
+        public void File_search_limits_and_the_file_types_of_a_com_file_are_written(string edition)
+        {
+            using (StandInHost host = Convert(edition, "sample", "SampleSetup",
+                "\"Locator\" { }", "\"Locator\"\n{\n\"{39E1837C-0DB9-45A2-89C8-438377A77565}:_0123456789ABCDEF0123456789ABCDEF\"\n{\n" +
+                    "\"Name\" = \"8:Tool\"\n\"Folder\" = \"8:[ProgramFilesFolder]\"\n\"FileName\" = \"8:tool.exe\"\n\"Depth\" = \"3:0\"\n" +
+                    "\"MinVersion\" = \"8:1.2.0\"\n\"Property\" = \"8:TOOLFOUND\"\n}\n}",
+                "\"Register\" = \"3:1\"", "\"Register\" = \"3:2\"",
+                "\"FileType\" { }", "\"FileType\"\n{\n\"{5EB83D71-FA18-4901-BE56-DE22E13CC478}:_FEDCBA9876543210FEDCBA9876543210\"\n{\n" +
+                    "\"Name\" = \"8:Sample.Document\"\n\"Extensions\" = \"8:sdoc\"\n\"Command\"\n{\n\"Command\" = \"8:_2A3C83590B4A4BECBA3968BF419CFB5D\"\n}\n}\n}"))
+            {
+                XElement search = Load(host, "Product.wxs").Descendants(W + "FileSearch").SingleOrDefault();
+                Assert.True(search != null, host.Report());
+                Assert.Equal("tool.exe|1.2.0", A(search, "Name") + "|" + A(search, "MinVersion"));
+                XElement progId = Load(host, "RegisterForCOM.xml").Descendants(W + "ProgId").SingleOrDefault();
+                Assert.True(progId != null, host.Report());
+                Assert.Equal("sdoc", A(progId.Element(W + "Extension"), "Id"));
+                Compiles(host, "Product.wxs");
+            }
+        }
+
+        [Theory, InlineData("2012"), InlineData("2015")]
         public void Convert_refuses_without_wix_an_old_wix_wix_xsd_or_the_wix_package(string edition)
         {
             string wix = Environment.GetEnvironmentVariable("WIX");

@@ -39,6 +39,12 @@ namespace ObroVik.Installer.VDProjToWiX
         /// </summary>
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         public static extern uint MsiRecordGetString(IntPtr record, uint field, StringBuilder value, ref uint length);
+
+        /// <summary>
+        /// Releases a database, view or record handle.
+        /// </summary>
+        [DllImport("msi.dll")]
+        public static extern uint MsiCloseHandle(IntPtr handle);
     }
 
     /// <summary>

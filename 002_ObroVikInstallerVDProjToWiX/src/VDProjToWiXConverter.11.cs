@@ -435,7 +435,7 @@ namespace ObroVik.Installer.VDProjToWiX {
 			/// A <see cref="System.Int32"/> value.
 			/// </returns>
 			public int GetHashCode(string obj) {
-				return(obj.ToLower().GetHashCode());
+				return(obj.ToLowerInvariant().GetHashCode());
 			}
 		}
 		/// <summary>

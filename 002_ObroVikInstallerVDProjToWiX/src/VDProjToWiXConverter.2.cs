@@ -645,6 +645,7 @@ namespace ObroVik.Installer.VDProjToWiX
                             sourcePath = "$(env.WinDir)" + sourcePath.Substring(len);
                         }
                     }
+                    return true;
                 }
             }
             catch (Exception)

@@ -142,7 +142,7 @@ namespace ObroVik.Installer.VDProjToWiX
         private static string GetClickOnceBootstrapperRootDirectory()
         {
             string clickOnceBootstrapperRootDirectory = string.Empty;
-            string clickOnceBootstrapperPathx86 = @"c:\Program Files (x86)\Microsoft SDKs\ClickOnce Bootstrapper";
+            string clickOnceBootstrapperPathx86 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Microsoft SDKs\ClickOnce Bootstrapper");
             if (Directory.Exists(clickOnceBootstrapperPathx86))
             {
                 string[] folders = Directory.GetDirectories(clickOnceBootstrapperPathx86);

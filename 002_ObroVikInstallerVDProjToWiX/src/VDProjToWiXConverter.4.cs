@@ -219,7 +219,7 @@ namespace ObroVik.Installer.VDProjToWiX {
                       DTEHelperObject.ReportWarning("Could not find the project path. Project GUID: " +
                         fileItem.ProjectOutputGuid + ".");
                     }
-                    if (projectParams[4] == "web" && fileItem.ProjectOutputGroupValue == WiXProjectOutputGroups.Binaries) {
+                    if (projectParams.Length > 4 && projectParams[4] == "web" && fileItem.ProjectOutputGroupValue == WiXProjectOutputGroups.Binaries) {
                       XmlElement folderElement = FindFolderById(fileItem.Folder);
                       if (folderElement != null && folderElement.HasChildNodes) {
                         foreach (XmlNode childNode in folderElement.ChildNodes) {

@@ -557,7 +557,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                     {
                                         locProps.FileName = xmlAttribute.Value;
                                     }
-                                    xmlAttribute = locatorNode.Attributes["MinVesion"];
+                                    xmlAttribute = locatorNode.Attributes["MinVersion"];
                                     if (xmlAttribute != null)
                                     {
                                         locProps.MinVesion = xmlAttribute.Value;

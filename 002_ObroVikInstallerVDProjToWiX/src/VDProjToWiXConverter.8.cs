@@ -76,7 +76,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                     /* create an XmlElement in the WiX XML Document */
                                     if (this.projectType != "{06A35CCD-C46D-44D5-987B-CF40FF872267}")
                                     {
-                                        if (File.Exists(sourceFile) == false)
+                                        if (File.Exists(Path.Combine(this.WiXProjectDirectory, sourceFile)) == false)
                                         {
                                             DTEHelperObject.ReportWarning("Could not find the '" + fileName + "' merge module.");
                                         }
@@ -200,11 +200,16 @@ namespace ObroVik.Installer.VDProjToWiX
                                             mergeVersion = sb.ToString();
                                         }
                                     }
+                                    MsiInterop.MsiCloseHandle(intPtrRecord);
+                                    intPtrRecord = IntPtr.Zero;
                                     MsiInterop.MsiViewFetch(intPtrView, ref intPtrRecord);
                                 }
                             }
                         }
                     }
+                    MsiInterop.MsiCloseHandle(intPtrRecord);
+                    MsiInterop.MsiCloseHandle(intPtrView);
+                    MsiInterop.MsiCloseHandle(intPtrDatabase);
                 }
                 catch (Exception)
                 {

@@ -358,7 +358,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                     componentContent = "\r\n" + componentContent;
                                 productComponentReferences += componentContent;
                                 if (!string.IsNullOrEmpty(componentList))
-                                    componentContent = "\r\n" + componentList;
+                                    componentList += "\r\n";
                                 componentList += CreateProjectOutputXml(referenceProperties, xsltDirectory);
                             }
                             componentList += "\r\n  </ItemGroup>";

@@ -264,7 +264,7 @@ namespace ObroVik.Installer.VDProjToWiX
         {
             if (item.Project != null)
             {
-                if (item.Project.Kind == "{06A35CCD-C46D-44D5-987B-CF40FF872267}" || item.Project.Kind == "{54435603-DBB4-11D2-8724-00A0C9A8B90C}")
+                if (item.Project.Kind == "{06A35CCD-C46D-44D5-987B-CF40FF872267}" || item.Project.Kind == "{54435603-DBB4-11D2-8724-00A0C9A8B90C}" || item.Project.Kind == "{67294A52-A4F0-11D2-AA88-00C04F688DDE}")
                 {
                     string projectFullName = item.Project.FullName;
                     DTEHelperObject.ActiveUniqueProjectName = item.Project.UniqueName;
@@ -340,7 +340,7 @@ namespace ObroVik.Installer.VDProjToWiX
                             if (txtReader.HasAttributes)
                             {
                                 string condition = txtReader.GetAttribute("Condition");
-                                if (condition.IndexOf(configuration, StringComparison.InvariantCultureIgnoreCase) > 0)
+                                if (condition != null && condition.IndexOf(configuration, StringComparison.InvariantCultureIgnoreCase) > 0)
                                 {
                                     isRequiredPropertyGroup = true;
                                 }
@@ -553,7 +553,7 @@ namespace ObroVik.Installer.VDProjToWiX
                     msgBox.AddButton(MessageBoxExButtons.Retry, (defaultButton == MessageBoxExButtons.Retry));
                     msgBox.NativeForm.CustomCancelButton = msgBox.AddButton(MessageBoxExButtons.Ignore, (defaultButton == MessageBoxExButtons.Ignore));
                 }
-                else if ((buttons & MessageBoxExButtons.Cancel) == MessageBoxExButtons.Cancel)
+                else if (buttons == MessageBoxExButtons.OkCancel)
                 {
                     msgBox.AddButton(MessageBoxExButtons.None, (defaultButton == MessageBoxExButtons.None));
                     msgBox.NativeForm.CustomCancelButton = msgBox.AddButton(MessageBoxExButtons.Cancel, (defaultButton == MessageBoxExButtons.Cancel));
@@ -570,7 +570,7 @@ namespace ObroVik.Installer.VDProjToWiX
                     }
                     msgBox.NativeForm.CustomCancelButton = msgBox.AddButton(MessageBoxExButtons.Cancel, (defaultButton == MessageBoxExButtons.Cancel));
                 }
-                else if (((buttons & MessageBoxExButtons.Yes) == MessageBoxExButtons.Yes) && ((buttons & MessageBoxExButtons.No) == MessageBoxExButtons.No))
+                else if (((buttons & MessageBoxExButtons.Yes) == MessageBoxExButtons.Yes) && ((buttons & MessageBoxExButtons.No) == MessageBoxExButtons.No) && ((buttons & MessageBoxExButtons.Cancel) != MessageBoxExButtons.Cancel))
                 {
                     if (defaultButton == MessageBoxExButtons.None)
                     {
@@ -1103,7 +1103,11 @@ namespace ObroVik.Installer.VDProjToWiX
             {
                 return;
             }
-            System.Version newVersion = new System.Version(versionInfo);
+            System.Version newVersion;
+            if (!System.Version.TryParse(versionInfo, out newVersion))
+            {
+                return;
+            }
             System.Version oldVersion = this.GetType().Assembly.GetName().Version;
             if (oldVersion < newVersion)
             {

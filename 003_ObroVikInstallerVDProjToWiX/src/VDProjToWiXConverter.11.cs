@@ -429,7 +429,7 @@ namespace ObroVik.Installer.VDProjToWiX
 			{
 				// ToLower throws NullReferenceException on a null key, so null must never be
 				// hashed through this comparer.
-				return obj.ToLower().GetHashCode();
+				return obj.ToLowerInvariant().GetHashCode();
 			}
 
 			/// <summary>

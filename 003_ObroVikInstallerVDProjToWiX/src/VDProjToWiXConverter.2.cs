@@ -643,6 +643,7 @@ namespace ObroVik.Installer.VDProjToWiX
                         if (index2 > 0)
                             sourcePath = "$(env.WinDir)" + sourcePath.Substring(index2);
                     }
+                    return true;
                 }
             }
             catch (Exception) {

@@ -108,7 +108,7 @@ namespace ObroVik.Installer.VDProjToWiX
         private static string GetClickOnceBootstrapperRootDirectory()
         {
             string foundPath = string.Empty;
-            string bootstratperLocation = "c:\\Program Files (x86)\\Microsoft SDKs\\ClickOnce Bootstrapper";
+            string bootstratperLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Microsoft SDKs\\ClickOnce Bootstrapper");
             if (Directory.Exists(bootstratperLocation))
             {
                 if (Directory.GetDirectories(bootstratperLocation).Length > 0)

@@ -280,7 +280,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                             }
                                         }
 
-                                        if (vals[4] == "web" && prop.ProjectOutputGroupValue == WiXProjectOutputGroups.Binaries)
+                                        if (vals.Length > 4 && vals[4] == "web" && prop.ProjectOutputGroupValue == WiXProjectOutputGroups.Binaries)
                                         {
                                             XmlElement folderElement = FindFolderById(prop.Folder);
                                             if (folderElement != null && folderElement.HasChildNodes)

@@ -673,7 +673,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                     attrib = itemNode.Attributes["FileName"];
                                     if (attrib != null)
                                         prop.FileName = attrib.Value;
-                                    attrib = itemNode.Attributes["MinVesion"];
+                                    attrib = itemNode.Attributes["MinVersion"];
                                     if (attrib != null)
                                         prop.MinVesion = attrib.Value;
                                     attrib = itemNode.Attributes["MaxVersion"];

@@ -124,7 +124,7 @@ namespace ObroVik.Installer.VDProjToWiX
 											// that GUID, the module is merged directly. A missing
 											// file only raises a warning, and the Merge element is
 											// still written with the unresolved path.
-											if (!File.Exists(file))
+											if (!File.Exists(Path.Combine(this.WiXProjectDirectory, file)))
 											{
 												DTEHelperObject.ReportWarning("Could not find the '" + name + "' merge module.");
 											}
@@ -233,8 +233,14 @@ namespace ObroVik.Installer.VDProjToWiX
 							mergeVersion = nameStr.ToString(); ;
 						}
 
+						MsiInterop.MsiCloseHandle(pRecordFT);
+						pRecordFT = IntPtr.Zero;
 						MsiInterop.MsiViewFetch(pView, ref pRecordFT);
 					}
+
+					MsiInterop.MsiCloseHandle(pRecordFT);
+					MsiInterop.MsiCloseHandle(pView);
+					MsiInterop.MsiCloseHandle(pDB);
 				}
 				catch (Exception)
 				{

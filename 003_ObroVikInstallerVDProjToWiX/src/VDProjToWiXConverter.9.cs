@@ -386,7 +386,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                 projectReferences = projectReferences + pRef;
 
                                 if (!string.IsNullOrEmpty(xsltContent))
-                                    pRef = "\r\n" + xsltContent;
+                                    xsltContent = xsltContent + "\r\n";
                                 xsltContent = xsltContent + CreateProjectOutputXml(props, xsltFolder);
                             }
                             xsltContent = xsltContent + "\r\n  </ItemGroup>";

@@ -503,7 +503,7 @@ namespace ObroVik.Installer.VDProjToWiX {
 					case "#1936": return "System64";
 					case "#1916": return "Desktop";
 					case "#1922": return "Template";
-					case "#1918": return "Documents ";
+					case "#1918": return "Documents";
 					case "#1927": return "Global Assembly Cache";
 					case "#1912": return "32-bit Program Files";
 					case "#1928": return "Startup";

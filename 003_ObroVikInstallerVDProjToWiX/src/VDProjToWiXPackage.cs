@@ -262,8 +262,8 @@ namespace ObroVik.Installer.VDProjToWiX {
     /// <returns>Project file path</returns>
     private string GetProjectFilePath(SelectedItem item) {
       if (item.Project != null) {
-        // Setup project
-        if (item.Project.Kind == "{06A35CCD-C46D-44D5-987B-CF40FF872267}" || item.Project.Kind == "{54435603-DBB4-11D2-8724-00A0C9A8B90C}") {
+        // Setup project, or an unmodeled project with a .vdproj file
+        if (item.Project.Kind == "{06A35CCD-C46D-44D5-987B-CF40FF872267}" || item.Project.Kind == "{54435603-DBB4-11D2-8724-00A0C9A8B90C}" || item.Project.Kind == "{67294A52-A4F0-11D2-AA88-00C04F688DDE}") {
           string configFileName = (string)item.Project.FullName;
           DTEHelperObject.ActiveUniqueProjectName = (string)item.Project.UniqueName;
 
@@ -329,7 +329,7 @@ namespace ObroVik.Installer.VDProjToWiX {
           if (reader.NodeType == XmlNodeType.Element) {
             if ("PropertyGroup".Equals(reader.Name, StringComparison.InvariantCultureIgnoreCase)) {
               isConfiguration = false;
-              if (reader.HasAttributes && reader.GetAttribute("Condition").IndexOf(configuration, StringComparison.InvariantCultureIgnoreCase) > 0)
+              if (reader.HasAttributes && (reader.GetAttribute("Condition") ?? string.Empty).IndexOf(configuration, StringComparison.InvariantCultureIgnoreCase) > 0)
                 isConfiguration = true;
             } else if (isConfiguration && "OutputPath".Equals(reader.Name, StringComparison.InvariantCultureIgnoreCase) && !reader.IsEmptyElement) {
               return reader.ReadElementString();
@@ -512,7 +512,7 @@ namespace ObroVik.Installer.VDProjToWiX {
           }
           messageBoxEx.AddButton(MessageBoxExButtons.Retry, defaultButton == MessageBoxExButtons.Retry ? true : false);
           messageBoxEx.NativeForm.CustomCancelButton = messageBoxEx.AddButton(MessageBoxExButtons.Ignore, defaultButton == MessageBoxExButtons.Ignore ? true : false);
-        } else if (0 == (buttons & MessageBoxExButtons.Ok) && 0 != (buttons & MessageBoxExButtons.Cancel)) {
+        } else if (MessageBoxExButtons.OkCancel == buttons) {
           messageBoxEx.AddButton(MessageBoxExButtons.None, MessageBoxExButtons.None == defaultButton ? true : false);
           messageBoxEx.NativeForm.CustomCancelButton = messageBoxEx.AddButton(MessageBoxExButtons.Cancel, defaultButton == MessageBoxExButtons.Cancel ? true : false);
         } else if (0 != (buttons & MessageBoxExButtons.Retry) && 0 != (buttons & MessageBoxExButtons.Cancel)) {
@@ -974,7 +974,9 @@ namespace ObroVik.Installer.VDProjToWiX {
       if (string.IsNullOrEmpty(versionInfo))
         return;
 
-      Version newVersion = new Version(versionInfo);
+      Version newVersion;
+      if (!Version.TryParse(versionInfo, out newVersion))
+        return;
       Version currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
 
       if (currentVersion < newVersion) {
