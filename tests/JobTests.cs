@@ -54,7 +54,7 @@ namespace VDProjToWiX.Tests
         {
             string sln = Path.Combine(Repo.CopyOf("sample"), "Sample.sln");
             File.WriteAllText(sln, File.ReadAllText(sln).Replace("{54435603-DBB4-11D2-8724-00A0C9A8B90C}", "{67294A52-A4F0-11D2-AA88-00C04F688DDE}"));
-            using (var host = new StandInHost(edition, sln, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ObroVik.Installer.VDProjToWiX.VS" + edition + ".dll")))
+            using (var host = new StandInHost(edition, sln, Repo.Package(edition)))
             {
                 host.LoadPackage();
                 host.Select("SampleSetup");
@@ -226,7 +226,7 @@ namespace VDProjToWiX.Tests
         [Theory, InlineData("2012", "VS11", "11.0", "a942260d-76bc-4952-2012-e3893d15c982"), InlineData("2015", "VS14", "14.0", "a942260d-76bc-4952-2015-e3893d15c982")]
         public void Register_and_unregister_write_and_remove_the_hive_entries(string edition, string flag, string vsVersion, string guid)
         {
-            Type package = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ObroVik.Installer.VDProjToWiX.VS" + edition + ".dll"))
+            Type package = Assembly.LoadFrom(Repo.Package(edition))
                 .GetType(StandInHost.PackageTypeName, true);
             string hive = @"Software\Microsoft\VisualStudio\" + vsVersion + @"\";
             object previous = Repo.SetValue(Registry.LocalMachine, Repo.ProductInstRegKey, flag, 1);

@@ -83,8 +83,7 @@ namespace VDProjToWiX.Tests
             try
             {
                 Environment.SetEnvironmentVariable("WIX", null);
-                string package = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ObroVik.Installer.VDProjToWiX.VS" + edition + ".dll");
-                host = new StandInHost(edition, Path.Combine(Repo.CopyOf("sample"), "Sample.sln"), package, wixInstalled: false);
+                host = new StandInHost(edition, Path.Combine(Repo.CopyOf("sample"), "Sample.sln"), Repo.Package(edition), wixInstalled: false);
                 WixProjectType.Register(host.VsVersion);
                 host.LoadPackage();
                 host.Select("SampleSetup");

@@ -50,11 +50,14 @@ namespace VDProjToWiX.Tests
             return target;
         }
 
+        /// <summary>The edition's package assembly, built beside the tests.</summary>
+        public static string Package(string edition) =>
+            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ObroVik.Installer.VDProjToWiX.VS" + edition + ".dll");
+
         /// <summary>Opens a copy of a sample solution in the Visual Studio stand-in and loads the edition's package.</summary>
         public static StandInHost Open(string edition, string folder = "sample", string solution = "Sample.sln")
         {
-            string package = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ObroVik.Installer.VDProjToWiX.VS" + edition + ".dll");
-            var host = new StandInHost(edition, Path.Combine(CopyOf(folder), solution), package);
+            var host = new StandInHost(edition, Path.Combine(CopyOf(folder), solution), Package(edition));
             host.LoadPackage();
             return host;
         }
