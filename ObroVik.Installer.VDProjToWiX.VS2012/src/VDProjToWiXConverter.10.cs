@@ -17,8 +17,6 @@ namespace ObroVik.Installer.VDProjToWiX
             {
                 OutputWindowHelper.WriteLine("Parsing UI...");
 
-                XmlElement wsxWixElem;
-                XmlElement wsxProductElem;
                 XmlElement wsxUIElem;
                 int i;
 
@@ -92,12 +90,12 @@ namespace ObroVik.Installer.VDProjToWiX
                             if (installScope == "perMachine")
                             {
                                 // we will suppress AllUsers property to prevent initial user choice
-                                InstallDialogs.MsiCustomActions.Add(new MsiCustomAction(ObroVik.Installer.VDProjToWiX.VDProjToWiXConverter.MsiCustomType.Property, "VSDCA_FolderForm_AllUsers", "FolderForm_AllUsers", "ALL", ""));
+                                InstallDialogs.MsiCustomActions.Add(new MsiCustomAction(MsiCustomType.Property, "VSDCA_FolderForm_AllUsers", "FolderForm_AllUsers", "ALL", ""));
                             }
 
                             if (InstallDialogs.Count > 0)
                             {
-                                InstallDialogs.MsiCustomActions.Add(new MsiCustomAction(ObroVik.Installer.VDProjToWiX.VDProjToWiXConverter.MsiCustomType.Error, "ERRCA_UIANDADVERTISED", "VSDUIANDADVERTISED", string.Empty, string.Empty));
+                                InstallDialogs.MsiCustomActions.Add(new MsiCustomAction(MsiCustomType.Error, "ERRCA_UIANDADVERTISED", "VSDUIANDADVERTISED", string.Empty, string.Empty));
                             }
 
                             InsertVsdDialogs(wsxProduct, InstallDialogs);
@@ -236,8 +234,8 @@ namespace ObroVik.Installer.VDProjToWiX
                             string adminShowEnd = string.Empty;
                             if (AdminDialogs.Start.Count > 0)
                             {
-                                string endDialogName = AdminDialogs.Start[0].DialogName;
-                                adminShowResume = "    <Show Dialog=\"" + endDialogName + "\" Sequence=\"1001\"><![CDATA[Installed=\"\" AND NOT RESUME]]></Show>" + Environment.NewLine;
+                                string startDialogName = AdminDialogs.Start[0].DialogName;
+                                adminShowResume = "    <Show Dialog=\"" + startDialogName + "\" Sequence=\"1001\"><![CDATA[Installed=\"\" AND NOT RESUME]]></Show>" + Environment.NewLine;
                             }
                             if (AdminDialogs.Progress.Count > 0)
                             {
@@ -427,12 +425,12 @@ namespace ObroVik.Installer.VDProjToWiX
             string VsdProductContent = this.GetVsdBaseDialog(language);
             if (!string.IsNullOrEmpty(VsdProductContent))
             {
-                string wsxContent = this.wsxContent.WxsDocument.OuterXml;
-                int prodIndex = wsxContent.IndexOf("</Product>");
+                string wsxContentStr = this.wsxContent.WxsDocument.OuterXml;
+                int prodIndex = wsxContentStr.IndexOf("</Product>");
                 if (prodIndex >= 0)
                 {
-                    wsxContent = wsxContent.Insert(prodIndex, VsdProductContent);
-                    this.wsxContent.WxsDocument.LoadXml(wsxContent);
+                    wsxContentStr = wsxContentStr.Insert(prodIndex, VsdProductContent);
+                    this.wsxContent.WxsDocument.LoadXml(wsxContentStr);
                 }
             }
         }
@@ -465,59 +463,49 @@ namespace ObroVik.Installer.VDProjToWiX
                             "    <Property Id=\"VsdAppPoolsCombo\" Value=\"TARGETAPPPOOL\" />" + Environment.NewLine +
                             "    <Property Id=\"VsdSiteCombo\" Value=\"TARGETSITE\" />" + Environment.NewLine;
                 }
+                var startDialogs = dialogs.Start;
+                var progressDialogs = dialogs.Progress;
+                var endDialogs = dialogs.End;
+                for (int i = 0; i < startDialogs.Count; i++)
                 {
-                
-                    var startDialogs = dialogs.Start;
+                    if (i > 0)
                     {
-                    var progressDialogs = dialogs.Progress;
+                        vsdDialogsContent += "    <Property Id=\"" + startDialogs[i].DialogName + "_PrevArgs\" Value=\"" + startDialogs[i - 1].DialogName + "\" />" + Environment.NewLine;
+                    }
+                    if (i + 1 < startDialogs.Count)
                     {
-                    var endDialogs = dialogs.End;
-                    {
-                        
-                        for (int i = 0; i < startDialogs.Count; i++)
-                        {
-                            if (i > 0)
-                            {
-                                vsdDialogsContent += "    <Property Id=\"" + startDialogs[i].DialogName + "_PrevArgs\" Value=\"" + startDialogs[i - 1].DialogName + "\" />" + Environment.NewLine;
-                            }
-                            if (i + 1 < startDialogs.Count)
-                            {
-                                vsdDialogsContent += "    <Property Id=\"" + startDialogs[i].DialogName + "_NextArgs\" Value=\"" + startDialogs[i + 1].DialogName + "\" />" + Environment.NewLine;
-                            }
-                        }
+                        vsdDialogsContent += "    <Property Id=\"" + startDialogs[i].DialogName + "_NextArgs\" Value=\"" + startDialogs[i + 1].DialogName + "\" />" + Environment.NewLine;
+                    }
+                }
 
-                        for (int i = 0; i < endDialogs.Count - 1; i++)
-                        {
-                            if (i > 0)
-                            {
-                                vsdDialogsContent += "    <Property Id=\"" + endDialogs[i].DialogName + "_PrevArgs\" Value=\"" + endDialogs[i - 1].DialogName + "\" />" + Environment.NewLine;
-                            }
-                            if (i + 1 < endDialogs.Count - 1)
-                            {
-                                vsdDialogsContent += "    <Property Id=\"" + endDialogs[i].DialogName + "_NextArgs\" Value=\"" + endDialogs[i + 1].DialogName + "\" />" + Environment.NewLine;
-                            }
-                        }
+                for (int i = 0; i < endDialogs.Count - 1; i++)
+                {
+                    if (i > 0)
+                    {
+                        vsdDialogsContent += "    <Property Id=\"" + endDialogs[i].DialogName + "_PrevArgs\" Value=\"" + endDialogs[i - 1].DialogName + "\" />" + Environment.NewLine;
+                    }
+                    if (i + 1 < endDialogs.Count - 1)
+                    {
+                        vsdDialogsContent += "    <Property Id=\"" + endDialogs[i].DialogName + "_NextArgs\" Value=\"" + endDialogs[i + 1].DialogName + "\" />" + Environment.NewLine;
+                    }
+                }
                         
-                        for (int i = 0; i < startDialogs.Count; i++)
-                        {
-                            vsdDialogsContent += startDialogs[i].VsdContent;
-                        }
-                        for (int i = 0; i < progressDialogs.Count; i++)
-                        {
-                            vsdDialogsContent += progressDialogs[i].VsdContent;
-                        }
-                        for (int i = 0; i < endDialogs.Count; i++)
-                        {
-                            vsdDialogsContent += endDialogs[i].VsdContent;
-                        }
-                        if (!string.IsNullOrEmpty(vsdDialogsContent))
-                        {
-                            wsxContentStr = wsxContentStr.Insert(prodIndex, vsdDialogsContent);
-                            this.wsxContent.WxsDocument.LoadXml(wsxContentStr);
-                        }
-                    }
-                    }
-                    }
+                for (int i = 0; i < startDialogs.Count; i++)
+                {
+                    vsdDialogsContent += startDialogs[i].VsdContent;
+                }
+                for (int i = 0; i < progressDialogs.Count; i++)
+                {
+                    vsdDialogsContent += progressDialogs[i].VsdContent;
+                }
+                for (int i = 0; i < endDialogs.Count; i++)
+                {
+                    vsdDialogsContent += endDialogs[i].VsdContent;
+                }
+                if (!string.IsNullOrEmpty(vsdDialogsContent))
+                {
+                    wsxContentStr = wsxContentStr.Insert(prodIndex, vsdDialogsContent);
+                    this.wsxContent.WxsDocument.LoadXml(wsxContentStr);
                 }
             }
         }

@@ -71,23 +71,23 @@ namespace ObroVik.Installer.VDProjToWiX
         VSDialogProperty registerExeArgsProp = null;
         VSDialogProperty registerExeBinProp = null;
 
-        VSDialogProperty checkboxAProp = null;
-        VSDialogProperty checkboxBProp = null;
-        VSDialogProperty checkboxCProp = null;
-        VSDialogProperty checkboxDProp = null;
-        VSDialogProperty checkboxAValue = null;
-        VSDialogProperty checkboxBValue = null;
-        VSDialogProperty checkboxCValue = null;
-        VSDialogProperty checkboxDValue = null;
+        VSDialogProperty checkbox1Prop = null;
+        VSDialogProperty checkbox2Prop = null;
+        VSDialogProperty checkbox3Prop = null;
+        VSDialogProperty checkbox4Prop = null;
+        VSDialogProperty checkbox1Value = null;
+        VSDialogProperty checkbox2Value = null;
+        VSDialogProperty checkbox3Value = null;
+        VSDialogProperty checkbox4Value = null;
 
-        VSDialogProperty editAProp = null;
-        VSDialogProperty editBProp = null;
-        VSDialogProperty editCProp = null;
-        VSDialogProperty editDProp = null;
-        VSDialogProperty editAValue = null;
-        VSDialogProperty editBValue = null;
-        VSDialogProperty editCValue = null;
-        VSDialogProperty editDValue = null;
+        VSDialogProperty edit1Prop = null;
+        VSDialogProperty edit2Prop = null;
+        VSDialogProperty edit3Prop = null;
+        VSDialogProperty edit4Prop = null;
+        VSDialogProperty edit1Value = null;
+        VSDialogProperty edit2Value = null;
+        VSDialogProperty edit3Value = null;
+        VSDialogProperty edit4Value = null;
 
         for (int j = 0; j < _properties.Count; j++)
         {
@@ -257,74 +257,74 @@ namespace ObroVik.Installer.VDProjToWiX
 
           if (_properties[j].Name.ToLower() == "checkbox1property")
           {
-            checkboxAProp = _properties[j];
+            checkbox1Prop = _properties[j];
           }
 
           if (_properties[j].Name.ToLower() == "checkbox2property")
           {
-            checkboxBProp = _properties[j];
+            checkbox2Prop = _properties[j];
           }
 
           if (_properties[j].Name.ToLower() == "checkbox3property")
           {
-            checkboxCProp = _properties[j];
+            checkbox3Prop = _properties[j];
           }
 
           if (_properties[j].Name.ToLower() == "checkbox4property")
           {
-            checkboxDProp = _properties[j];
+            checkbox4Prop = _properties[j];
           }
 
           if (_properties[j].Name.ToLower() == "checkbox1value")
           {
-            checkboxAValue = _properties[j];
+            checkbox1Value = _properties[j];
           }
 
           if (_properties[j].Name.ToLower() == "checkbox2value")
           {
-            checkboxBValue = _properties[j];
+            checkbox2Value = _properties[j];
           }
 
           if (_properties[j].Name.ToLower() == "checkbox3value")
           {
-            checkboxCValue = _properties[j];
+            checkbox3Value = _properties[j];
           }
 
           if (_properties[j].Name.ToLower() == "checkbox4value")
           {
-            checkboxDValue = _properties[j];
+            checkbox4Value = _properties[j];
           }
 
-          if (checkboxAProp != null && checkboxAValue != null)
+          if (checkbox1Prop != null && checkbox1Value != null)
           {
-            HandleCheckboxPropertyAndValueProperties(checkboxAProp, checkboxAValue, "1");
+            HandleCheckboxPropertyAndValueProperties(checkbox1Prop, checkbox1Value, "1");
 
-            checkboxAProp = null;
-            checkboxAValue = null;
+            checkbox1Prop = null;
+            checkbox1Value = null;
           }
 
-          if (checkboxBProp != null && checkboxBValue != null)
+          if (checkbox2Prop != null && checkbox2Value != null)
           {
-            HandleCheckboxPropertyAndValueProperties(checkboxBProp, checkboxBValue, "2");
+            HandleCheckboxPropertyAndValueProperties(checkbox2Prop, checkbox2Value, "2");
 
-            checkboxBProp = null;
-            checkboxBValue = null;
+            checkbox2Prop = null;
+            checkbox2Value = null;
           }
 
-          if (checkboxCProp != null && checkboxCValue != null)
+          if (checkbox3Prop != null && checkbox3Value != null)
           {
-            HandleCheckboxPropertyAndValueProperties(checkboxCProp, checkboxCValue, "3");
+            HandleCheckboxPropertyAndValueProperties(checkbox3Prop, checkbox3Value, "3");
 
-            checkboxCProp = null;
-            checkboxCValue = null;
+            checkbox3Prop = null;
+            checkbox3Value = null;
           }
 
-          if (checkboxDProp != null && checkboxDValue != null)
+          if (checkbox4Prop != null && checkbox4Value != null)
           {
-            HandleCheckboxPropertyAndValueProperties(checkboxDProp, checkboxDValue, "4");
+            HandleCheckboxPropertyAndValueProperties(checkbox4Prop, checkbox4Value, "4");
 
-            checkboxDProp = null;
-            checkboxDValue = null;
+            checkbox4Prop = null;
+            checkbox4Value = null;
           }
 
           if (_properties[j].Name.ToLower() == "checkbox1visible")
@@ -371,74 +371,74 @@ namespace ObroVik.Installer.VDProjToWiX
 
           if (_properties[j].Name.ToLower() == "edit1property")
           {
-            editAProp = _properties[j];
+            edit1Prop = _properties[j];
           }
 
           if (_properties[j].Name.ToLower() == "edit2property")
           {
-            editBProp = _properties[j];
+            edit2Prop = _properties[j];
           }
 
           if (_properties[j].Name.ToLower() == "edit3property")
           {
-            editCProp = _properties[j];
+            edit3Prop = _properties[j];
           }
 
           if (_properties[j].Name.ToLower() == "edit4property")
           {
-            editDProp = _properties[j];
+            edit4Prop = _properties[j];
           }
 
           if (_properties[j].Name.ToLower() == "edit1value")
           {
-            editAValue = _properties[j];
+            edit1Value = _properties[j];
           }
 
           if (_properties[j].Name.ToLower() == "edit2value")
           {
-            editBValue = _properties[j];
+            edit2Value = _properties[j];
           }
 
           if (_properties[j].Name.ToLower() == "edit3value")
           {
-            editCValue = _properties[j];
+            edit3Value = _properties[j];
           }
 
           if (_properties[j].Name.ToLower() == "edit4value")
           {
-            editDValue = _properties[j];
+            edit4Value = _properties[j];
           }
 
-          if (editAProp != null && editAValue != null)
+          if (edit1Prop != null && edit1Value != null)
           {
-            HandleEditPropertyAndValueProperties(editAProp, editAValue, "1");
+            HandleEditPropertyAndValueProperties(edit1Prop, edit1Value, "1");
 
-            editAProp = null;
-            editAValue = null;
+            edit1Prop = null;
+            edit1Value = null;
           }
 
-          if (editBProp != null && editBValue != null)
+          if (edit2Prop != null && edit2Value != null)
           {
-            HandleEditPropertyAndValueProperties(editBProp, editBValue, "2");
+            HandleEditPropertyAndValueProperties(edit2Prop, edit2Value, "2");
 
-            editBProp = null;
-            editBValue = null;
+            edit2Prop = null;
+            edit2Value = null;
           }
 
-          if (editCProp != null && editCValue != null)
+          if (edit3Prop != null && edit3Value != null)
           {
-            HandleEditPropertyAndValueProperties(editCProp, editCValue, "3");
+            HandleEditPropertyAndValueProperties(edit3Prop, edit3Value, "3");
 
-            editCProp = null;
-            editCValue = null;
+            edit3Prop = null;
+            edit3Value = null;
           }
 
-          if (editDProp != null && editDValue != null)
+          if (edit4Prop != null && edit4Value != null)
           {
-            HandleEditPropertyAndValueProperties(editDProp, editDValue, "4");
+            HandleEditPropertyAndValueProperties(edit4Prop, edit4Value, "4");
 
-            editDProp = null;
-            editDValue = null;
+            edit4Prop = null;
+            edit4Value = null;
           }
 
           if (_properties[j].Name.ToLower() == "edit1visible")
@@ -497,7 +497,7 @@ namespace ObroVik.Installer.VDProjToWiX
               FileProperties filePropFromList = null;
               if (_owner.Converter.fileList.TryGetValue(filePath, out filePropFromList))
               {
-                VDProjToWiXConverter.MsiBinary msiBinaryFromList = this._owner.MsiBinaries.FindBySourcePath(filePropFromList.SourcePath);
+                MsiBinary msiBinaryFromList = this._owner.MsiBinaries.FindBySourcePath(filePropFromList.SourcePath);
                 if (msiBinaryFromList == null)
                 {
                   string idGuid = "_" + Guid.NewGuid().ToString("N");
@@ -675,7 +675,7 @@ namespace ObroVik.Installer.VDProjToWiX
             FileProperties filePropFromList = null;
             if (this._owner.Converter.fileList.TryGetValue(filePath, out filePropFromList))
             {
-              VDProjToWiXConverter.MsiBinary binaryFromList = this._owner.MsiBinaries.FindBySourcePath(filePropFromList.SourcePath);
+              MsiBinary binaryFromList = this._owner.MsiBinaries.FindBySourcePath(filePropFromList.SourcePath);
               if (binaryFromList == null)
               {
                 string idGuid = "_" + Guid.NewGuid().ToString("N");
@@ -797,8 +797,8 @@ namespace ObroVik.Installer.VDProjToWiX
       {
         string valProp = vsDialogProperty.FindPropValue("Value");
 
-        string searchedPlacholder = "{BUTTON" + index + "_VALUE}";
-        ReplaceSubstring(ref _vsdContent, searchedPlacholder, valProp);
+        string searchedPlaceholder = "{BUTTON" + index + "_VALUE}";
+        ReplaceSubstring(ref _vsdContent, searchedPlaceholder, valProp);
       }
 
       private void HandleButtonIDProperty(VSDialogProperty vsDialogProperty)
@@ -892,25 +892,25 @@ namespace ObroVik.Installer.VDProjToWiX
         string prop = checkProperty.FindPropValue("Value");
         string val = checkValue.FindPropValue("Value");
 
-        string customCheckAName = "";
+        string customCheckName = "";
 
         // To identify custom check dialog id.
         if (_vsdContent.Contains("CustomCheck1Dlg"))
         {
-          customCheckAName = "CustomCheckA_SetProperty_CHECKBOX" + index;
+          customCheckName = "CustomCheckA_SetProperty_CHECKBOX" + index;
         }
         else if (_vsdContent.Contains("CustomCheck2Dlg"))
         {
-          customCheckAName = "CustomCheckB_SetProperty_CHECKBOX" + index;
+          customCheckName = "CustomCheckB_SetProperty_CHECKBOX" + index;
         }
         else
         {
-          customCheckAName = "CustomCheckC_SetProperty_CHECKBOX" + index;
+          customCheckName = "CustomCheckC_SetProperty_CHECKBOX" + index;
         }
 
         this._owner.MsiCustomActions.Add(new MsiCustomAction(
                             MsiCustomType.UIProperty,
-                            customCheckAName,
+                            customCheckName,
                             prop,
                             val,
                             "firstSequence"));
@@ -988,14 +988,14 @@ namespace ObroVik.Installer.VDProjToWiX
         }
       }
 
-      private void HandleEditPropertyAndValueProperties(VSDialogProperty checkProperty, VSDialogProperty checkValue, string index)
+      private void HandleEditPropertyAndValueProperties(VSDialogProperty editProperty, VSDialogProperty editValue, string index)
       {
         string propertyPlaceholderA = "{EDITA" + index + "_PROP}";
         string propertyPlaceholderB = "{EDITB" + index + "_PROP}";
         string propertyPlaceholderC = "{EDITC" + index + "_PROP}";
 
-        string prop = checkProperty.FindPropValue("Value");
-        string val = checkValue.FindPropValue("Value");
+        string prop = editProperty.FindPropValue("Value");
+        string val = editValue.FindPropValue("Value");
 
         string customTextName = "";
 

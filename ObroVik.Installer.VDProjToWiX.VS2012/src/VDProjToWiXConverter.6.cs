@@ -204,7 +204,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                 attr = itemNode.Attributes["Executable"];
                                 if (attr != null && !string.IsNullOrEmpty(attr.Value))
                                 {
-                                    fileProp = (FileProperties)(fileList[attr.Value]);
+                                    fileProp = fileList[attr.Value];
                                     if (fileProp != null)
                                     {
                                         if (!string.IsNullOrEmpty(fileProp.SharedFileId))
@@ -509,7 +509,7 @@ namespace ObroVik.Installer.VDProjToWiX
 
       projectType = GetXmlAttributeValue(xmlContent.DocumentElement, "ProjectType");
 
-      isWebType = (bool) GetXmlAttributeValue(xmlContent.DocumentElement, "IsWebType")
+      isWebType = GetXmlAttributeValue(xmlContent.DocumentElement, "IsWebType")
         .Equals("TRUE", StringComparison.InvariantCultureIgnoreCase);
 
       projectName = GetXmlAttributeValue(xmlContent.DocumentElement, "ProjectName");
@@ -531,10 +531,10 @@ namespace ObroVik.Installer.VDProjToWiX
             packageCode = GetXmlAttributeValue(productElem, "PackageCode");
             upgradeCode = GetXmlAttributeValue(productElem, "UpgradeCode");
             restartWWWService = GetXmlAttributeValue(productElem, "RestartWWWService");
-            removePreviousVersions = (bool) GetXmlAttributeValue(productElem,
+            removePreviousVersions = GetXmlAttributeValue(productElem,
                 "RemovePreviousVersions").Equals("TRUE",
                 StringComparison.InvariantCultureIgnoreCase);
-            detectNewerInstalledVersion = (bool) GetXmlAttributeValue(productElem,
+            detectNewerInstalledVersion = GetXmlAttributeValue(productElem,
                 "DetectNewerInstalledVersion").Equals("TRUE",
                 StringComparison.InvariantCultureIgnoreCase);
             installScope = AllUsers2InstallScope(GetXmlAttributeValue(productElem,
@@ -730,10 +730,10 @@ namespace ObroVik.Installer.VDProjToWiX
                     configProperties.Name = configProperties.DisplayName =
                         GetXmlAttributeValue(configElem, "DisplayName");
 
-                    configProperties.IsDebugOnly = (bool) GetXmlAttributeValue(configElem,
+                    configProperties.IsDebugOnly = GetXmlAttributeValue(configElem,
                         "IsDebugOnly").Equals("TRUE",
                         StringComparison.InvariantCultureIgnoreCase);
-                    configProperties.IsReleaseOnly = (bool) GetXmlAttributeValue(configElem,
+                    configProperties.IsReleaseOnly = GetXmlAttributeValue(configElem,
                         "IsReleaseOnly").Equals("TRUE",
                         StringComparison.InvariantCultureIgnoreCase);
                     configProperties.OutputFilename =
@@ -748,7 +748,7 @@ namespace ObroVik.Installer.VDProjToWiX
                     configProperties.Compression =
                         Compression2String(GetXmlAttributeValue(configElem,
                             "Compression"));
-                    configProperties.SignOutput = (bool) GetXmlAttributeValue(configElem,
+                    configProperties.SignOutput = GetXmlAttributeValue(configElem,
                         "SignOutput").Equals("TRUE",
                         StringComparison.InvariantCultureIgnoreCase);
                     configProperties.CertificateFile =
@@ -762,11 +762,11 @@ namespace ObroVik.Installer.VDProjToWiX
 
                     if (configElem.FirstChild != null)
                     {
-                        configProperties.BootstrapperEnabled = (bool) GetXmlAttributeValue(
+                        configProperties.BootstrapperEnabled = GetXmlAttributeValue(
                             ((XmlElement) configElem.FirstChild),
                             "Enabled").Equals("TRUE",
                             StringComparison.InvariantCultureIgnoreCase);
-                        configProperties.BootstrapperPromptEnabled = (bool) GetXmlAttributeValue(
+                        configProperties.BootstrapperPromptEnabled = GetXmlAttributeValue(
                             ((XmlElement) configElem.FirstChild),
                             "PromptEnabled").Equals("TRUE",
                             StringComparison.InvariantCultureIgnoreCase);

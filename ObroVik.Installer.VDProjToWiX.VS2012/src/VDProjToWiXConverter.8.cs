@@ -27,11 +27,11 @@ namespace ObroVik.Installer.VDProjToWiX
             XmlElement prjDeployable = this.xmlContent.DocumentElement["Deployable"];
             if (prjDeployable != null)
             {
-                XmlElement mergelist = prjDeployable["MergeModule"];
-                if (mergelist != null && mergelist.HasChildNodes)
+                XmlElement mergeModuleListNode = prjDeployable["MergeModule"];
+                if (mergeModuleListNode != null && mergeModuleListNode.HasChildNodes)
                 {
                     XmlAttribute xmlAttrib;
-                    foreach (XmlElement mergeElem in mergelist.ChildNodes)
+                    foreach (XmlElement mergeElem in mergeModuleListNode.ChildNodes)
                     {
                         xmlAttrib = mergeElem.Attributes["Exclude"];
                         if (xmlAttrib != null && xmlAttrib.Value.Equals("FALSE", StringComparison.InvariantCultureIgnoreCase))
@@ -161,20 +161,20 @@ namespace ObroVik.Installer.VDProjToWiX
                     IntPtr intPtrView = IntPtr.Zero;
                     IntPtr intPtrRecord = IntPtr.Zero;
                     StringBuilder sb = new StringBuilder((int)bufferLength);
-                    if ((uint)MsiInterop.MsiOpenDatabase(sourceFile, MsiDbPersistMode.ReadOnly, out intPtrDatabase) == Constants.ERROR_SUCCESS)
+                    if (MsiInterop.MsiOpenDatabase(sourceFile, MsiDbPersistMode.ReadOnly, out intPtrDatabase) == Constants.ERROR_SUCCESS)
                     {
                         /* Creates a database query based on the table name ModuleSignature */
-                        if ((uint)MsiInterop.MsiDatabaseOpenView(intPtrDatabase, "SELECT * FROM `ModuleSignature`", out intPtrView) == Constants.ERROR_SUCCESS)
+                        if (MsiInterop.MsiDatabaseOpenView(intPtrDatabase, "SELECT * FROM `ModuleSignature`", out intPtrView) == Constants.ERROR_SUCCESS)
                         {
                             /* Execute the query. */
-                            if ((uint)MsiInterop.MsiViewExecute(intPtrView, IntPtr.Zero) == Constants.ERROR_SUCCESS)
+                            if (MsiInterop.MsiViewExecute(intPtrView, IntPtr.Zero) == Constants.ERROR_SUCCESS)
                             {
                                 /* Fetch the first record of the query. */
-                                if ((uint)MsiInterop.MsiViewFetch(intPtrView, ref intPtrRecord) == Constants.ERROR_SUCCESS && intPtrRecord != IntPtr.Zero)
+                                if (MsiInterop.MsiViewFetch(intPtrView, ref intPtrRecord) == Constants.ERROR_SUCCESS && intPtrRecord != IntPtr.Zero)
                                 {
                                     /* Read the name of the module. This is column 1 */
                                     length = (uint)(bufferLength / Marshal.SizeOf(typeof(Char)));
-                                    if ((uint)MsiInterop.MsiRecordGetString(intPtrRecord, 1, sb, ref length) == Constants.ERROR_SUCCESS)
+                                    if (MsiInterop.MsiRecordGetString(intPtrRecord, 1, sb, ref length) == Constants.ERROR_SUCCESS)
                                     {
                                         if (sb.Length > 0)
                                         {
@@ -184,7 +184,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                     }
                                     /* get the languages */
                                     length = (uint)(bufferLength / Marshal.SizeOf(typeof(Char)));
-                                    if ((uint)MsiInterop.MsiRecordGetString(intPtrRecord, 2, sb, ref length) == Constants.ERROR_SUCCESS)
+                                    if (MsiInterop.MsiRecordGetString(intPtrRecord, 2, sb, ref length) == Constants.ERROR_SUCCESS)
                                     {
                                         if (sb.Length > 0)
                                         {
@@ -193,7 +193,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                     }
                                     /* get the version */
                                     length = (uint)(bufferLength / Marshal.SizeOf(typeof(Char)));
-                                    if ((uint)MsiInterop.MsiRecordGetString(intPtrRecord, 3, sb, ref length) == Constants.ERROR_SUCCESS)
+                                    if (MsiInterop.MsiRecordGetString(intPtrRecord, 3, sb, ref length) == Constants.ERROR_SUCCESS)
                                     {
                                         if (sb.Length > 0)
                                         {
@@ -521,9 +521,9 @@ namespace ObroVik.Installer.VDProjToWiX
                     }
                     if (file.IsInUserProfile)
                     {
-                        XmlElement fileType = doc.CreateElement("HKCUKey");
-                        fileType.AppendChild(doc.CreateCDataSection(@"Software\[Manufacturer]\[ProductName]\Installer"));
-                        comEntry.AppendChild(fileType);
+                        XmlElement hkcuKey = doc.CreateElement("HKCUKey");
+                        hkcuKey.AppendChild(doc.CreateCDataSection(@"Software\[Manufacturer]\[ProductName]\Installer"));
+                        comEntry.AppendChild(hkcuKey);
                     }
                 }
 

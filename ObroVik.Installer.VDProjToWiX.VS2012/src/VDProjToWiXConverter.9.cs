@@ -22,17 +22,17 @@ namespace ObroVik.Installer.VDProjToWiX
             {
                 OutputWindowHelper.WriteLine("Creating the WiX project...");
                 // wix project directory.
-                string wisProjectDirecotry = WiXProjectDirectory;
+                string wixProjectDirectory = WiXProjectDirectory;
                 // wix project output name.
                 string wixProjectOutputName = this._projectOutputName;
                 if (string.IsNullOrEmpty(wixProjectOutputName))
                     wixProjectOutputName = System.IO.Path.GetFileNameWithoutExtension(_vdProjFilePath);
                 // wix content file path.
-                string wixContentFilePath = System.IO.Path.Combine(wisProjectDirecotry, "Product.wxs");
+                string wixContentFilePath = System.IO.Path.Combine(wixProjectDirectory, "Product.wxs");
                 if (this.projectType == "{06A35CCD-C46D-44D5-987B-CF40FF872267}")
-                    wixContentFilePath = System.IO.Path.Combine(wisProjectDirecotry, "Module.wxs");
+                    wixContentFilePath = System.IO.Path.Combine(wixProjectDirectory, "Module.wxs");
                 // wix project file path.
-                string wixProjectFilePath = System.IO.Path.Combine(wisProjectDirecotry, wixProjectOutputName + ".wixproj");
+                string wixProjectFilePath = System.IO.Path.Combine(wixProjectDirectory, wixProjectOutputName + ".wixproj");
                 string xsltProjectOutputFilePath = string.Empty;
                 string xsltFileFilePath = string.Empty;
                 string xsltRegisterForCOMFilePath = string.Empty;
@@ -40,7 +40,7 @@ namespace ObroVik.Installer.VDProjToWiX
                 string readMeFilePath = string.Empty;
                 string xsltTransformationTaskPath = string.Empty;
                 // XSLT directory
-                string xsltDirectory = System.IO.Path.Combine(wisProjectDirecotry, "XSLT");
+                string xsltDirectory = System.IO.Path.Combine(wixProjectDirectory, "XSLT");
                 xsltProjectOutputFilePath = System.IO.Path.Combine(xsltDirectory, "XslProjectOutput.xslt");
                 xsltFileFilePath = System.IO.Path.Combine(xsltDirectory, "XslFile.xslt");
                 xsltRegisterForCOMFilePath = System.IO.Path.Combine(xsltDirectory, "XslRegisterForCOM.xslt");
@@ -165,12 +165,12 @@ namespace ObroVik.Installer.VDProjToWiX
                         }
                     }
                     // Fill the WiX project file content.
-                    string PrimaryOutputFilename = string.Empty;
+                    string primaryOutputFilename = string.Empty;
                     string wxsConfigsContent = string.Empty;
                     string productComponentReferences = string.Empty;
-                    string componentList = string.Empty;
-                    string wsxBootstrapperFiles20Content = string.Empty;
-                    string wsxBootstrapperFiles40Content = string.Empty;
+                    string xsltContent = string.Empty;
+                    string bootstrapperProductFiles = string.Empty;
+                    string generateBootstrapperTasks = string.Empty;
                     string activeConfiguration = string.Empty;
                     string activePlatform = this.targetPlatform;
                     string prerequisites = string.Empty;
@@ -180,9 +180,9 @@ namespace ObroVik.Installer.VDProjToWiX
                     string bootstrapperFullPath = string.Empty;
                     foreach (ConfigProperties configProperties in this.configList.Values)
                     {
-                        if (!string.IsNullOrEmpty(configProperties.OutputFilename) && string.IsNullOrEmpty(PrimaryOutputFilename))
+                        if (!string.IsNullOrEmpty(configProperties.OutputFilename) && string.IsNullOrEmpty(primaryOutputFilename))
                         {
-                            PrimaryOutputFilename = System.IO.Path.GetFileNameWithoutExtension(configProperties.OutputFilename);
+                            primaryOutputFilename = System.IO.Path.GetFileNameWithoutExtension(configProperties.OutputFilename);
                         }
                         // get the active configuration.
                         if (string.IsNullOrEmpty(activeConfiguration))
@@ -225,9 +225,9 @@ namespace ObroVik.Installer.VDProjToWiX
                                 }
                             }
                             wxsBootstrapperFiles = wxsBootstrapperFiles.Replace("$prerequisites$", prerequisites);
-                            if (!string.IsNullOrEmpty(wsxBootstrapperFiles20Content))
+                            if (!string.IsNullOrEmpty(bootstrapperProductFiles))
                                 wxsBootstrapperFiles = "\r\n    " + wxsBootstrapperFiles;
-                            wsxBootstrapperFiles20Content += wxsBootstrapperFiles;
+                            bootstrapperProductFiles += wxsBootstrapperFiles;
                             wxsBootstrapperFiles = string.Empty;
                             // generate the bootstrapper task
                             if (configProperties.BootstrapperEnabled)
@@ -265,9 +265,9 @@ namespace ObroVik.Installer.VDProjToWiX
 
                             if (!string.IsNullOrEmpty(wxsBootstrapperFiles))
                             {
-                                if (!string.IsNullOrEmpty(wsxBootstrapperFiles40Content))
+                                if (!string.IsNullOrEmpty(generateBootstrapperTasks))
                                     wxsBootstrapperFiles = "\r\n    " + wxsBootstrapperFiles;
-                                wsxBootstrapperFiles40Content += wxsBootstrapperFiles;
+                                generateBootstrapperTasks += wxsBootstrapperFiles;
                             }
                         }
                     }
@@ -340,7 +340,7 @@ namespace ObroVik.Installer.VDProjToWiX
                         if (projectRefList.Count > 0)
                         {
                             // Product Components references
-                            componentList = "  <ItemGroup>";
+                            xsltContent = "  <ItemGroup>";
                             productComponentReferences = "  <ItemGroup>";
                             foreach (ReferenceProperties referenceProperties in projectRefList.Values)
                             {
@@ -357,11 +357,11 @@ namespace ObroVik.Installer.VDProjToWiX
                                 if (!string.IsNullOrEmpty(productComponentReferences))
                                     componentContent = "\r\n" + componentContent;
                                 productComponentReferences += componentContent;
-                                if (!string.IsNullOrEmpty(componentList))
-                                    componentList += "\r\n";
-                                componentList += CreateProjectOutputXml(referenceProperties, xsltDirectory);
+                                if (!string.IsNullOrEmpty(xsltContent))
+                                    xsltContent += "\r\n";
+                                xsltContent += CreateProjectOutputXml(referenceProperties, xsltDirectory);
                             }
-                            componentList += "\r\n  </ItemGroup>";
+                            xsltContent += "\r\n  </ItemGroup>";
                             productComponentReferences += "\r\n  </ItemGroup>";
                         }
                     }
@@ -370,7 +370,7 @@ namespace ObroVik.Installer.VDProjToWiX
                     {
                         wixSetupContent = wixSetupContent.Replace("$toolsversion$", string.Empty);
                         wixSetupContent = wixSetupContent.Replace("$usingxsltransformation$", this.xslTransformationTaskImportText);
-                        wixSetupContent = wixSetupContent.Replace("$bootstrapperfiles20$", wsxBootstrapperFiles20Content);
+                        wixSetupContent = wixSetupContent.Replace("$bootstrapperfiles20$", bootstrapperProductFiles);
                         wixSetupContent = wixSetupContent.Replace("$bootstrapperfiles40$", string.Empty);
                     }
                     else
@@ -378,22 +378,22 @@ namespace ObroVik.Installer.VDProjToWiX
                         wixSetupContent = wixSetupContent.Replace("$toolsversion$", "ToolsVersion=\"4.0\"");
                         wixSetupContent = wixSetupContent.Replace("$usingxsltransformation$", string.Empty);
                         wixSetupContent = wixSetupContent.Replace("$bootstrapperfiles20$", string.Empty);
-                        wixSetupContent = wixSetupContent.Replace("$bootstrapperfiles40$", wsxBootstrapperFiles20Content);
+                        wixSetupContent = wixSetupContent.Replace("$bootstrapperfiles40$", bootstrapperProductFiles);
                     }
                     wixSetupContent = wixSetupContent.Replace("$wixversion$", WixFiles.WixShortVersion);
                     wixSetupContent = wixSetupContent.Replace("$projectguid$", Guid.NewGuid().ToString("B").ToUpperInvariant());
                     wixSetupContent = wixSetupContent.Replace("$projectname$", this.projectName);
-                    wixSetupContent = wixSetupContent.Replace("$generatebootstrapper$", wsxBootstrapperFiles40Content);
+                    wixSetupContent = wixSetupContent.Replace("$generatebootstrapper$", generateBootstrapperTasks);
                     wixSetupContent = wixSetupContent.Replace("$prebuildevent$", ReplaceVDProjMacros(preBuildEvent));
                     wixSetupContent = wixSetupContent.Replace("$postbuildevent$", ReplaceVDProjMacros(postBuildEvent));
                     if (runPostBuildEvent.Equals("1"))
                         wixSetupContent = wixSetupContent.Replace("$runpostbuildevent$", "Always");
                     else 
                         wixSetupContent = wixSetupContent.Replace("$runpostbuildevent$", "OnBuildSuccess");
-                    if (string.IsNullOrEmpty(PrimaryOutputFilename))
+                    if (string.IsNullOrEmpty(primaryOutputFilename))
                         wixSetupContent = wixSetupContent.Replace("$outputname$", wixProjectOutputName);
                     else
-                        wixSetupContent = wixSetupContent.Replace("$outputname$", PrimaryOutputFilename);
+                        wixSetupContent = wixSetupContent.Replace("$outputname$", primaryOutputFilename);
                     if (this.projectType == "{06A35CCD-C46D-44D5-987B-CF40FF872267}")
                     {
                         wixSetupContent = wixSetupContent.Replace("$outputtype$", "Module");
@@ -422,7 +422,7 @@ namespace ObroVik.Installer.VDProjToWiX
                     wixSetupContent = wixSetupContent.Replace("$configs$", wxsConfigsContent);
                     wixSetupContent = wixSetupContent.Replace("$iissupport$", GetIISExtensionSupportText());
                     wixSetupContent = wixSetupContent.Replace("$projectrefs$", productComponentReferences);
-                    wixSetupContent = wixSetupContent.Replace("$xsltcontent$", componentList);
+                    wixSetupContent = wixSetupContent.Replace("$xsltcontent$", xsltContent);
                     wixSetupContent = wixSetupContent.Replace("$activeconfigname$", activeConfiguration);
                     wixSetupContent = wixSetupContent.Replace("$activeplatform$", activePlatform);
                     wixSetupContent = wixSetupContent.Replace("$XSLTDir$", "XSLT");

@@ -318,11 +318,11 @@ namespace ObroVik.Installer.VDProjToWiX
 			/// </summary>
 			internal MsiBinary FindById(string id)
 			{
-				foreach (MsiBinary operationClass in this)
+				foreach (MsiBinary binary in this)
 				{
-					if (id == operationClass.Id)
+					if (id == binary.Id)
 					{
-						return operationClass;
+						return binary;
 					}
 				}
 				return null;
@@ -333,11 +333,11 @@ namespace ObroVik.Installer.VDProjToWiX
 			/// </summary>
 			internal MsiBinary FindBySourcePath(string sourcePath)
 			{
-				foreach (MsiBinary operationClass in this)
+				foreach (MsiBinary binary in this)
 				{
-					if (sourcePath == operationClass.SourceFile)
+					if (sourcePath == binary.SourceFile)
 					{
-						return operationClass;
+						return binary;
 					}
 				}
 				return null;
@@ -352,9 +352,9 @@ namespace ObroVik.Installer.VDProjToWiX
 			{
 				string result = string.Empty;
 
-				foreach (MsiBinary operationClass in this)
+				foreach (MsiBinary binary in this)
 				{
-					result += "    <Binary Id=\"" + operationClass.Id + "\" SourceFile=\"" + operationClass.SourceFile + "\" />" + Environment.NewLine;
+					result += "    <Binary Id=\"" + binary.Id + "\" SourceFile=\"" + binary.SourceFile + "\" />" + Environment.NewLine;
 				}
 
 				return result;
@@ -365,11 +365,11 @@ namespace ObroVik.Installer.VDProjToWiX
 			/// </summary>
 			protected override void ClearItems()
 			{
-				foreach (MsiBinary operationClass in this)
+				foreach (MsiBinary binary in this)
 				{
-					if (operationClass != null)
+					if (binary != null)
 					{
-						operationClass._owner = null;
+						binary._owner = null;
 					}
 				}
 
@@ -549,11 +549,11 @@ namespace ObroVik.Installer.VDProjToWiX
 			/// </summary>
 			protected override void ClearItems()
 			{
-				foreach (MsiCustomAction operationClass in this)
+				foreach (MsiCustomAction action in this)
 				{
-					if (operationClass != null)
+					if (action != null)
 					{
-						operationClass._owner = null;
+						action._owner = null;
 					}
 				}
 
