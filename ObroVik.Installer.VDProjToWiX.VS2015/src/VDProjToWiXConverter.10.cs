@@ -23,20 +23,20 @@ namespace ObroVik.Installer.VDProjToWiX
     //*********************************************************************
     private void ParseUI()
     {
-      XmlElement xmlElem = null;
+      XmlElement deployableElem = null;
       if (xmlContent != null && xmlContent.HasChildNodes)
       {
         OutputWindowHelper.WriteLine("Parsing UI...");
-        xmlElem = xmlContent.DocumentElement["Deployable"];
+        deployableElem = xmlContent.DocumentElement["Deployable"];
       }
       
-      if (xmlElem != null)
+      if (deployableElem != null)
       {
-        XmlElement xmlUIElem = xmlElem["UserInterface"];
+        XmlElement xmlUIElem = deployableElem["UserInterface"];
 
         if (xmlUIElem != null)
         {
-          XmlElement wsxProductElem = (XmlElement)wsxContent.WxsDocument["Wix"]["Product"];
+          XmlElement wsxProductElem = wsxContent.WxsDocument["Wix"]["Product"];
           string wsxProductElemLanguage = wsxProductElem.Attributes["Language"].Value;
 
           int dialogCnt = 0;
@@ -58,13 +58,13 @@ namespace ObroVik.Installer.VDProjToWiX
           }
           if (addErrDialog)
           {
-            string xmlWsxContent1 = wsxContent.WxsDocument.OuterXml;
-            int posBase = xmlWsxContent1.IndexOf("<UI Id=\"Base\">");
+            string wsxContentStr = wsxContent.WxsDocument.OuterXml;
+            int posBase = wsxContentStr.IndexOf("<UI Id=\"Base\">");
             if (posBase >= 0)
             {
               string strAdditional = "    <Error Id=\"1001\">Error [1]. [2]</Error>" + Environment.NewLine;
-              xmlWsxContent1 = xmlWsxContent1.Insert(posBase + "<UI Id=\"Base\">".Length, strAdditional);
-              wsxContent.WxsDocument.LoadXml(xmlWsxContent1);
+              wsxContentStr = wsxContentStr.Insert(posBase + "<UI Id=\"Base\">".Length, strAdditional);
+              wsxContent.WxsDocument.LoadXml(wsxContentStr);
             }
           }
 
@@ -127,7 +127,7 @@ namespace ObroVik.Installer.VDProjToWiX
             string strStartShow = string.Empty;
             string strProgressShow = string.Empty;
             string strEndShow = string.Empty;
-            int startDialogCount = 701;
+            int uipropCaIndex = 701;
             for (int i = 0; i < InstallDialogs.MsiCustomActions.Count; i++)
             {
               MsiCustomAction action = InstallDialogs.MsiCustomActions[i];
@@ -135,9 +135,9 @@ namespace ObroVik.Installer.VDProjToWiX
               {
                 strUIPropertyAction = strUIPropertyAction + 
                                       "    <Custom Action=\"" + action.Id + 
-                                      "\" Sequence=\"" + System.Convert.ToString(startDialogCount) + "\" />" + 
+                                      "\" Sequence=\"" + System.Convert.ToString(uipropCaIndex) + "\" />" + 
                                       Environment.NewLine;
-                startDialogCount++;
+                uipropCaIndex++;
               }
             }
             if (InstallDialogs.Start.Count > 0)
@@ -186,16 +186,16 @@ namespace ObroVik.Installer.VDProjToWiX
             if (InstallDialogs.Count > 0)
             {
               string webTemplateSequence = string.Empty;
-              bool isWebTemperaleDialog = false;
-              foreach (var dlgName in InstallDialogs)
+              bool bFoundWebFolderForm = false;
+              foreach (var vsdDialogInfo in InstallDialogs)
               {
-                if (dlgName.DialogName == "WebFolderForm")
+                if (vsdDialogInfo.DialogName == "WebFolderForm")
                 {
-                  isWebTemperaleDialog = true;
+                  bFoundWebFolderForm = true;
                   break;
                 }
               }
-              if (isWebTemperaleDialog)
+              if (bFoundWebFolderForm)
               {
                 webTemplateSequence = 
                   "    <Custom Action=\"WEBCA_GatherAppPools\" " + 
@@ -241,12 +241,12 @@ namespace ObroVik.Installer.VDProjToWiX
                   Environment.NewLine +
                   "</InstallUISequence>" + Environment.NewLine;
 
-              string xmlWsxContent1 = wsxContent.WxsDocument.OuterXml;
-              int execPos = xmlWsxContent1.IndexOf("</InstallExecuteSequence>");
+              string wsxContentStr = wsxContent.WxsDocument.OuterXml;
+              int execPos = wsxContentStr.IndexOf("</InstallExecuteSequence>");
               if (execPos >= 0)
               {
-                xmlWsxContent1 = xmlWsxContent1.Insert(execPos, strUIPropertyAction);
-                wsxContent.WxsDocument.LoadXml(xmlWsxContent1);
+                wsxContentStr = wsxContentStr.Insert(execPos, strUIPropertyAction);
+                wsxContent.WxsDocument.LoadXml(wsxContentStr);
               }
             }
             else 
@@ -270,8 +270,8 @@ namespace ObroVik.Installer.VDProjToWiX
             }
 
             strStartShow = string.Empty;
-            strProgressShow = string.Empty;;
-            strEndShow = string.Empty;;
+            strProgressShow = string.Empty;
+            strEndShow = string.Empty;
             string strFatalError = string.Empty;
             if (AdminDialogs.Start.Count > 0)
             {
@@ -312,16 +312,16 @@ namespace ObroVik.Installer.VDProjToWiX
             if (AdminDialogs.Count > 0)
             {
               string webTemplateSequence = string.Empty;
-              bool isWebTemperaleDialog = false;
-              foreach (var dlgName in AdminDialogs)
+              bool bFoundWebFolderForm = false;
+              foreach (var vsdDialogInfo in AdminDialogs)
               {
-                if (dlgName.DialogName == "AdminWebFolderForm")
+                if (vsdDialogInfo.DialogName == "AdminWebFolderForm")
                 {
-                  isWebTemperaleDialog = true;
+                  bFoundWebFolderForm = true;
                   break;
                 }
               }
-              if (isWebTemperaleDialog)
+              if (bFoundWebFolderForm)
               {
                 webTemplateSequence =
                   "    <Custom Action=\"WEBCA_GatherAppPools\" " +
@@ -383,31 +383,31 @@ namespace ObroVik.Installer.VDProjToWiX
           }  //*** if (dialogCnt > 0)
           else 
           {
-            wsxProductElem = (XmlElement)wsxContent.WxsDocument["Wix"]["Product"];
-            XmlElement uiElem = (XmlElement)wsxProductElem["UI"];
+            wsxProductElem = wsxContent.WxsDocument["Wix"]["Product"];
+            XmlElement uiElem = wsxProductElem["UI"];
             if (uiElem == null)
               return;
 
-            XmlElement propElem1 = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
-            XmlAttribute attr1 = wsxContent.WxsDocument.CreateAttribute("Id");
-            attr1.Value = "LIMITUI";
-            propElem1.Attributes.Append(attr1);
-            XmlAttribute attr11 = wsxContent.WxsDocument.CreateAttribute("Value");
-            attr11.Value = "1";
-            propElem1.Attributes.Append(attr11);
-            wsxProductElem.InsertBefore(propElem1, uiElem);
+            XmlElement wsxControlElem = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
+            XmlAttribute wsxElemAttrId = wsxContent.WxsDocument.CreateAttribute("Id");
+            wsxElemAttrId.Value = "LIMITUI";
+            wsxControlElem.Attributes.Append(wsxElemAttrId);
+            XmlAttribute wsxElemAttrValue = wsxContent.WxsDocument.CreateAttribute("Value");
+            wsxElemAttrValue.Value = "1";
+            wsxControlElem.Attributes.Append(wsxElemAttrValue);
+            wsxProductElem.InsertBefore(wsxControlElem, uiElem);
 
-            propElem1 = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
-            attr1 = wsxContent.WxsDocument.CreateAttribute("Id");
-            attr1.Value = "ARPNOMODIFY";
-            propElem1.Attributes.Append(attr1);
-            attr11 = wsxContent.WxsDocument.CreateAttribute("Value");
-            attr11.Value = "1";
-            propElem1.Attributes.Append(attr11);
-            wsxProductElem.InsertBefore(propElem1, uiElem);
+            wsxControlElem = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
+            wsxElemAttrId = wsxContent.WxsDocument.CreateAttribute("Id");
+            wsxElemAttrId.Value = "ARPNOMODIFY";
+            wsxControlElem.Attributes.Append(wsxElemAttrId);
+            wsxElemAttrValue = wsxContent.WxsDocument.CreateAttribute("Value");
+            wsxElemAttrValue.Value = "1";
+            wsxControlElem.Attributes.Append(wsxElemAttrValue);
+            wsxProductElem.InsertBefore(wsxControlElem, uiElem);
           }
         }   //***  if (xmlUIElem != null)
-      }  //***  if (xmlElem != null)
+      }  //***  if (deployableElem != null)
 
       XmlElement wixElem = wsxContent.WxsDocument["Wix"];
       if (wixElem == null) 

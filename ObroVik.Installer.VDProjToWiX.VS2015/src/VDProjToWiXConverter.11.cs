@@ -392,7 +392,7 @@ namespace ObroVik.Installer.VDProjToWiX
 
 		/// <summary>
 		/// Compares strings without regard to case. Equals uses CaseInsensitiveComparer with the
-		/// invariant culture or a supplied culture, while GetHashCode lowercases with the current
+		/// invariant culture or a supplied culture, while GetHashCode lowercases with the invariant
 		/// culture. Strings that Equals treats as equal must also hash alike, or dictionary and set
 		/// lookups will not find them.
 		/// </summary>
@@ -427,7 +427,7 @@ namespace ObroVik.Installer.VDProjToWiX
 
 			public int GetHashCode(string obj)
 			{
-				// ToLower throws NullReferenceException on a null key, so null must never be
+				// ToLowerInvariant throws NullReferenceException on a null key, so null must never be
 				// hashed through this comparer.
 				return obj.ToLowerInvariant().GetHashCode();
 			}
@@ -588,7 +588,7 @@ namespace ObroVik.Installer.VDProjToWiX
 			}
 
 
-			#region Collction<Setting> Members
+			#region Collection<VSDialog> Members
 
 			/// <summary>
 			/// Detaches every dialog before the base class empties the list, because the items
@@ -1193,20 +1193,20 @@ namespace ObroVik.Installer.VDProjToWiX
 						}
 						else
 						{
-							FileProperties fileProper;
+							FileProperties filePropFromList;
 							// If the id is not in fileList, nothing is written and the placeholder
 							// stays in the template.
-							if (this._owner.Converter.fileList.TryGetValue(fileId, out fileProper))
+							if (this._owner.Converter.fileList.TryGetValue(fileId, out filePropFromList))
 							{
 								// The lookup is by source path, so two dialogs that use the same
 								// bitmap file share one binary entry.
-								MsiBinary msiBinary = this._owner.MsiBinaries.FindBySourcePath(fileProper.SourcePath);
+								MsiBinary msiBinary = this._owner.MsiBinaries.FindBySourcePath(filePropFromList.SourcePath);
 								if (msiBinary == null)
 								{
 									// The id is an underscore followed by the GUID's 32 hex digits
 									// without hyphens ("N" format). It therefore never starts with
 									// a digit and differs from every other binary's id.
-									msiBinary = new MsiBinary("_" + Guid.NewGuid().ToString("N"), fileProper.SourcePath);
+									msiBinary = new MsiBinary("_" + Guid.NewGuid().ToString("N"), filePropFromList.SourcePath);
 									this._owner.MsiBinaries.Add(msiBinary);
 								}
 								// usedIn records each dialog that references the binary. The
@@ -1335,11 +1335,11 @@ namespace ObroVik.Installer.VDProjToWiX
 					{
 						// license/readme path is used
 						string fileId = vsDialogProperty.FindPropValue("Value");
-						FileProperties fileProper;
-						if (this._owner.Converter.fileList.TryGetValue(fileId, out fileProper))
+						FileProperties filePropFromList;
+						if (this._owner.Converter.fileList.TryGetValue(fileId, out filePropFromList))
 						{
-							ReplaceSubstring(ref this._vsdContent, "{SourceLicenseReadmeFilePlaceholder}", "SourceFile=\"" + fileProper.SourcePath + "\" ");
-							ReplaceSubstring(ref this._vsdContent, "{SourceLicenseReadmeFilePlaceholder}", "SourceFile='" + fileProper.SourcePath + "' ");
+							ReplaceSubstring(ref this._vsdContent, "{SourceLicenseReadmeFilePlaceholder}", "SourceFile=\"" + filePropFromList.SourcePath + "\" ");
+							ReplaceSubstring(ref this._vsdContent, "{SourceLicenseReadmeFilePlaceholder}", "SourceFile='" + filePropFromList.SourcePath + "' ");
 						}
 					}
 				}
@@ -1390,13 +1390,13 @@ namespace ObroVik.Installer.VDProjToWiX
 					{
 						// binary path is used
 						string fileId = exe.FindPropValue("Value");
-						FileProperties fileProper;
-						if (this._owner.Converter.fileList.TryGetValue(fileId, out fileProper))
+						FileProperties filePropFromList;
+						if (this._owner.Converter.fileList.TryGetValue(fileId, out filePropFromList))
 						{
-							MsiBinary msiBinary = this._owner.MsiBinaries.FindBySourcePath(fileProper.SourcePath);
+							MsiBinary msiBinary = this._owner.MsiBinaries.FindBySourcePath(filePropFromList.SourcePath);
 							if (msiBinary == null)
 							{
-								msiBinary = new MsiBinary("_" + Guid.NewGuid().ToString("N"), fileProper.SourcePath);
+								msiBinary = new MsiBinary("_" + Guid.NewGuid().ToString("N"), filePropFromList.SourcePath);
 								this._owner.MsiBinaries.Add(msiBinary);
 							}
 							msiBinary.usedIn.Add(this);

@@ -1,11 +1,7 @@
 /*
- * Localized dialog templates are picked here by language code and then edited as text. Binary and
- * custom action entries are also collected here and rendered as installer markup lines. Each
+ * Localized dialog templates are picked here by language code and then edited as text. Each
  * template getter compares the language string with fourteen fixed codes and falls back to the
- * matching "Dlg0" resource for any other value, including null. The fetched template is then
- * changed with the substring helpers. VSDialogProperty turns an XML element's attributes into
- * escaped name/value pairs. MsiBinaries and MsiCustomActions hold entries that ToXml renders one
- * line each, and both keep each item's _owner pointing at the collection that currently holds it.
+ * matching "Dlg0" resource for any other value, including null.
  */
 using System;
 using System.Collections.Generic;

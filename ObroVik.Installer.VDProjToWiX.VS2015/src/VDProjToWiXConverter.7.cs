@@ -224,7 +224,7 @@ namespace ObroVik.Installer.VDProjToWiX
                 XmlElement shortcut = deployable["Shortcut"];
                 if (shortcut != null)
                 {
-                    int i;
+                    int iconIndex;
                     string fname;
                     string fnameFull;
                     ShortcutProperties shortcutProp;
@@ -275,22 +275,22 @@ namespace ObroVik.Installer.VDProjToWiX
                                 if (!string.IsNullOrEmpty(shortcutProp.Icon.SourcePath))
                                 {
                                     // The TryParse result is not checked. Text that does not parse
-                                    // leaves i at 0 and falls to the branch that uses the icon
+                                    // leaves iconIndex at 0 and falls to the branch that uses the icon
                                     // file itself.
-                                    int.TryParse(shortcutProp.IconIndex, out i);
-                                    if (i > 0)
+                                    int.TryParse(shortcutProp.IconIndex, out iconIndex);
+                                    if (iconIndex > 0)
                                     {
                                         // The IconId is the icon file id from its last underscore
                                         // onward (underscore included), followed by the index. For
                                         // example, id "_AB12_CD34" with index 3 gives "_CD343".
-                                        shortcutProp.IconId = shortcutProp.Icon.Id.Substring(shortcutProp.Icon.Id.LastIndexOf('_')) + i.ToString();
+                                        shortcutProp.IconId = shortcutProp.Icon.Id.Substring(shortcutProp.Icon.Id.LastIndexOf('_')) + iconIndex.ToString();
                                         if (!iconBinaryList.ContainsKey(shortcutProp.IconId))
                                         {
                                             // The extracted icon gets a relative path under
                                             // Resources built from the source name and the index.
                                             // For example, SourcePath "bin\App.exe" with index 3
                                             // gives "Resources\App.3.ico".
-                                            fname = Path.GetFileNameWithoutExtension(shortcutProp.Icon.SourcePath) + "." + i.ToString() + ".ico";
+                                            fname = Path.GetFileNameWithoutExtension(shortcutProp.Icon.SourcePath) + "." + iconIndex.ToString() + ".ico";
                                             iconBinaryList[shortcutProp.IconId] = Path.Combine("Resources", fname);
                                             // The IconExtractor is created once per icon file,
                                             // when the first positive index for that file is seen.
@@ -327,7 +327,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                             // The index is recorded only when its IconId was new
                                             // to iconBinaryList, so each file and index pair is
                                             // listed once.
-                                            shortcutProp.Icon.IconResIds.Add(i);
+                                            shortcutProp.Icon.IconResIds.Add(iconIndex);
                                         }
                                     }
                                     else
@@ -362,7 +362,7 @@ namespace ObroVik.Installer.VDProjToWiX
         /// </summary>
         private void PopulateRegistryKeyList(XmlNodeList nodes, string rootKeyName, RegistryKeyProperties parentKey, string contentName)
         {
-            string compontName;
+            string keyName;
             XmlAttribute attrib;
             RegistryKeyProperties key;
             RegistryValueProperties val;
@@ -382,14 +382,14 @@ namespace ObroVik.Installer.VDProjToWiX
                     // subtree.
                     if (attrib != null)
                     {
-                        compontName = attrib.Value;
+                        keyName = attrib.Value;
                         if (parentKey != null)
-                            compontName = parentKey.Name + "\\" + compontName;
+                            keyName = parentKey.Name + "\\" + keyName;
                         key = new RegistryKeyProperties();
                         // registryKeyList is flat, and each key is added before its children.
                         // Parents therefore always come before their subkeys in the list.
                         registryKeyList.Add(key);
-                        key.Name = compontName;
+                        key.Name = keyName;
                         key.RootKeyName = rootKeyName;
                         attrib = node.Attributes["Condition"];
                         if (attrib != null)
@@ -495,7 +495,7 @@ namespace ObroVik.Installer.VDProjToWiX
                     VerbProperties verb;
                     string fileTypeName;
                     string fileKey;
-                    int ordeInt;
+                    int order;
                     foreach (XmlElement itemNode in fileType.ChildNodes)
                     {
                         attrib = itemNode.Attributes["Name"];
@@ -567,9 +567,9 @@ namespace ObroVik.Installer.VDProjToWiX
                                                 attrib = verbItem.Attributes["Order"];
                                                 if (attrib != null)
                                                 {
-                                                    ordeInt = 0;
-                                                    if (int.TryParse(attrib.Value, out ordeInt))
-                                                        verb.Order = (++ordeInt).ToString();
+                                                    order = 0;
+                                                    if (int.TryParse(attrib.Value, out order))
+                                                        verb.Order = (++order).ToString();
                                                 }
                                                 // Verbs are added in document order; Order only
                                                 // records the shifted value.
@@ -720,7 +720,7 @@ namespace ObroVik.Installer.VDProjToWiX
                     lcNode[0] = lcNodeExternalPersistence["LaunchCondition"];
                 lcNode[1] = deployable["LaunchCondition"];
 
-                string currentLang;
+                string messageText;
                 for (int i = 0; i < lcNode.Length; i++)
                 {
                     var conditionNode = lcNode[i];
@@ -805,9 +805,9 @@ namespace ObroVik.Installer.VDProjToWiX
                                        if (attrib.Value.Equals("[VSDNETMSG]", StringComparison.InvariantCultureIgnoreCase)
                                             || attrib.Value.Equals("[VSDNETURLMSG]", StringComparison.InvariantCultureIgnoreCase))
                                         {
-                                            currentLang = Property2LocalizedString("VSDNETMSG");
-                                            if (!string.IsNullOrEmpty(currentLang))
-                                                properties.Message = currentLang.Replace("[1]", properties.ShortFrameworkVersion);
+                                            messageText = Property2LocalizedString("VSDNETMSG");
+                                            if (!string.IsNullOrEmpty(messageText))
+                                                properties.Message = messageText.Replace("[1]", properties.ShortFrameworkVersion);
                                         }
                                     }
                                     // If no localized text was produced, the raw Message value is

@@ -55,17 +55,17 @@ namespace ObroVik.Installer.VDProjToWiX
 			// Reads the Deployable element under the setup project's root; a project without it,
 			// or without a MergeModule child that has children, adds nothing and leaves mergeList
 			// unchanged.
-			XmlElement DeployableNode = this.xmlContent.DocumentElement["Deployable"];
-			if (DeployableNode != null)
+			XmlElement deployableNode = this.xmlContent.DocumentElement["Deployable"];
+			if (deployableNode != null)
 			{
-				XmlElement MergeModuleListNode = DeployableNode["MergeModule"];
+				XmlElement mergeModuleListNode = deployableNode["MergeModule"];
 
-				if (MergeModuleListNode != null && MergeModuleListNode.HasChildNodes)
+				if (mergeModuleListNode != null && mergeModuleListNode.HasChildNodes)
 				{
 					// The foreach casts every child to XmlElement. An entry is processed only when
 					// its Exclude attribute is present and equals FALSE in any case, so an entry
 					// with no Exclude attribute is skipped as well.
-					foreach (XmlElement childElementMerge in MergeModuleListNode.ChildNodes)
+					foreach (XmlElement childElementMerge in mergeModuleListNode.ChildNodes)
 					{
 						XmlAttribute exclude = childElementMerge.Attributes["Exclude"];
 						if (exclude != null)
@@ -74,10 +74,10 @@ namespace ObroVik.Installer.VDProjToWiX
 							{
 								// An entry with a missing or empty SourcePath is skipped without a
 								// warning.
-								XmlAttribute sourcePath = childElementMerge.Attributes["SourcePath"];
-								if (sourcePath != null && !string.IsNullOrEmpty(sourcePath.Value))
+								XmlAttribute xmlAttrib = childElementMerge.Attributes["SourcePath"];
+								if (xmlAttrib != null && !string.IsNullOrEmpty(xmlAttrib.Value))
 								{
-									string file = sourcePath.Value;
+									string file = xmlAttrib.Value;
 									// name is the bare file name, e.g. a SourcePath of
 									// "..\mods\vc.msm" gives "vc.msm". It becomes the Merge Id,
 									// appears in warnings and is added to mergeList. A path ending
@@ -108,13 +108,13 @@ namespace ObroVik.Installer.VDProjToWiX
 										}
 
 										// Language defaults to "0" when the entry has no
-										// LanguageId attribute; the sourcePath variable is reused
+										// LanguageId attribute; the xmlAttrib variable is reused
 										// to hold that attribute.
 										string lang = "0";
-										sourcePath = childElementMerge.Attributes["LanguageId"];
-										if (sourcePath != null)
+										xmlAttrib = childElementMerge.Attributes["LanguageId"];
+										if (xmlAttrib != null)
 										{
-											lang = sourcePath.Value;
+											lang = xmlAttrib.Value;
 										}
 
 										// Merge ASAP
@@ -197,48 +197,48 @@ namespace ObroVik.Installer.VDProjToWiX
 				// defaults or whatever values were read before the failure.
 				try
 				{
-					uint returnValue = 0;
-					IntPtr pDB = IntPtr.Zero, pView = IntPtr.Zero, pRecordFT = IntPtr.Zero;
-					StringBuilder nameStr = new StringBuilder(1024);
+					uint length = 0;
+					IntPtr pDB = IntPtr.Zero, pView = IntPtr.Zero, pRecord = IntPtr.Zero;
+					StringBuilder buffer = new StringBuilder(1024);
 
 					// The chained conditions short-circuit, so each MSI call must return 0
 					// (success) before the next one runs. Only the first record of the
 					// ModuleSignature table is read. Its fields 1, 2 and 3 are ModuleID, Language
 					// and Version.
-					if (MsiInterop.MsiOpenDatabase(sourceFile, MsiDbPersistMode.ReadOnly, out pDB) == 0 &&
-						MsiInterop.MsiDatabaseOpenView(pDB, "SELECT * FROM `ModuleSignature`", out pView) == 0 &&
-						MsiInterop.MsiViewExecute(pView, IntPtr.Zero) == 0 &&
-						MsiInterop.MsiViewFetch(pView, ref pRecordFT) == 0 && pRecordFT != IntPtr.Zero)
+					if (MsiInterop.MsiOpenDatabase(sourceFile, MsiDbPersistMode.ReadOnly, out pDB) == Constants.ERROR_SUCCESS &&
+						MsiInterop.MsiDatabaseOpenView(pDB, "SELECT * FROM `ModuleSignature`", out pView) == Constants.ERROR_SUCCESS &&
+						MsiInterop.MsiViewExecute(pView, IntPtr.Zero) == Constants.ERROR_SUCCESS &&
+						MsiInterop.MsiViewFetch(pView, ref pRecord) == Constants.ERROR_SUCCESS && pRecord != IntPtr.Zero)
 					{
 						// The size argument is in and out. It is reset before each
 						// MsiRecordGetString call because the call replaces it with the length
 						// actually copied. A field that fails to read leaves its default
 						// untouched.
-						returnValue = (uint)(1024 / Marshal.SizeOf(typeof(char)));
-						if (MsiInterop.MsiRecordGetString(pRecordFT, 1, nameStr, ref returnValue) == 0 && nameStr.Length > 0)
+						length = (uint)(1024 / Marshal.SizeOf(typeof(char)));
+						if (MsiInterop.MsiRecordGetString(pRecord, 1, buffer, ref length) == Constants.ERROR_SUCCESS && buffer.Length > 0)
 						{
-							mergeId = nameStr.ToString();
+							mergeId = buffer.ToString();
 							returnResult = true;
 						}
 
-						returnValue = (uint)(1024 / Marshal.SizeOf(typeof(char)));
-						if (MsiInterop.MsiRecordGetString(pRecordFT, 2, nameStr, ref returnValue) == 0 && nameStr.Length > 0)
+						length = (uint)(1024 / Marshal.SizeOf(typeof(char)));
+						if (MsiInterop.MsiRecordGetString(pRecord, 2, buffer, ref length) == Constants.ERROR_SUCCESS && buffer.Length > 0)
 						{
-							mergeLanguage = nameStr.ToString();
+							mergeLanguage = buffer.ToString();
 						}
 
-						returnValue = (uint)(1024 / Marshal.SizeOf(typeof(char)));
-						if (MsiInterop.MsiRecordGetString(pRecordFT, 3, nameStr, ref returnValue) == 0 && nameStr.Length > 0)
+						length = (uint)(1024 / Marshal.SizeOf(typeof(char)));
+						if (MsiInterop.MsiRecordGetString(pRecord, 3, buffer, ref length) == Constants.ERROR_SUCCESS && buffer.Length > 0)
 						{
-							mergeVersion = nameStr.ToString(); ;
+							mergeVersion = buffer.ToString();
 						}
 
-						MsiInterop.MsiCloseHandle(pRecordFT);
-						pRecordFT = IntPtr.Zero;
-						MsiInterop.MsiViewFetch(pView, ref pRecordFT);
+						MsiInterop.MsiCloseHandle(pRecord);
+						pRecord = IntPtr.Zero;
+						MsiInterop.MsiViewFetch(pView, ref pRecord);
 					}
 
-					MsiInterop.MsiCloseHandle(pRecordFT);
+					MsiInterop.MsiCloseHandle(pRecord);
 					MsiInterop.MsiCloseHandle(pView);
 					MsiInterop.MsiCloseHandle(pDB);
 				}
@@ -471,14 +471,14 @@ namespace ObroVik.Installer.VDProjToWiX
 
 					// Id is "_" plus the target file name without its extension, taken from
 					// ProjectOutputTargetFile when that is set, e.g. "bin\Lib.dll" gives "_Lib".
-					string tmp = file.TargetName;
+					string targetFileName = file.TargetName;
 					if (!string.IsNullOrEmpty(file.ProjectOutputTargetFile))
 					{
-						tmp = Path.GetFileName(file.ProjectOutputTargetFile);
+						targetFileName = Path.GetFileName(file.ProjectOutputTargetFile);
 					}
 
 					newAttribute = doc.CreateAttribute("Id");
-					newAttribute.Value = "_" + Path.GetFileNameWithoutExtension(tmp);
+					newAttribute.Value = "_" + Path.GetFileNameWithoutExtension(targetFileName);
 					com.Attributes.Append(newAttribute);
 
 					if (!string.IsNullOrEmpty(file.SharedFileId))

@@ -188,7 +188,7 @@ namespace ObroVik.Installer.VDProjToWiX
                     string copyComponents = string.Empty;
                     string componentsUrl = string.Empty;
                     string applicationUrl = string.Empty;
-                    string wixConverter = ResData.Setup;
+                    string wixSetupContent = ResData.Setup;
 
 
                     activePlatform = targetPlatform;
@@ -397,82 +397,82 @@ namespace ObroVik.Installer.VDProjToWiX
                     // Versions prior to VS2010 should use the custom transformation task
                     if (this._dteMajorVersion < 10)
                     {
-                        wixConverter = wixConverter.Replace("$toolsversion$", string.Empty);
-                        wixConverter = wixConverter.Replace("$usingxsltransformation$", xslTransformationTaskImportText);
-                        wixConverter = wixConverter.Replace("$bootstrapperfiles20$", bootstrapperProductFiles);
-                        wixConverter = wixConverter.Replace("$bootstrapperfiles40$", string.Empty);
+                        wixSetupContent = wixSetupContent.Replace("$toolsversion$", string.Empty);
+                        wixSetupContent = wixSetupContent.Replace("$usingxsltransformation$", xslTransformationTaskImportText);
+                        wixSetupContent = wixSetupContent.Replace("$bootstrapperfiles20$", bootstrapperProductFiles);
+                        wixSetupContent = wixSetupContent.Replace("$bootstrapperfiles40$", string.Empty);
                     }
                     else
                     {
-                        wixConverter = wixConverter.Replace("$toolsversion$", "ToolsVersion=\"4.0\"");
-                        wixConverter = wixConverter.Replace("$usingxsltransformation$", string.Empty);
-                        wixConverter = wixConverter.Replace("$bootstrapperfiles20$", string.Empty);
-                        wixConverter = wixConverter.Replace("$bootstrapperfiles40$", bootstrapperProductFiles);
+                        wixSetupContent = wixSetupContent.Replace("$toolsversion$", "ToolsVersion=\"4.0\"");
+                        wixSetupContent = wixSetupContent.Replace("$usingxsltransformation$", string.Empty);
+                        wixSetupContent = wixSetupContent.Replace("$bootstrapperfiles20$", string.Empty);
+                        wixSetupContent = wixSetupContent.Replace("$bootstrapperfiles40$", bootstrapperProductFiles);
                     }
 
-                    wixConverter = wixConverter.Replace("$wixversion$", WixFiles.WixShortVersion);
+                    wixSetupContent = wixSetupContent.Replace("$wixversion$", WixFiles.WixShortVersion);
 
                     // replace placeholders
-                    wixConverter = wixConverter.Replace("$projectguid$", Guid.NewGuid().ToString("B").ToUpperInvariant());
-                    wixConverter = wixConverter.Replace("$projectname$", projectName);
-                    wixConverter = wixConverter.Replace("$generatebootstrapper$", generateBootstrapperTasks);
-                    wixConverter = wixConverter.Replace("$prebuildevent$", ReplaceVDProjMacros(preBuildEvent));
-                    wixConverter = wixConverter.Replace("$postbuildevent$", ReplaceVDProjMacros(postBuildEvent));
+                    wixSetupContent = wixSetupContent.Replace("$projectguid$", Guid.NewGuid().ToString("B").ToUpperInvariant());
+                    wixSetupContent = wixSetupContent.Replace("$projectname$", projectName);
+                    wixSetupContent = wixSetupContent.Replace("$generatebootstrapper$", generateBootstrapperTasks);
+                    wixSetupContent = wixSetupContent.Replace("$prebuildevent$", ReplaceVDProjMacros(preBuildEvent));
+                    wixSetupContent = wixSetupContent.Replace("$postbuildevent$", ReplaceVDProjMacros(postBuildEvent));
 
                     if (runPostBuildEvent.Equals("1"))
-                        wixConverter = wixConverter.Replace("$runpostbuildevent$", "Always");
+                        wixSetupContent = wixSetupContent.Replace("$runpostbuildevent$", "Always");
                     else
-                        wixConverter = wixConverter.Replace("$runpostbuildevent$", "OnBuildSuccess");
+                        wixSetupContent = wixSetupContent.Replace("$runpostbuildevent$", "OnBuildSuccess");
 
                     if (string.IsNullOrEmpty(outputName))
-                        wixConverter = wixConverter.Replace("$outputname$", projectOutputName);
+                        wixSetupContent = wixSetupContent.Replace("$outputname$", projectOutputName);
                     else
-                        wixConverter = wixConverter.Replace("$outputname$", outputName);
+                        wixSetupContent = wixSetupContent.Replace("$outputname$", outputName);
 
                     if (projectType == "{06A35CCD-C46D-44D5-987B-CF40FF872267}")  //Merge Module
                     {
-                        wixConverter = wixConverter.Replace("$outputtype$", "Module");
-                        wixConverter = wixConverter.Replace("$wxsfilename$", "Module");
+                        wixSetupContent = wixSetupContent.Replace("$outputtype$", "Module");
+                        wixSetupContent = wixSetupContent.Replace("$wxsfilename$", "Module");
                     }
                     else
                     {
-                        wixConverter = wixConverter.Replace("$outputtype$", "Package");
-                        wixConverter = wixConverter.Replace("$wxsfilename$", "Product");
+                        wixSetupContent = wixSetupContent.Replace("$outputtype$", "Package");
+                        wixSetupContent = wixSetupContent.Replace("$wxsfilename$", "Product");
                     }
 
                     if (projectRefs.Count > 0)
-                        wixConverter = wixConverter.Replace("$enableharvesting$", "True");
+                        wixSetupContent = wixSetupContent.Replace("$enableharvesting$", "True");
                     else
-                        wixConverter = wixConverter.Replace("$enableharvesting$", "False");
+                        wixSetupContent = wixSetupContent.Replace("$enableharvesting$", "False");
 
                     // Versions prior to WiX 4 should use the WiX v3.x import path for Wix.targets
                     if (WixFiles.WixVersionInfo.FileMajorPart >= 4)
                     {
-                        wixConverter = wixConverter.Replace("$wixtargetspath1$", "<WixTargetsPath Condition=\" '$(WixTargetsPath)' == '' AND '$(MSBuildExtensionsPath32)' != '' \">$(MSBuildExtensionsPath32)\\WiX Toolset\\v4\\Wix.targets</WixTargetsPath>");
-                        wixConverter = wixConverter.Replace("$wixtargetspath2$", "<WixTargetsPath Condition=\" '$(WixTargetsPath)' == '' \">$(MSBuildExtensionsPath)\\WiX Toolset\\v4\\Wix.targets</WixTargetsPath>");
+                        wixSetupContent = wixSetupContent.Replace("$wixtargetspath1$", "<WixTargetsPath Condition=\" '$(WixTargetsPath)' == '' AND '$(MSBuildExtensionsPath32)' != '' \">$(MSBuildExtensionsPath32)\\WiX Toolset\\v4\\Wix.targets</WixTargetsPath>");
+                        wixSetupContent = wixSetupContent.Replace("$wixtargetspath2$", "<WixTargetsPath Condition=\" '$(WixTargetsPath)' == '' \">$(MSBuildExtensionsPath)\\WiX Toolset\\v4\\Wix.targets</WixTargetsPath>");
                     }
                     else
                     {
-                        wixConverter = wixConverter.Replace("$wixtargetspath1$", "<WixTargetsPath Condition=\" '$(WixTargetsPath)' == '' AND '$(MSBuildExtensionsPath32)' != '' \">$(MSBuildExtensionsPath32)\\Microsoft\\WiX\\v3.x\\Wix.targets</WixTargetsPath>");
-                        wixConverter = wixConverter.Replace("$wixtargetspath2$", "<WixTargetsPath Condition=\" '$(WixTargetsPath)' == '' \">$(MSBuildExtensionsPath)\\Microsoft\\WiX\\v3.x\\Wix.targets</WixTargetsPath>");
+                        wixSetupContent = wixSetupContent.Replace("$wixtargetspath1$", "<WixTargetsPath Condition=\" '$(WixTargetsPath)' == '' AND '$(MSBuildExtensionsPath32)' != '' \">$(MSBuildExtensionsPath32)\\Microsoft\\WiX\\v3.x\\Wix.targets</WixTargetsPath>");
+                        wixSetupContent = wixSetupContent.Replace("$wixtargetspath2$", "<WixTargetsPath Condition=\" '$(WixTargetsPath)' == '' \">$(MSBuildExtensionsPath)\\Microsoft\\WiX\\v3.x\\Wix.targets</WixTargetsPath>");
                     }
 
-                    wixConverter = wixConverter.Replace("$configs$", configs);
-                    wixConverter = wixConverter.Replace("$iissupport$", this.GetIISExtensionSupportText());
+                    wixSetupContent = wixSetupContent.Replace("$configs$", configs);
+                    wixSetupContent = wixSetupContent.Replace("$iissupport$", this.GetIISExtensionSupportText());
 
-                    wixConverter = wixConverter.Replace("$projectrefs$", projectReferences);
-                    wixConverter = wixConverter.Replace("$xsltcontent$", xsltContent);
-                    wixConverter = wixConverter.Replace("$activeconfigname$", activeConfigName);
-                    wixConverter = wixConverter.Replace("$activeplatform$", activePlatform);
+                    wixSetupContent = wixSetupContent.Replace("$projectrefs$", projectReferences);
+                    wixSetupContent = wixSetupContent.Replace("$xsltcontent$", xsltContent);
+                    wixSetupContent = wixSetupContent.Replace("$activeconfigname$", activeConfigName);
+                    wixSetupContent = wixSetupContent.Replace("$activeplatform$", activePlatform);
 
-                    wixConverter = wixConverter.Replace("$XSLTDir$", "XSLT");
-                    wixConverter = wixConverter.Replace("$XslProjectOutput$", "XslProjectOutput.xslt");
-                    wixConverter = wixConverter.Replace("$XslFile$", "XslFile.xslt");
-                    wixConverter = wixConverter.Replace("$XslRegisterForCOM$", "XslRegisterForCOM.xslt");
-                    wixConverter = wixConverter.Replace("$XmlRegisterForCOM$", "RegisterForCOM.xml");
-                    wixConverter = wixConverter.Replace("$TxtReadMe$", "readme.txt");
+                    wixSetupContent = wixSetupContent.Replace("$XSLTDir$", "XSLT");
+                    wixSetupContent = wixSetupContent.Replace("$XslProjectOutput$", "XslProjectOutput.xslt");
+                    wixSetupContent = wixSetupContent.Replace("$XslFile$", "XslFile.xslt");
+                    wixSetupContent = wixSetupContent.Replace("$XslRegisterForCOM$", "XslRegisterForCOM.xslt");
+                    wixSetupContent = wixSetupContent.Replace("$XmlRegisterForCOM$", "RegisterForCOM.xml");
+                    wixSetupContent = wixSetupContent.Replace("$TxtReadMe$", "readme.txt");
 
-                    CreateFileFromTemplate(wixProjectfile, wixConverter);
+                    CreateFileFromTemplate(wixProjectfile, wixSetupContent);
                     if (File.Exists(wixProjectfile))
                         OutputWindowHelper.WriteLine("Success.");
 

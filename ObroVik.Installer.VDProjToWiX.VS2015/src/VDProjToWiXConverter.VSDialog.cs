@@ -201,12 +201,12 @@ namespace ObroVik.Installer.VDProjToWiX {
                 }
             }
 
-            private void HandleEditPropertyAndValueProperties(VSDialogProperty checkProperty, VSDialogProperty checkValue, string index) {
+            private void HandleEditPropertyAndValueProperties(VSDialogProperty editProperty, VSDialogProperty editValue, string index) {
                 var tagA = "{EDITA" + index + "_PROP}";
                 var tagB = "{EDITB" + index + "_PROP}";
                 var tagC = "{EDITC" + index + "_PROP}";
-                var checkPropertyValue = checkProperty.FindPropValue("Value");
-                var checkValueValue = checkValue.FindPropValue("Value");
+                var editPropertyValue = editProperty.FindPropValue("Value");
+                var editValueValue = editValue.FindPropValue("Value");
                 var action = string.Empty;
                 if (_vsdContent.Contains("CustomText1Dlg")) {
                     action = "CustomTextA_SetProperty_EDIT" + index;
@@ -220,12 +220,12 @@ namespace ObroVik.Installer.VDProjToWiX {
                 _owner.MsiCustomActions.Add(new MsiCustomAction(
                     MsiCustomType.UIProperty,
                     action,
-                    checkPropertyValue,
-                    checkValueValue,
+                    editPropertyValue,
+                    editValueValue,
                     "firstSequence"));
-                ReplaceSubstring(ref this._vsdContent, tagA, checkPropertyValue);
-                ReplaceSubstring(ref this._vsdContent, tagB, checkPropertyValue);
-                ReplaceSubstring(ref this._vsdContent, tagC, checkPropertyValue);
+                ReplaceSubstring(ref this._vsdContent, tagA, editPropertyValue);
+                ReplaceSubstring(ref this._vsdContent, tagB, editPropertyValue);
+                ReplaceSubstring(ref this._vsdContent, tagC, editPropertyValue);
             }
 
             private void LoadVSDialogProps(XmlNode node, string language) {

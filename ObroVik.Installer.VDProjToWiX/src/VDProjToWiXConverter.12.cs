@@ -1,3 +1,10 @@
+/*
+ * The fetched dialog templates are changed with the substring helpers here. Binary and
+ * custom action entries are also collected here and rendered as installer markup lines.
+ * VSDialogProperty turns an XML element's attributes into
+ * escaped name/value pairs. MsiBinaries and MsiCustomActions hold entries that ToXml renders one
+ * line each, and both keep each item's _owner pointing at the collection that currently holds it.
+ */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
