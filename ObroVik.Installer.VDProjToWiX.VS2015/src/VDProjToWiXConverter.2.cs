@@ -477,8 +477,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                     attribute = node.Attributes["Value"];
                                     if (null == attribute)
                                         break;
-                                    text = attribute.Value;
-                                    return text;
+                                    return attribute.Value;
                                 }
                             }
                         }
@@ -683,17 +682,17 @@ namespace ObroVik.Installer.VDProjToWiX
             if (!string.IsNullOrEmpty(projectGuid)) {
                 string projectInfo = (string)_solutionProjects[projectGuid];
                 if (!string.IsNullOrEmpty(projectInfo)) {
-                    string fileName, tempPath;
+                    string fileName, reference;
                     string[] parts;
                     string name = Path.GetFileNameWithoutExtension(file.SourcePath);
                     parts = projectInfo.Split(new char[] { ';' });
                     if (parts.Length >= 4) {
                         using (StringReader reader = new StringReader(parts[3])) {
-                            while (!string.IsNullOrEmpty(tempPath = reader.ReadLine())) {
-                                if (name.Equals(Path.GetFileNameWithoutExtension(tempPath), StringComparison.InvariantCultureIgnoreCase)) {
-                                    fileName = tempPath;
+                            while (!string.IsNullOrEmpty(reference = reader.ReadLine())) {
+                                if (name.Equals(Path.GetFileNameWithoutExtension(reference), StringComparison.InvariantCultureIgnoreCase)) {
+                                    fileName = reference;
                                     if (!Path.IsPathRooted(fileName))
-                                        fileName = Path.GetFullPath(Path.Combine((string)Path.GetDirectoryName((string)parts[1]), fileName));
+                                        fileName = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(parts[1]), fileName));
                                     file.SourcePath = Path.Combine(GetRelativeDirectory(WiXProjectDirectory, Path.GetDirectoryName(fileName)), Path.GetFileName(file.SourcePath));
                                     return true;
                                 }
@@ -757,7 +756,7 @@ namespace ObroVik.Installer.VDProjToWiX
                         }
                         if (!string.IsNullOrEmpty(path)) {
                             if (!Path.IsPathRooted(path))
-                                path = Path.GetFullPath(Path.Combine((string)Path.GetDirectoryName(projectFilePath), path));
+                                path = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(projectFilePath), path));
                             projectList.Add(path);
                         }
                     }
@@ -775,18 +774,18 @@ namespace ObroVik.Installer.VDProjToWiX
             result.Add(file.Owner.ProjectOutputGuid);
             string pguid = string.Empty;
             FileProperties owner = file.Owner;
-            List<string> list = new List<string>();
+            List<string> visitedIds = new List<string>();
             while (null != owner) {
-                if (list.Contains(owner.Id))
+                if (visitedIds.Contains(owner.Id))
                     break;
-                list.Add(owner.Id);
+                visitedIds.Add(owner.Id);
                 if (!string.IsNullOrEmpty(owner.ProjectOutputGuid)) {
                     pguid = owner.ProjectOutputGuid;
                     break;
                 }
                 owner = owner.Owner;
             }
-            list.Clear();
+            visitedIds.Clear();
             if (!string.IsNullOrEmpty(pguid)) {
                 string projectInfo = (string)_solutionProjects[pguid];
                 if (!string.IsNullOrEmpty(projectInfo)) {
@@ -857,7 +856,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                             continue;
                                         refPath = reference;
                                         if (!Path.IsPathRooted(refPath))
-                                            refPath = Path.GetFullPath(Path.Combine((string)Path.GetDirectoryName((string)projectParts[1]), refPath));
+                                            refPath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(projectParts[1]), refPath));
                                         if (!File.Exists(refPath))
                                             break;
                                         if (!string.IsNullOrEmpty(file.SourcePath))

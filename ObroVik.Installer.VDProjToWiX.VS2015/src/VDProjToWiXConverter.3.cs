@@ -108,12 +108,12 @@ namespace ObroVik.Installer.VDProjToWiX
         private static string GetClickOnceBootstrapperRootDirectory()
         {
             string foundPath = string.Empty;
-            string bootstratperLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Microsoft SDKs\\ClickOnce Bootstrapper");
-            if (Directory.Exists(bootstratperLocation))
+            string bootstrapperLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Microsoft SDKs\\ClickOnce Bootstrapper");
+            if (Directory.Exists(bootstrapperLocation))
             {
-                if (Directory.GetDirectories(bootstratperLocation).Length > 0)
+                if (Directory.GetDirectories(bootstrapperLocation).Length > 0)
                 {
-                    foundPath = bootstratperLocation;
+                    foundPath = bootstrapperLocation;
                 }
             }
             return foundPath;
@@ -122,61 +122,61 @@ namespace ObroVik.Installer.VDProjToWiX
         private List<string> GetBootstrapperLocations()
         {
             List<string> locations = new List<string>();
-            string foundSDKFolder = GetClickOnceBootstrapperRootDirectory();
-            if (!string.IsNullOrEmpty(foundSDKFolder)) locations.Add(foundSDKFolder);
+            string path = GetClickOnceBootstrapperRootDirectory();
+            if (!string.IsNullOrEmpty(path)) locations.Add(path);
             // Windows SDK 10.0A
-            foundSDKFolder = GetSDKRootDirectory("v10.0A");
-            if (!string.IsNullOrEmpty(foundSDKFolder)) locations.Add(Path.Combine(foundSDKFolder, @"BootStrapper"));
+            path = GetSDKRootDirectory("v10.0A");
+            if (!string.IsNullOrEmpty(path)) locations.Add(Path.Combine(path, @"BootStrapper"));
             // Windows SDK 10.0
-            foundSDKFolder = GetSDKRootDirectory("v10.0");
-            if (!string.IsNullOrEmpty(foundSDKFolder)) locations.Add(Path.Combine(foundSDKFolder, @"BootStrapper"));
+            path = GetSDKRootDirectory("v10.0");
+            if (!string.IsNullOrEmpty(path)) locations.Add(Path.Combine(path, @"BootStrapper"));
             // Windows SDK 8.1A
-            foundSDKFolder = GetSDKRootDirectory("v8.1A");
-            if (!string.IsNullOrEmpty(foundSDKFolder)) locations.Add(Path.Combine(foundSDKFolder, @"BootStrapper"));
+            path = GetSDKRootDirectory("v8.1A");
+            if (!string.IsNullOrEmpty(path)) locations.Add(Path.Combine(path, @"BootStrapper"));
             // Windows SDK 8.0A
-            foundSDKFolder = GetSDKRootDirectory("v8.0A");
-            if (!string.IsNullOrEmpty(foundSDKFolder)) locations.Add(Path.Combine(foundSDKFolder, @"BootStrapper"));
+            path = GetSDKRootDirectory("v8.0A");
+            if (!string.IsNullOrEmpty(path)) locations.Add(Path.Combine(path, @"BootStrapper"));
             // Windows SDK 7.1
-            foundSDKFolder = GetSDKRootDirectory("v7.1");
-            if (!string.IsNullOrEmpty(foundSDKFolder))
+            path = GetSDKRootDirectory("v7.1");
+            if (!string.IsNullOrEmpty(path))
             {
-                searchText = foundSDKFolder;
-                if (!locations.Exists(IsTextExists)) locations.Add(Path.Combine(foundSDKFolder, @"BootStrapper"));
+                searchText = path;
+                if (!locations.Exists(IsTextExists)) locations.Add(Path.Combine(path, @"BootStrapper"));
             }
             // Windows SDK 7.0A
-            foundSDKFolder = GetSDKRootDirectory("v7.0A");
-            if (!string.IsNullOrEmpty(foundSDKFolder))
+            path = GetSDKRootDirectory("v7.0A");
+            if (!string.IsNullOrEmpty(path))
             {
-                searchText = foundSDKFolder;
-                if (!locations.Exists(IsTextExists)) locations.Add(Path.Combine(foundSDKFolder, @"BootStrapper"));
+                searchText = path;
+                if (!locations.Exists(IsTextExists)) locations.Add(Path.Combine(path, @"BootStrapper"));
             }
             // Windows SDK 6.0A
-            foundSDKFolder = GetSDKRootDirectory("v6.0A");
-            if (!string.IsNullOrEmpty(foundSDKFolder))
+            path = GetSDKRootDirectory("v6.0A");
+            if (!string.IsNullOrEmpty(path))
             {
-                searchText = foundSDKFolder;
-                if (!locations.Exists(IsTextExists)) locations.Add(Path.Combine(foundSDKFolder, @"BootStrapper"));
+                searchText = path;
+                if (!locations.Exists(IsTextExists)) locations.Add(Path.Combine(path, @"BootStrapper"));
             }
             // .NET Framework 3.5
-            foundSDKFolder = GetGenericBootstrapperPath("3.5");
-            if (!string.IsNullOrEmpty(foundSDKFolder))
+            path = GetGenericBootstrapperPath("3.5");
+            if (!string.IsNullOrEmpty(path))
             {
-                searchText = foundSDKFolder;
-                if (!locations.Exists(IsTextExists)) locations.Add(Path.Combine(foundSDKFolder, @"BootStrapper"));
+                searchText = path;
+                if (!locations.Exists(IsTextExists)) locations.Add(Path.Combine(path, @"BootStrapper"));
             }
             // .NET Framework 4.0
-            foundSDKFolder = GetGenericBootstrapperPath("4.0");
-            if (!string.IsNullOrEmpty(foundSDKFolder))
+            path = GetGenericBootstrapperPath("4.0");
+            if (!string.IsNullOrEmpty(path))
             {
-                searchText = foundSDKFolder;
-                if (!locations.Exists(IsTextExists)) locations.Add(Path.Combine(foundSDKFolder, @"BootStrapper"));
+                searchText = path;
+                if (!locations.Exists(IsTextExists)) locations.Add(Path.Combine(path, @"BootStrapper"));
             }
             // .NET Framework 4.5
-            foundSDKFolder = GetGenericBootstrapperPath("11.0");
-            if (!string.IsNullOrEmpty(foundSDKFolder))
+            path = GetGenericBootstrapperPath("11.0");
+            if (!string.IsNullOrEmpty(path))
             {
-                searchText = foundSDKFolder;
-                if (!locations.Exists(IsTextExists)) locations.Add(Path.Combine(foundSDKFolder, @"BootStrapper"));
+                searchText = path;
+                if (!locations.Exists(IsTextExists)) locations.Add(Path.Combine(path, @"BootStrapper"));
             }
             using (RegistryKey regSDK = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\.NETFramework", false))
             {
@@ -366,31 +366,31 @@ namespace ObroVik.Installer.VDProjToWiX
         {
             if (!absDirPath.EndsWith(@"\")) absDirPath += @"\";
             if (!relDirTo.EndsWith(@"\")) relDirTo += @"\";
-            string[] segments1 = absDirPath.Split(new char[] { '\\' });
-            string[] segments2 = relDirTo.Split(new char[] { '\\' });
-            int length = segments1.Length < segments2.Length ? segments1.Length : segments2.Length;
-            int diffIndex = -1;
+            string[] absDirs = absDirPath.Split(new char[] { '\\' });
+            string[] relDirs = relDirTo.Split(new char[] { '\\' });
+            int length = absDirs.Length < relDirs.Length ? absDirs.Length : relDirs.Length;
+            int lastCommonRoot = -1;
             for (int i = 0; i < length; i++)
             {
-                if (segments1[i] == segments2[i])
+                if (absDirs[i] == relDirs[i])
                 {
-                    diffIndex = i;
+                    lastCommonRoot = i;
                 }
                 else
                     break;
             }
-            if (diffIndex == -1) return relDirTo;
+            if (lastCommonRoot == -1) return relDirTo;
             StringBuilder outDir = new StringBuilder();
-            for (int i = diffIndex + 1; i < segments1.Length; ++i)
+            for (int i = lastCommonRoot + 1; i < absDirs.Length; ++i)
             {
-                if (segments1[i].Length > 0)
+                if (absDirs[i].Length > 0)
                     outDir.Append(@"..\");
             }
-            for (int i = diffIndex + 1; i < segments2.Length - 1; ++i)
+            for (int i = lastCommonRoot + 1; i < relDirs.Length - 1; ++i)
             {
-                outDir.Append(segments2[i] + @"\");
+                outDir.Append(relDirs[i] + @"\");
             }
-            outDir.Append(segments2[segments2.Length - 1]);
+            outDir.Append(relDirs[relDirs.Length - 1]);
             return outDir.ToString();
         }
         private void CreateFileFromTemplate(string filePath, string templateString)
@@ -440,38 +440,38 @@ namespace ObroVik.Installer.VDProjToWiX
         }
         private XmlElement IterateFolders(XmlNodeList list, string folderId)
         {
-            XmlElement Result = null;
+            XmlElement foundElem = null;
             foreach (XmlNode node in list)
             {
                 if (NormalizeId(node.Name).Equals(folderId, StringComparison.InvariantCultureIgnoreCase))
                     return node as XmlElement;
                 if (node.HasChildNodes)
                 {
-                    Result = IterateFolders(node.ChildNodes, folderId);
-                    if (Result != null) break;
+                    foundElem = IterateFolders(node.ChildNodes, folderId);
+                    if (foundElem != null) break;
                 }
             }
-            return Result;
+            return foundElem;
         }
         private XmlElement FindFolderById(string folderId)
         {
-            XmlElement Result = null;
+            XmlElement foundElem = null;
             foreach (XmlNode node in xmlContent.DocumentElement.GetElementsByTagName("Folder"))
             {
                 if (node.HasChildNodes)
                 {
-                    Result = IterateFolders(node.ChildNodes, folderId);
-                    if (Result != null) break;
+                    foundElem = IterateFolders(node.ChildNodes, folderId);
+                    if (foundElem != null) break;
                 }
             }
-            return Result;
+            return foundElem;
         }
         private XmlElement FindSubFolderByName(XmlElement parentFolderElem, string name)
         {
-            XmlElement Result = null;
+            XmlElement foundElem = null;
             foreach (XmlNode node in parentFolderElem.ChildNodes)
             { }
-            return Result;
+            return foundElem;
         }
         private string ReplaceVDProjMacros(string text)
         {

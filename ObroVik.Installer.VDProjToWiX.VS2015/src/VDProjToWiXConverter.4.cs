@@ -42,110 +42,110 @@ namespace ObroVik.Installer.VDProjToWiX
                         ParseLocators();
                         if (locatorList.Count > 0)
                         {
-                            XmlElement e;
-                            XmlElement innerElement;
-                            XmlElement geElement;
+                            XmlElement locatorPropertyElement;
+                            XmlElement fileSearchElement;
+                            XmlElement searchElement;
                             foreach (LocatorProperties prop in locatorList)
                             {
-                                e = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
-                                AddXmlAttribute(e, "Id", prop.Property, wsxContent);
-                                InsertNewXmlNode(packageElement, e, wsxContent);
+                                locatorPropertyElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
+                                AddXmlAttribute(locatorPropertyElement, "Id", prop.Property, wsxContent);
+                                InsertNewXmlNode(packageElement, locatorPropertyElement, wsxContent);
                                 if (prop.Type.Equals("{B8A5E33E-1082-4FE2-AC2E-1197791E9409}", StringComparison.InvariantCultureIgnoreCase))
                                 {
-                                    InsertCommentXmlNode(" The '" + prop.Name + "' Windows Installer Search. ", e, wsxContent);
-                                    geElement = wsxContent.WxsDocument.CreateElement("ComponentSearch", WixFiles.WixNamespaceUri);
-                                    AddXmlAttribute(geElement, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
-                                    AddXmlAttribute(geElement, "Guid", prop.ComponentId, wsxContent);
-                                    InsertNewXmlNode(e, geElement, wsxContent);
+                                    InsertCommentXmlNode(" The '" + prop.Name + "' Windows Installer Search. ", locatorPropertyElement, wsxContent);
+                                    searchElement = wsxContent.WxsDocument.CreateElement("ComponentSearch", WixFiles.WixNamespaceUri);
+                                    AddXmlAttribute(searchElement, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
+                                    AddXmlAttribute(searchElement, "Guid", prop.ComponentId, wsxContent);
+                                    InsertNewXmlNode(locatorPropertyElement, searchElement, wsxContent);
                                 }
                                 else if (prop.Type.Equals("{CF66B7F7-B7DA-4B08-A67A-233430638C9C}", StringComparison.InvariantCultureIgnoreCase))
                                 {
-                                    InsertCommentXmlNode(" The '" + prop.Name + "' Registry Search. ", e, wsxContent);
-                                    geElement = wsxContent.WxsDocument.CreateElement("RegistrySearch", WixFiles.WixNamespaceUri);
-                                    AddXmlAttribute(geElement, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
-                                    AddXmlAttribute(geElement, "Root", prop.Root, wsxContent);
-                                    AddXmlAttribute(geElement, "Key", prop.RegKey, wsxContent);
-                                    AddXmlAttribute(geElement, "Name", prop.Value, wsxContent);
-                                    AddXmlAttribute(geElement, "Type", "raw", wsxContent);
-                                    InsertNewXmlNode(e, geElement, wsxContent);
+                                    InsertCommentXmlNode(" The '" + prop.Name + "' Registry Search. ", locatorPropertyElement, wsxContent);
+                                    searchElement = wsxContent.WxsDocument.CreateElement("RegistrySearch", WixFiles.WixNamespaceUri);
+                                    AddXmlAttribute(searchElement, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
+                                    AddXmlAttribute(searchElement, "Root", prop.Root, wsxContent);
+                                    AddXmlAttribute(searchElement, "Key", prop.RegKey, wsxContent);
+                                    AddXmlAttribute(searchElement, "Name", prop.Value, wsxContent);
+                                    AddXmlAttribute(searchElement, "Type", "raw", wsxContent);
+                                    InsertNewXmlNode(locatorPropertyElement, searchElement, wsxContent);
                                 }
                                 else if (prop.Type.Equals("{39E1837C-0DB9-45A2-89C8-438377A77565}", StringComparison.InvariantCultureIgnoreCase))
                                 {
-                                    InsertCommentXmlNode(" The '" + prop.Name + "' File Search. ", e, wsxContent);
-                                    geElement = wsxContent.WxsDocument.CreateElement("DirectorySearch", WixFiles.WixNamespaceUri);
-                                    AddXmlAttribute(geElement, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
-                                    AddXmlAttribute(geElement, "Depth", prop.Depth, wsxContent);
-                                    AddXmlAttribute(geElement, "Path", prop.Folder, wsxContent);
-                                    InsertNewXmlNode(e, geElement, wsxContent);
-                                    innerElement = wsxContent.WxsDocument.CreateElement("FileSearch", WixFiles.WixNamespaceUri);
-                                    AddXmlAttribute(innerElement, "Name", prop.FileName, wsxContent);
+                                    InsertCommentXmlNode(" The '" + prop.Name + "' File Search. ", locatorPropertyElement, wsxContent);
+                                    searchElement = wsxContent.WxsDocument.CreateElement("DirectorySearch", WixFiles.WixNamespaceUri);
+                                    AddXmlAttribute(searchElement, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
+                                    AddXmlAttribute(searchElement, "Depth", prop.Depth, wsxContent);
+                                    AddXmlAttribute(searchElement, "Path", prop.Folder, wsxContent);
+                                    InsertNewXmlNode(locatorPropertyElement, searchElement, wsxContent);
+                                    fileSearchElement = wsxContent.WxsDocument.CreateElement("FileSearch", WixFiles.WixNamespaceUri);
+                                    AddXmlAttribute(fileSearchElement, "Name", prop.FileName, wsxContent);
                                     if (!string.IsNullOrEmpty(prop.MinVesion))
                                     {
-                                        AddXmlAttribute(innerElement, "MinVersion", prop.MinVesion, wsxContent);
+                                        AddXmlAttribute(fileSearchElement, "MinVersion", prop.MinVesion, wsxContent);
                                     }
                                     if (!string.IsNullOrEmpty(prop.MaxVersion))
                                     {
-                                        AddXmlAttribute(innerElement, "MaxVersion", prop.MaxVersion, wsxContent);
+                                        AddXmlAttribute(fileSearchElement, "MaxVersion", prop.MaxVersion, wsxContent);
                                     }
                                     if (!string.IsNullOrEmpty(prop.MinSize))
                                     {
-                                        AddXmlAttribute(innerElement, "MinSize", prop.MinSize, wsxContent);
+                                        AddXmlAttribute(fileSearchElement, "MinSize", prop.MinSize, wsxContent);
                                     }
                                     if (!string.IsNullOrEmpty(prop.MaxSize))
                                     {
-                                        AddXmlAttribute(innerElement, "MaxSize", prop.MaxSize, wsxContent);
+                                        AddXmlAttribute(fileSearchElement, "MaxSize", prop.MaxSize, wsxContent);
                                     }
                                     if (!string.IsNullOrEmpty(prop.MinDate))
                                     {
-                                        AddXmlAttribute(innerElement, "MinDate", prop.MinDate, wsxContent);
+                                        AddXmlAttribute(fileSearchElement, "MinDate", prop.MinDate, wsxContent);
                                     }
                                     if (!string.IsNullOrEmpty(prop.MaxDate))
                                     {
-                                        AddXmlAttribute(innerElement, "MaxDate", prop.MaxDate, wsxContent);
+                                        AddXmlAttribute(fileSearchElement, "MaxDate", prop.MaxDate, wsxContent);
                                     }
                                     if (!string.IsNullOrEmpty(prop.Languages))
                                     {
-                                        AddXmlAttribute(innerElement, "Languages", prop.Languages, wsxContent);
+                                        AddXmlAttribute(fileSearchElement, "Languages", prop.Languages, wsxContent);
                                     }
-                                    InsertNewXmlNode(geElement, innerElement, wsxContent);
+                                    InsertNewXmlNode(searchElement, fileSearchElement, wsxContent);
                                 }
                             }
                         }
 
                         if (!string.IsNullOrEmpty(arpComments))
                         {
-                            XmlElement comElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
-                            AddXmlAttribute(comElement, "Id", "ARPCOMMENTS", wsxContent);
-                            AddXmlAttribute(comElement, "Value", arpComments, wsxContent);
-                            InsertNewXmlNode(packageElement, comElement, wsxContent);
+                            XmlElement arpPropertyElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
+                            AddXmlAttribute(arpPropertyElement, "Id", "ARPCOMMENTS", wsxContent);
+                            AddXmlAttribute(arpPropertyElement, "Value", arpComments, wsxContent);
+                            InsertNewXmlNode(packageElement, arpPropertyElement, wsxContent);
                         }
                         if (!string.IsNullOrEmpty(arpContact))
                         {
-                            XmlElement comElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
-                            AddXmlAttribute(comElement, "Id", "ARPCONTACT", wsxContent);
-                            AddXmlAttribute(comElement, "Value", arpContact, wsxContent);
-                            InsertNewXmlNode(packageElement, comElement, wsxContent);
+                            XmlElement arpPropertyElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
+                            AddXmlAttribute(arpPropertyElement, "Id", "ARPCONTACT", wsxContent);
+                            AddXmlAttribute(arpPropertyElement, "Value", arpContact, wsxContent);
+                            InsertNewXmlNode(packageElement, arpPropertyElement, wsxContent);
                         }
                         if (!string.IsNullOrEmpty(arpHelpLink))
                         {
-                            XmlElement comElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
-                            AddXmlAttribute(comElement, "Id", "ARPHELPLINK", wsxContent);
-                            AddXmlAttribute(comElement, "Value", arpHelpLink, wsxContent);
-                            InsertNewXmlNode(packageElement, comElement, wsxContent);
+                            XmlElement arpPropertyElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
+                            AddXmlAttribute(arpPropertyElement, "Id", "ARPHELPLINK", wsxContent);
+                            AddXmlAttribute(arpPropertyElement, "Value", arpHelpLink, wsxContent);
+                            InsertNewXmlNode(packageElement, arpPropertyElement, wsxContent);
                         }
                         if (!string.IsNullOrEmpty(arpUrlInfoAbout))
                         {
-                            XmlElement comElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
-                            AddXmlAttribute(comElement, "Id", "ARPURLINFOABOUT", wsxContent);
-                            AddXmlAttribute(comElement, "Value", arpUrlInfoAbout, wsxContent);
-                            InsertNewXmlNode(packageElement, comElement, wsxContent);
+                            XmlElement arpPropertyElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
+                            AddXmlAttribute(arpPropertyElement, "Id", "ARPURLINFOABOUT", wsxContent);
+                            AddXmlAttribute(arpPropertyElement, "Value", arpUrlInfoAbout, wsxContent);
+                            InsertNewXmlNode(packageElement, arpPropertyElement, wsxContent);
                         }
                         if (!string.IsNullOrEmpty(arpHelpTelephone))
                         {
-                            XmlElement comElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
-                            AddXmlAttribute(comElement, "Id", "ARPHELPTELEPHONE", wsxContent);
-                            AddXmlAttribute(comElement, "Value", arpHelpTelephone, wsxContent);
-                            InsertNewXmlNode(packageElement, comElement, wsxContent);
+                            XmlElement arpPropertyElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
+                            AddXmlAttribute(arpPropertyElement, "Id", "ARPHELPTELEPHONE", wsxContent);
+                            AddXmlAttribute(arpPropertyElement, "Value", arpHelpTelephone, wsxContent);
+                            InsertNewXmlNode(packageElement, arpPropertyElement, wsxContent);
                         }
 
                         OutputWindowHelper.WriteLine("Parsing launch conditions...");
@@ -246,14 +246,14 @@ namespace ObroVik.Installer.VDProjToWiX
                                 objectValue = GetProjectInfo(prop);
                                 if (!string.IsNullOrEmpty(objectValue))
                                 {
-                                    string[] vals = objectValue.Split(new char[] {';'});
-                                    if (vals.Length >= 3)
+                                    string[] projectParams = objectValue.Split(new char[] {';'});
+                                    if (projectParams.Length >= 3)
                                     {
-                                        prop.ProjectOutputNameOriginal = vals[0];
+                                        prop.ProjectOutputNameOriginal = projectParams[0];
                                         OutputWindowHelper.Write(string.Format("The project name is '{0}'.", prop.ProjectOutputNameOriginal));                           
-                                        prop.ProjectReferenceName = NormalizeProjectOutputName(vals[0], prop.ProjectOutputGuid, prop.Folder, prop.ProjectOutputGroupValue, ref prop.ProjectVariableName, ref prop.ProjectReferenceTag);
-                                        prop.ProjectOutputPath = vals[1];
-                                        pob = vals[2].Trim();
+                                        prop.ProjectReferenceName = NormalizeProjectOutputName(projectParams[0], prop.ProjectOutputGuid, prop.Folder, prop.ProjectOutputGroupValue, ref prop.ProjectVariableName, ref prop.ProjectReferenceTag);
+                                        prop.ProjectOutputPath = projectParams[1];
+                                        pob = projectParams[2].Trim();
                                         if (!string.IsNullOrEmpty(pob))
                                         {
                                             if (!Path.IsPathRooted(pob))
@@ -280,22 +280,22 @@ namespace ObroVik.Installer.VDProjToWiX
                                             }
                                         }
 
-                                        if (vals.Length > 4 && vals[4] == "web" && prop.ProjectOutputGroupValue == WiXProjectOutputGroups.Binaries)
+                                        if (projectParams.Length > 4 && projectParams[4] == "web" && prop.ProjectOutputGroupValue == WiXProjectOutputGroups.Binaries)
                                         {
                                             XmlElement folderElement = FindFolderById(prop.Folder);
                                             if (folderElement != null && folderElement.HasChildNodes)
                                             {
-                                                foreach (XmlNode node1 in folderElement.ChildNodes)
+                                                foreach (XmlNode childNode in folderElement.ChildNodes)
                                                 {
-                                                    if (node1.Name.Equals("Folders", StringComparison.InvariantCultureIgnoreCase))
+                                                    if (childNode.Name.Equals("Folders", StringComparison.InvariantCultureIgnoreCase))
                                                     {
-                                                        foreach (XmlNode node2 in node1.ChildNodes)
+                                                        foreach (XmlNode subChildNode in childNode.ChildNodes)
                                                         {
-                                                            XmlAttribute attr = node2.Attributes["Name"];
+                                                            XmlAttribute attr = subChildNode.Attributes["Name"];
                                                             if (attr != null && attr.Value.Equals("bin", StringComparison.InvariantCultureIgnoreCase))
                                                             {
-                                                                prop.Folder = NormalizeId(node2.Name);
-                                                                attr = node2.Attributes["Property"];
+                                                                prop.Folder = NormalizeId(subChildNode.Name);
+                                                                attr = subChildNode.Attributes["Property"];
                                                                 if (attr != null)
                                                                 {
                                                                     prop.FolderProperty = NormalizeId(attr.Value);                                                                
@@ -368,62 +368,62 @@ namespace ObroVik.Installer.VDProjToWiX
                                     OutputWindowHelper.WriteLine(string.Format("Populating the list of icons for file types associated with the '{0}' file...", prop.TargetName));
                                     int iconIndex;
                                     string iconSourceFile;
-                                    FileProperties fileProp2;
-                                    foreach (FileTypeProperties prop2 in prop.FileTypes)
+                                    FileProperties iconFile;
+                                    foreach (FileTypeProperties fileTypeItem in prop.FileTypes)
                                     {
-                                        if (!string.IsNullOrEmpty(prop2.IconFileId) && fileList.ContainsKey(prop2.IconFileId))
+                                        if (!string.IsNullOrEmpty(fileTypeItem.IconFileId) && fileList.ContainsKey(fileTypeItem.IconFileId))
                                         {
-                                            fileProp2 = fileList[prop2.IconFileId];
-                                            if (!string.IsNullOrEmpty(fileProp2.SourcePath))
+                                            iconFile = fileList[fileTypeItem.IconFileId];
+                                            if (!string.IsNullOrEmpty(iconFile.SourcePath))
                                             {
-                                                int.TryParse(prop2.IconIndex, out iconIndex);
+                                                int.TryParse(fileTypeItem.IconIndex, out iconIndex);
                                                 if (iconIndex > 0)
                                                 {
-                                                    prop2.IconId = fileProp2.Id.Substring(fileProp2.Id.LastIndexOf('_')) + iconIndex.ToString();
-                                                    if (!iconList.ContainsKey(prop2.IconId))
+                                                    fileTypeItem.IconId = iconFile.Id.Substring(iconFile.Id.LastIndexOf('_')) + iconIndex.ToString();
+                                                    if (!iconList.ContainsKey(fileTypeItem.IconId))
                                                     {
-                                                        iconSourceFile = Path.GetFileNameWithoutExtension(fileProp2.SourcePath) + "." + iconIndex.ToString() + ".ico";
-                                                        iconList[prop2.IconId] = Path.Combine("Resources", iconSourceFile);
-                                                        if (fileProp2.IconResIds == null)
+                                                        iconSourceFile = Path.GetFileNameWithoutExtension(iconFile.SourcePath) + "." + iconIndex.ToString() + ".ico";
+                                                        iconList[fileTypeItem.IconId] = Path.Combine("Resources", iconSourceFile);
+                                                        if (iconFile.IconResIds == null)
                                                         {
-                                                            fileProp2.IconResIds = new List<int>();
-                                                            string frf;
-                                                            if (!string.IsNullOrEmpty(fileProp2.ProjectOutputGuid))
+                                                            iconFile.IconResIds = new List<int>();
+                                                            string srcFile;
+                                                            if (!string.IsNullOrEmpty(iconFile.ProjectOutputGuid))
                                                             {
-                                                                frf = fileProp2.ProjectOutputTargetFile;
+                                                                srcFile = iconFile.ProjectOutputTargetFile;
                                                             }
                                                             else
                                                             {
-                                                                frf = fileProp2.SourcePath;
+                                                                srcFile = iconFile.SourcePath;
                                                             }
-                                                            if (!Path.IsPathRooted(frf))
+                                                            if (!Path.IsPathRooted(srcFile))
                                                             {
-                                                                frf = Path.GetFullPath(Path.Combine(WiXProjectDirectory, frf));
+                                                                srcFile = Path.GetFullPath(Path.Combine(WiXProjectDirectory, srcFile));
                                                             }
                                                             try
                                                             {
-                                                                fileProp2.IconResources = new IconExtractor(frf);
+                                                                iconFile.IconResources = new IconExtractor(srcFile);
                                                             }
                                                             catch (Exception ex)
                                                             {                           
                                                                 DTEHelperObject.ReportError(VDProjToWiXPackage.ExceptionToMore("IconExtractor error.", ex));
                                                             }
                                                         }
-                                                        fileProp2.IconResIds.Add(iconIndex);
+                                                        iconFile.IconResIds.Add(iconIndex);
                                                     }
                                                 }
                                                 else
                                                 {
-                                                    prop2.IconId = fileProp2.Id.Substring(fileProp2.Id.LastIndexOf('_'));
-                                                    if (!iconList.ContainsKey(prop2.IconId))
+                                                    fileTypeItem.IconId = iconFile.Id.Substring(iconFile.Id.LastIndexOf('_'));
+                                                    if (!iconList.ContainsKey(fileTypeItem.IconId))
                                                     {
-                                                        iconList[prop2.IconId] = fileProp2.SourcePath;
+                                                        iconList[fileTypeItem.IconId] = iconFile.SourcePath;
                                                     }
                                                 }
                                             }
                                             else
                                             {
-                                                DTEHelperObject.ReportWarning("Could not find the source path of the '" + fileProp2.TargetName + "' file.");
+                                                DTEHelperObject.ReportWarning("Could not find the source path of the '" + iconFile.TargetName + "' file.");
                                             }
                                         }
                                     }
@@ -472,22 +472,22 @@ namespace ObroVik.Installer.VDProjToWiX
                                         if (prop.IconResIds == null)
                                         {
                                             prop.IconResIds = new List<int>();
-                                            string pobm;
+                                            string srcFile;
                                             if (!string.IsNullOrEmpty(prop.ProjectOutputGuid))
                                             {
-                                                pobm = prop.ProjectOutputTargetFile;
+                                                srcFile = prop.ProjectOutputTargetFile;
                                             }
                                             else
                                             {
-                                                pobm = prop.SourcePath;
+                                                srcFile = prop.SourcePath;
                                             }
-                                            if (!Path.IsPathRooted(pobm))
+                                            if (!Path.IsPathRooted(srcFile))
                                             {
-                                                pobm = Path.GetFullPath(Path.Combine(WiXProjectDirectory, pobm));
+                                                srcFile = Path.GetFullPath(Path.Combine(WiXProjectDirectory, srcFile));
                                             }
                                             try
                                             {
-                                                prop.IconResources = new IconExtractor(pobm);
+                                                prop.IconResources = new IconExtractor(srcFile);
                                             }
                                             catch (Exception ex)
                                             {                                    
@@ -529,58 +529,58 @@ namespace ObroVik.Installer.VDProjToWiX
                     }
                     if (this.detectNewerInstalledVersion)
                     {
-                        XmlElement antsElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                        AddXmlAttribute(antsElement, "Id", "PreventDowngrading", wsxContent);
-                        AddXmlAttribute(antsElement, "Error", "Newer version already installed.", wsxContent);
-                        InsertNewXmlNode(packageElement, antsElement, wsxContent);
+                        XmlElement customActionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                        AddXmlAttribute(customActionElement, "Id", "PreventDowngrading", wsxContent);
+                        AddXmlAttribute(customActionElement, "Error", "Newer version already installed.", wsxContent);
+                        InsertNewXmlNode(packageElement, customActionElement, wsxContent);
                     }
                     if (this.isWebType)
                     {
-                        string wsca = Path.Combine("Resources", "Binary");
+                        string resourcesBinaryDir = Path.Combine("Resources", "Binary");
                         XmlElement binElement = wsxContent.WxsDocument.CreateElement("Binary", WixFiles.WixNamespaceUri);
                         AddXmlAttribute(binElement, "Id", "ADXDPCADLL", wsxContent);
                         if (this.targetPlatform == "x86")
                         {
-                            AddXmlAttribute(binElement, "SourceFile", Path.Combine(wsca, "adxdpca.dll"), wsxContent);
+                            AddXmlAttribute(binElement, "SourceFile", Path.Combine(resourcesBinaryDir, "adxdpca.dll"), wsxContent);
                         }
                         else
                         {
-                            AddXmlAttribute(binElement, "SourceFile", Path.Combine(wsca, "adxdpca64.dll"), wsxContent);
+                            AddXmlAttribute(binElement, "SourceFile", Path.Combine(resourcesBinaryDir, "adxdpca64.dll"), wsxContent);
                         }
                         InsertNewXmlNode(packageElement, binElement, wsxContent);
                         InsertCommentXmlNode(" The web site custom actions. ", binElement, wsxContent);
 
-                        XmlElement antsElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                        AddXmlAttribute(antsElement, "Id", "WEBCA_GatherWebSites", wsxContent);
-                        AddXmlAttribute(antsElement, "BinaryKey", "ADXDPCADLL", wsxContent);
-                        AddXmlAttribute(antsElement, "DllEntry", "GatherWebSites", wsxContent);
-                        InsertNewXmlNode(packageElement, antsElement, wsxContent);
+                        XmlElement customActionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                        AddXmlAttribute(customActionElement, "Id", "WEBCA_GatherWebSites", wsxContent);
+                        AddXmlAttribute(customActionElement, "BinaryKey", "ADXDPCADLL", wsxContent);
+                        AddXmlAttribute(customActionElement, "DllEntry", "GatherWebSites", wsxContent);
+                        InsertNewXmlNode(packageElement, customActionElement, wsxContent);
 
-                        antsElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                        AddXmlAttribute(antsElement, "Id", "WEBCA_GatherAppPools", wsxContent);
-                        AddXmlAttribute(antsElement, "BinaryKey", "ADXDPCADLL", wsxContent);
-                        AddXmlAttribute(antsElement, "DllEntry", "GatherAppPools", wsxContent);
-                        InsertNewXmlNode(packageElement, antsElement, wsxContent);
+                        customActionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                        AddXmlAttribute(customActionElement, "Id", "WEBCA_GatherAppPools", wsxContent);
+                        AddXmlAttribute(customActionElement, "BinaryKey", "ADXDPCADLL", wsxContent);
+                        AddXmlAttribute(customActionElement, "DllEntry", "GatherAppPools", wsxContent);
+                        InsertNewXmlNode(packageElement, customActionElement, wsxContent);
 
-                        antsElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                        AddXmlAttribute(antsElement, "Id", "WEBCA_CreateURLs", wsxContent);
-                        AddXmlAttribute(antsElement, "BinaryKey", "ADXDPCADLL", wsxContent);
-                        AddXmlAttribute(antsElement, "DllEntry", "CreateURLs", wsxContent);
-                        InsertNewXmlNode(packageElement, antsElement, wsxContent);
+                        customActionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                        AddXmlAttribute(customActionElement, "Id", "WEBCA_CreateURLs", wsxContent);
+                        AddXmlAttribute(customActionElement, "BinaryKey", "ADXDPCADLL", wsxContent);
+                        AddXmlAttribute(customActionElement, "DllEntry", "CreateURLs", wsxContent);
+                        InsertNewXmlNode(packageElement, customActionElement, wsxContent);
 
-                        antsElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                        AddXmlAttribute(antsElement, "Id", "WEBCA_SetTARGETSITE", wsxContent);
-                        AddXmlAttribute(antsElement, "BinaryKey", "ADXDPCADLL", wsxContent);
-                        AddXmlAttribute(antsElement, "DllEntry", "SetTARGETSITE", wsxContent);
-                        AddXmlAttribute(antsElement, "Execute", "firstSequence", wsxContent);
-                        InsertNewXmlNode(packageElement, antsElement, wsxContent);
+                        customActionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                        AddXmlAttribute(customActionElement, "Id", "WEBCA_SetTARGETSITE", wsxContent);
+                        AddXmlAttribute(customActionElement, "BinaryKey", "ADXDPCADLL", wsxContent);
+                        AddXmlAttribute(customActionElement, "DllEntry", "SetTARGETSITE", wsxContent);
+                        AddXmlAttribute(customActionElement, "Execute", "firstSequence", wsxContent);
+                        InsertNewXmlNode(packageElement, customActionElement, wsxContent);
 
-                        antsElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                        AddXmlAttribute(antsElement, "Id", "WEBCA_SetTARGETAPPPOOL", wsxContent);
-                        AddXmlAttribute(antsElement, "BinaryKey", "ADXDPCADLL", wsxContent);
-                        AddXmlAttribute(antsElement, "DllEntry", "SetTARGETAPPPOOL", wsxContent);
-                        AddXmlAttribute(antsElement, "Execute", "firstSequence", wsxContent);
-                        InsertNewXmlNode(packageElement, antsElement, wsxContent);
+                        customActionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                        AddXmlAttribute(customActionElement, "Id", "WEBCA_SetTARGETAPPPOOL", wsxContent);
+                        AddXmlAttribute(customActionElement, "BinaryKey", "ADXDPCADLL", wsxContent);
+                        AddXmlAttribute(customActionElement, "DllEntry", "SetTARGETAPPPOOL", wsxContent);
+                        AddXmlAttribute(customActionElement, "Execute", "firstSequence", wsxContent);
+                        InsertNewXmlNode(packageElement, customActionElement, wsxContent);
 
                         FolderCustomActionProperties prop = new FolderCustomActionProperties();
                         prop.Id = "WEBCA_SetTARGETSITE";
@@ -608,7 +608,7 @@ namespace ObroVik.Installer.VDProjToWiX
                     if (customActionList.Count > 0)
                     {
                         FileProperties fileProp;
-                        string id, fileKey, iPName, fipath;
+                        string id, componentKey, commandText, resourcesBinaryDir;
                         foreach (CustomActionProperties prop in customActionList.Values)
                         {
                             if (fileList.ContainsKey(prop.Object))
@@ -620,20 +620,20 @@ namespace ObroVik.Installer.VDProjToWiX
                                     {
                                         this.supportManagedCustomActions = true;
 
-                                        fipath = Path.Combine("Resources", "Binary");
+                                        resourcesBinaryDir = Path.Combine("Resources", "Binary");
                                         if (this._dteMajorVersion >= 10)
                                         {
                                             managedRuntimeVersion = "v4.0";
                                         }
                                         XmlElement binElement = wsxContent.WxsDocument.CreateElement("Binary", WixFiles.WixNamespaceUri);
                                         AddXmlAttribute(binElement, "Id", "InstallUtil", wsxContent);
-                                        AddXmlAttribute(binElement, "SourceFile", Path.Combine(fipath, "InstallUtil"), wsxContent);
+                                        AddXmlAttribute(binElement, "SourceFile", Path.Combine(resourcesBinaryDir, "InstallUtil"), wsxContent);
                                         InsertNewXmlNode(packageElement, binElement, wsxContent);
                                         InsertCommentXmlNode(" The support for managed custom actions. ", binElement, wsxContent);
 
                                         binElement = wsxContent.WxsDocument.CreateElement("Binary", WixFiles.WixNamespaceUri);
                                         AddXmlAttribute(binElement, "Id", "InstallUtilConfig", wsxContent);
-                                        AddXmlAttribute(binElement, "SourceFile", Path.Combine(fipath, "InstallUtilConfig"), wsxContent);
+                                        AddXmlAttribute(binElement, "SourceFile", Path.Combine(resourcesBinaryDir, "InstallUtilConfig"), wsxContent);
                                         InsertNewXmlNode(packageElement, binElement, wsxContent);
 
                                         if (!this.isWebType)
@@ -642,20 +642,20 @@ namespace ObroVik.Installer.VDProjToWiX
                                             AddXmlAttribute(binElement, "Id", "ADXDPCADLL", wsxContent);
                                             if (this.targetPlatform == "x86")
                                             {
-                                                AddXmlAttribute(binElement, "SourceFile", Path.Combine(fipath, "adxdpca.dll"), wsxContent);
+                                                AddXmlAttribute(binElement, "SourceFile", Path.Combine(resourcesBinaryDir, "adxdpca.dll"), wsxContent);
                                             }
                                             else
                                             {
-                                                AddXmlAttribute(binElement, "SourceFile", Path.Combine(fipath, "adxdpca64.dll"), wsxContent);
+                                                AddXmlAttribute(binElement, "SourceFile", Path.Combine(resourcesBinaryDir, "adxdpca64.dll"), wsxContent);
                                             }
                                             InsertNewXmlNode(packageElement, binElement, wsxContent);
                                         }
 
-                                        XmlElement effElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                                        AddXmlAttribute(effElement, "Id", "CA_CreateConfig", wsxContent);
-                                        AddXmlAttribute(effElement, "BinaryKey", "ADXDPCADLL", wsxContent);
-                                        AddXmlAttribute(effElement, "DllEntry", "GetConfig", wsxContent);
-                                        InsertNewXmlNode(packageElement, effElement, wsxContent);
+                                        XmlElement customActionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                                        AddXmlAttribute(customActionElement, "Id", "CA_CreateConfig", wsxContent);
+                                        AddXmlAttribute(customActionElement, "BinaryKey", "ADXDPCADLL", wsxContent);
+                                        AddXmlAttribute(customActionElement, "DllEntry", "GetConfig", wsxContent);
+                                        InsertNewXmlNode(packageElement, customActionElement, wsxContent);
                                     }
                                 }
                                 else if (fileProp.Exclude && fileProp.BinaryElement == null)
@@ -684,34 +684,34 @@ namespace ObroVik.Installer.VDProjToWiX
                                     if ((fileProp.Exclude && fileProp.BinaryElement != null) || string.IsNullOrEmpty(fileProp.SharedFileId))
                                     {
                                         id = fileProp.Id;
-                                        fileKey = id;
+                                        componentKey = id;
                                     }
                                     else
                                     {
                                         id = fileProp.SharedFileId;
-                                        fileKey = "com" + id;
+                                        componentKey = "com" + id;
                                     }
                                 }
                                 else
                                 {
                                     id = fileProp.Id;
-                                    fileKey = "com" + id;
+                                    componentKey = "com" + id;
                                 }
-                                XmlElement e = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                                XmlElement customActionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
                                 if (prop.InstallerClass)
                                 {
-                                    AddXmlAttribute(e, "Id", prop.Identifier + "." + prop.InstallAction, wsxContent);
+                                    AddXmlAttribute(customActionElement, "Id", prop.Identifier + "." + prop.InstallAction, wsxContent);
                                 }
                                 else
                                 {
-                                    AddXmlAttribute(e, "Id", prop.Identifier, wsxContent);
+                                    AddXmlAttribute(customActionElement, "Id", prop.Identifier, wsxContent);
                                 }
-                                InsertNewXmlNode(packageElement, e, wsxContent);
-                                InsertCommentXmlNode(" The '" + prop.Name + "' custom action. ", e, wsxContent);
+                                InsertNewXmlNode(packageElement, customActionElement, wsxContent);
+                                InsertCommentXmlNode(" The '" + prop.Name + "' custom action. ", customActionElement, wsxContent);
 
                                 if (fileProp.BinaryElement != null)
                                 {
-                                    AddXmlAttribute(e, "BinaryKey", id, wsxContent);
+                                    AddXmlAttribute(customActionElement, "BinaryKey", id, wsxContent);
                                     if (string.IsNullOrEmpty(prop.Condition))
                                     {
                                         if(prop.InstallAction !="Uninstall")
@@ -739,51 +739,51 @@ namespace ObroVik.Installer.VDProjToWiX
                                 {
                                     if (!prop.InstallerClass)
                                     {
-                                        AddXmlAttribute(e, "FileKey", id, wsxContent);
+                                        AddXmlAttribute(customActionElement, "FileKey", id, wsxContent);
                                     }
                                     if (string.IsNullOrEmpty(prop.Condition))
                                     {
                                         if (prop.InstallAction != "Uninstall")
                                         {
-                                            prop.Condition = "$" + fileKey + ">2";
+                                            prop.Condition = "$" + componentKey + ">2";
                                         }
                                         else
                                         {
-                                            prop.Condition = "$" + fileKey + "=2";
+                                            prop.Condition = "$" + componentKey + "=2";
                                         }
                                     }
                                     else
                                     {
                                         if (prop.InstallAction != "Uninstall")
                                         {
-                                            prop.Condition = "(" + prop.Condition + ") AND $" + fileKey + ">2";
+                                            prop.Condition = "(" + prop.Condition + ") AND $" + componentKey + ">2";
                                         }
                                         else
                                         {
-                                            prop.Condition = "(" + prop.Condition + ") AND $" + fileKey + "=2";
+                                            prop.Condition = "(" + prop.Condition + ") AND $" + componentKey + "=2";
                                         }
                                     }
                                 }
                                 switch (prop.InstallAction)
                                 {
                                     case "Install":
-                                        AddXmlAttribute(e, "Execute", "deferred", wsxContent);
+                                        AddXmlAttribute(customActionElement, "Execute", "deferred", wsxContent);
                                         break;
                                     case "Uninstall":
-                                        AddXmlAttribute(e, "Execute", "deferred", wsxContent);
+                                        AddXmlAttribute(customActionElement, "Execute", "deferred", wsxContent);
                                         break;
                                     case "Commit":
-                                        AddXmlAttribute(e, "Execute", "commit", wsxContent);
+                                        AddXmlAttribute(customActionElement, "Execute", "commit", wsxContent);
                                         break;
                                     case "Rollback":
-                                        AddXmlAttribute(e, "Execute", "rollback", wsxContent);
+                                        AddXmlAttribute(customActionElement, "Execute", "rollback", wsxContent);
                                         break;
                                 }
 
-                                string iArgFormat;
-                                string changedAction;
+                                string commandFormat;
+                                string commandAction;
                                 string customActionData;
-                                string iParams;
+                                string parameterData;
 
                                 switch (prop.FileType)
                                 {
@@ -791,63 +791,63 @@ namespace ObroVik.Installer.VDProjToWiX
                                     case "EXE":
                                         if (prop.InstallerClass)
                                         {                                      
-                                            AddXmlAttribute(e, "BinaryKey", "InstallUtil", wsxContent);
-                                            AddXmlAttribute(e, "DllEntry", "ManagedInstall", wsxContent);
-                                            AddXmlAttribute(e, "Impersonate", "no", wsxContent);
+                                            AddXmlAttribute(customActionElement, "BinaryKey", "InstallUtil", wsxContent);
+                                            AddXmlAttribute(customActionElement, "DllEntry", "ManagedInstall", wsxContent);
+                                            AddXmlAttribute(customActionElement, "Impersonate", "no", wsxContent);
 
-                                            e = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                                            AddXmlAttribute(e, "Id", prop.Identifier + "." + prop.InstallAction + ".SetProperty", wsxContent);
-                                            AddXmlAttribute(e, "Property", prop.Identifier + "." + prop.InstallAction, wsxContent);
+                                            customActionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                                            AddXmlAttribute(customActionElement, "Id", prop.Identifier + "." + prop.InstallAction + ".SetProperty", wsxContent);
+                                            AddXmlAttribute(customActionElement, "Property", prop.Identifier + "." + prop.InstallAction, wsxContent);
                                             customActionData = prop.CustomActionData.Trim();
-                                            iArgFormat = "/installtype=notransaction /action={0} /LogFile= {1}\"[#{2}]\" \"[VSDFxConfigFile]\"";
-                                            changedAction = prop.InstallAction.ToLowerInvariant();
+                                            commandFormat = "/installtype=notransaction /action={0} /LogFile= {1}\"[#{2}]\" \"[VSDFxConfigFile]\"";
+                                            commandAction = prop.InstallAction.ToLowerInvariant();
                                             if (!string.IsNullOrEmpty(customActionData))
                                             {
-                                                iParams = customActionData + " ";
+                                                parameterData = customActionData + " ";
                                             }
                                             else
                                             {
-                                                iParams = string.Empty;
+                                                parameterData = string.Empty;
                                             }                                        
-                                            iPName = string.Format(iArgFormat, changedAction, iParams, id);
-                                            AddXmlAttribute(e, "Value", iPName, wsxContent);
-                                            InsertNewXmlNode(packageElement, e, wsxContent);                                           
+                                            commandText = string.Format(commandFormat, commandAction, parameterData, id);
+                                            AddXmlAttribute(customActionElement, "Value", commandText, wsxContent);
+                                            InsertNewXmlNode(packageElement, customActionElement, wsxContent);                                           
                                         }
                                         else
                                         {
                                             if (prop.FileType.Equals("DLL"))
                                             {
-                                                 AddXmlAttribute(e, "DllEntry", prop.EntryPoint, wsxContent);
-                                                AddXmlAttribute(e, "Impersonate", "no", wsxContent);
+                                                 AddXmlAttribute(customActionElement, "DllEntry", prop.EntryPoint, wsxContent);
+                                                AddXmlAttribute(customActionElement, "Impersonate", "no", wsxContent);
                                                 customActionData = prop.CustomActionData.Trim();
                                                 if (!string.IsNullOrEmpty(customActionData))
                                                 {
-                                                    e = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                                                    AddXmlAttribute(e, "Id", prop.Identifier + ".SetProperty", wsxContent);
-                                                    AddXmlAttribute(e, "Property", prop.Identifier, wsxContent);
-                                                    AddXmlAttribute(e, "Value", customActionData, wsxContent);
-                                                    InsertNewXmlNode(packageElement, e, wsxContent);
+                                                    customActionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                                                    AddXmlAttribute(customActionElement, "Id", prop.Identifier + ".SetProperty", wsxContent);
+                                                    AddXmlAttribute(customActionElement, "Property", prop.Identifier, wsxContent);
+                                                    AddXmlAttribute(customActionElement, "Value", customActionData, wsxContent);
+                                                    InsertNewXmlNode(packageElement, customActionElement, wsxContent);
                                                 }
                                             }
                                             else
                                             {
-                                                AddXmlAttribute(e, "ExeCommand", prop.Arguments, wsxContent);
+                                                AddXmlAttribute(customActionElement, "ExeCommand", prop.Arguments, wsxContent);
                                                 if (Path.GetFileName(fileProp.SourcePath).Equals("adxregistrator.exe", StringComparison.InvariantCultureIgnoreCase))
                                                 {
-                                                    AddXmlAttribute(e, "Impersonate", "yes", wsxContent);
+                                                    AddXmlAttribute(customActionElement, "Impersonate", "yes", wsxContent);
                                                 }
                                                 else
                                                 {
-                                                    AddXmlAttribute(e, "Impersonate", "no", wsxContent);
+                                                    AddXmlAttribute(customActionElement, "Impersonate", "no", wsxContent);
                                                 }
                                                 customActionData = prop.CustomActionData.Trim();
                                                 if (!string.IsNullOrEmpty(customActionData))
                                                 {
-                                                    e = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                                                    AddXmlAttribute(e, "Id", prop.Identifier + ".SetProperty", wsxContent);
-                                                    AddXmlAttribute(e, "Property", prop.Identifier, wsxContent);
-                                                    AddXmlAttribute(e, "Value", customActionData, wsxContent);
-                                                    InsertNewXmlNode(packageElement, e, wsxContent);
+                                                    customActionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                                                    AddXmlAttribute(customActionElement, "Id", prop.Identifier + ".SetProperty", wsxContent);
+                                                    AddXmlAttribute(customActionElement, "Property", prop.Identifier, wsxContent);
+                                                    AddXmlAttribute(customActionElement, "Value", customActionData, wsxContent);
+                                                    InsertNewXmlNode(packageElement, customActionElement, wsxContent);
                                                 }
                                             }
                                         }
@@ -856,20 +856,20 @@ namespace ObroVik.Installer.VDProjToWiX
                                     case "VBS":
                                         if (prop.FileType.Equals("JS"))
                                         {
-                                            AddXmlAttribute(e, "JScriptCall", string.Empty, wsxContent);
+                                            AddXmlAttribute(customActionElement, "JScriptCall", string.Empty, wsxContent);
                                         }
                                         else if (prop.FileType.Equals("VBS"))
                                         {
-                                            AddXmlAttribute(e, "VBScriptCall", string.Empty, wsxContent);
+                                            AddXmlAttribute(customActionElement, "VBScriptCall", string.Empty, wsxContent);
                                         }
-                                        AddXmlAttribute(e, "Impersonate", "no", wsxContent);
+                                        AddXmlAttribute(customActionElement, "Impersonate", "no", wsxContent);
                                         if (!string.IsNullOrEmpty(prop.CustomActionData))
                                         {
-                                            e = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                                            AddXmlAttribute(e, "Id", prop.Identifier + ".SetProperty", wsxContent);
-                                            AddXmlAttribute(e, "Property", prop.Identifier, wsxContent);
-                                            AddXmlAttribute(e, "Value", prop.CustomActionData, wsxContent);
-                                            InsertNewXmlNode(packageElement, e, wsxContent);
+                                            customActionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                                            AddXmlAttribute(customActionElement, "Id", prop.Identifier + ".SetProperty", wsxContent);
+                                            AddXmlAttribute(customActionElement, "Property", prop.Identifier, wsxContent);
+                                            AddXmlAttribute(customActionElement, "Value", prop.CustomActionData, wsxContent);
+                                            InsertNewXmlNode(packageElement, customActionElement, wsxContent);
                                         }
                                         break;
                                 }
@@ -884,28 +884,28 @@ namespace ObroVik.Installer.VDProjToWiX
                     node = InsertCommentXmlNode(" The directory tree of the installation package. ", fsElement, wsxContent);
 
                     this.targetDirElement = fsElement;
-                    XmlElement pvdElement = null;
+                    XmlElement vdirPropertyElement = null;
                     XmlElement propertyElement;
                     XmlElement targetSiteElement = null;
                     XmlNodeList folders = this.xmlContent.DocumentElement.GetElementsByTagName("Folder");
-                    foreach (XmlNode node1 in folders)
+                    foreach (XmlNode folderListNode in folders)
                     {
-                        if (node1.HasChildNodes)
+                        if (folderListNode.HasChildNodes)
                         {
-                            foreach (XmlNode node2 in node1.ChildNodes)
+                            foreach (XmlNode folderNode in folderListNode.ChildNodes)
                             {
-                                if ((node2 as XmlElement).HasAttribute("VirtualDirectory"))
+                                if ((folderNode as XmlElement).HasAttribute("VirtualDirectory"))
                                 {
                                     if (!this.hasWebFolders)
                                     {
                                         this.hasWebFolders = true;
                                         if (isWebType)
                                         {
-                                            pvdElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
-                                            AddXmlAttribute(pvdElement, "Id", "TARGETVDIR", wsxContent);
-                                            AddXmlAttribute(pvdElement, "Value", string.Empty, wsxContent);
-                                            InsertBeforeNewXmlNode(packageElement, node, pvdElement, wsxContent);
-                                            InsertCommentXmlNode(" The name of the target virtual directory. ", pvdElement, wsxContent);
+                                            vdirPropertyElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
+                                            AddXmlAttribute(vdirPropertyElement, "Id", "TARGETVDIR", wsxContent);
+                                            AddXmlAttribute(vdirPropertyElement, "Value", string.Empty, wsxContent);
+                                            InsertBeforeNewXmlNode(packageElement, node, vdirPropertyElement, wsxContent);
+                                            InsertCommentXmlNode(" The name of the target virtual directory. ", vdirPropertyElement, wsxContent);
                                         }
 
                                         propertyElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
@@ -965,18 +965,18 @@ namespace ObroVik.Installer.VDProjToWiX
                                             AddXmlAttribute(wsxContent.WxsDocument.DocumentElement, "xmlns:iis", "http://schemas.microsoft.com/wix/IIsExtension", wsxContent);
                                         }
                                     }
-                                    if (pvdElement != null)
+                                    if (vdirPropertyElement != null)
                                     {
-                                        XmlAttribute attr = node2.Attributes["Type"];
+                                        XmlAttribute attr = folderNode.Attributes["Type"];
                                         if (attr != null)
                                         {
                                             objectValue = "{" + attr.Value + "}";
                                             if (objectValue.Equals("{80453C8E-1031-40EC-8E7A-9762B297303A}"))
                                             {
-                                                attr = node2.Attributes["VirtualDirectory"];
+                                                attr = folderNode.Attributes["VirtualDirectory"];
                                                 if (attr != null)
                                                 {
-                                                    pvdElement.Attributes["Value"].Value = attr.Value;
+                                                    vdirPropertyElement.Attributes["Value"].Value = attr.Value;
                                                 }
                                             }
                                         }
@@ -985,17 +985,17 @@ namespace ObroVik.Installer.VDProjToWiX
                             }
                         }
                     }
-                    foreach (XmlNode node1 in folders)
+                    foreach (XmlNode folderListNode in folders)
                     {
-                        if (node1.HasChildNodes)
+                        if (folderListNode.HasChildNodes)
                         {
-                            foreach (XmlNode node2 in node1.ChildNodes)
+                            foreach (XmlNode folderNode in folderListNode.ChildNodes)
                             {
-                                XmlAttribute attr = node2.Attributes["Type"];
+                                XmlAttribute attr = folderNode.Attributes["Type"];
                                 if (attr != null)
                                 {
                                     objectValue = "{" + attr.Value + "}";
-                                    ParseDirectories(fsElement, node2, objectValue, objectValue.Equals("{80453C8E-1031-40EC-8E7A-9762B297303A}") || objectValue.Equals("{B217119D-EFCE-4DB2-B977-4E6C310987BC}") || objectValue.Equals("{4C6F2762-250E-4E7D-82DC-65B304135C98}"), componentRefList, targetSiteElement, wsxContent);
+                                    ParseDirectories(fsElement, folderNode, objectValue, objectValue.Equals("{80453C8E-1031-40EC-8E7A-9762B297303A}") || objectValue.Equals("{B217119D-EFCE-4DB2-B977-4E6C310987BC}") || objectValue.Equals("{4C6F2762-250E-4E7D-82DC-65B304135C98}"), componentRefList, targetSiteElement, wsxContent);
                                 }
                             }
                         }
@@ -1004,16 +1004,16 @@ namespace ObroVik.Installer.VDProjToWiX
 
                     if (!isWebType && !supportManagedCustomActions)
                     {
-                        string wsca = Path.Combine("Resources", "Binary");
+                        string resourcesBinaryDir = Path.Combine("Resources", "Binary");
                         XmlElement binElement = wsxContent.WxsDocument.CreateElement("Binary", WixFiles.WixNamespaceUri);
                         AddXmlAttribute(binElement, "Id", "ADXDPCADLL", wsxContent);
                         if (targetPlatform == "x86")
                         {
-                            AddXmlAttribute(binElement, "SourceFile", Path.Combine(wsca, "adxdpca.dll"), wsxContent);
+                            AddXmlAttribute(binElement, "SourceFile", Path.Combine(resourcesBinaryDir, "adxdpca.dll"), wsxContent);
                         }
                         else
                         {
-                            AddXmlAttribute(binElement, "SourceFile", Path.Combine(wsca, "adxdpca64.dll"), wsxContent);
+                            AddXmlAttribute(binElement, "SourceFile", Path.Combine(resourcesBinaryDir, "adxdpca64.dll"), wsxContent);
                         }
                         InsertNewXmlNode(node.ParentNode, node, binElement, wsxContent);
                     }
@@ -1034,53 +1034,53 @@ namespace ObroVik.Installer.VDProjToWiX
                     }
                     if (this.folderCustomActionList.Count > 0)
                     {
-                        XmlElement cuElement;
-                        XmlElement cdElement;
-                        XmlElement csElement;
-                        foreach (FolderCustomActionProperties fcp in folderCustomActionList)
+                        XmlElement customActionElement;
+                        XmlElement configurationElement;
+                        XmlElement substitutionElement;
+                        foreach (FolderCustomActionProperties folderActionItem in folderCustomActionList)
                         {
-                            if (!fcp.AlreadyAdded)
+                            if (!folderActionItem.AlreadyAdded)
                             {
-                                cuElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                                AddXmlAttribute(cuElement, "Id", fcp.Id, wsxContent);
-                                if (!string.IsNullOrEmpty(fcp.BinaryKey))
+                                customActionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                                AddXmlAttribute(customActionElement, "Id", folderActionItem.Id, wsxContent);
+                                if (!string.IsNullOrEmpty(folderActionItem.BinaryKey))
                                 {
-                                    AddXmlAttribute(cuElement, "BinaryKey", fcp.BinaryKey, wsxContent);
-                                    AddXmlAttribute(cuElement, "DllEntry", fcp.DllEntry, wsxContent);
+                                    AddXmlAttribute(customActionElement, "BinaryKey", folderActionItem.BinaryKey, wsxContent);
+                                    AddXmlAttribute(customActionElement, "DllEntry", folderActionItem.DllEntry, wsxContent);
                                 }
-                                else if (!string.IsNullOrEmpty(fcp.Sequence))
+                                else if (!string.IsNullOrEmpty(folderActionItem.Sequence))
                                 {
-                                    AddXmlAttribute(cuElement, "Sequence", fcp.Sequence, wsxContent);
+                                    AddXmlAttribute(customActionElement, "Sequence", folderActionItem.Sequence, wsxContent);
                                 }
                                 else
                                 {
-                                    AddXmlAttribute(cuElement, "Property", fcp.Property, wsxContent);
-                                    AddXmlAttribute(cuElement, "Value", fcp.Value, wsxContent);
+                                    AddXmlAttribute(customActionElement, "Property", folderActionItem.Property, wsxContent);
+                                    AddXmlAttribute(customActionElement, "Value", folderActionItem.Value, wsxContent);
                                 }
-                                if (!string.IsNullOrEmpty(fcp.Execute))
+                                if (!string.IsNullOrEmpty(folderActionItem.Execute))
                                 {
-                                    AddXmlAttribute(cuElement, "Execute", fcp.Execute, wsxContent);
+                                    AddXmlAttribute(customActionElement, "Execute", folderActionItem.Execute, wsxContent);
                                 }
-                                InsertNewXmlNode(node.ParentNode, node, cuElement, wsxContent);
-                                InsertCommentXmlNode(" Initialize the '" + fcp.Property + "' directory property. ", cuElement, wsxContent);
-                                if (fcp.IsRetargetable)
+                                InsertNewXmlNode(node.ParentNode, node, customActionElement, wsxContent);
+                                InsertCommentXmlNode(" Initialize the '" + folderActionItem.Property + "' directory property. ", customActionElement, wsxContent);
+                                if (folderActionItem.IsRetargetable)
                                 {
-                                    cdElement = wsxContent.WxsDocument.CreateElement("Configuration", WixFiles.WixNamespaceUri);
-                                    AddXmlAttribute(cdElement, "Name", "config." + fcp.Property, wsxContent);
-                                    AddXmlAttribute(cdElement, "Format", "Text", wsxContent);
-                                    AddXmlAttribute(cdElement, "Type", "Formatted", wsxContent);
-                                    AddXmlAttribute(cdElement, "ContextData", "_RetargetableFolder", wsxContent);
-                                    AddXmlAttribute(cdElement, "DefaultValue", fcp.Value, wsxContent);
-                                    AddXmlAttribute(cdElement, "NonNullable", "yes", wsxContent);
-                                    AddXmlAttribute(cdElement, "DisplayName", fcp.DisplayName, wsxContent);
-                                    InsertBeforeNewXmlNode(node.ParentNode, cuElement, cdElement, wsxContent);
+                                    configurationElement = wsxContent.WxsDocument.CreateElement("Configuration", WixFiles.WixNamespaceUri);
+                                    AddXmlAttribute(configurationElement, "Name", "config." + folderActionItem.Property, wsxContent);
+                                    AddXmlAttribute(configurationElement, "Format", "Text", wsxContent);
+                                    AddXmlAttribute(configurationElement, "Type", "Formatted", wsxContent);
+                                    AddXmlAttribute(configurationElement, "ContextData", "_RetargetableFolder", wsxContent);
+                                    AddXmlAttribute(configurationElement, "DefaultValue", folderActionItem.Value, wsxContent);
+                                    AddXmlAttribute(configurationElement, "NonNullable", "yes", wsxContent);
+                                    AddXmlAttribute(configurationElement, "DisplayName", folderActionItem.DisplayName, wsxContent);
+                                    InsertBeforeNewXmlNode(node.ParentNode, customActionElement, configurationElement, wsxContent);
 
-                                    csElement = wsxContent.WxsDocument.CreateElement("Substitution", WixFiles.WixNamespaceUri);
-                                    AddXmlAttribute(csElement, "Table", "CustomAction", wsxContent);
-                                    AddXmlAttribute(csElement, "Row", fcp.Id, wsxContent);
-                                    AddXmlAttribute(csElement, "Column", "Target", wsxContent);
-                                    AddXmlAttribute(csElement, "Value", "[=config." + fcp.Property + "]", wsxContent);
-                                    InsertBeforeNewXmlNode(node.ParentNode, cuElement, csElement, wsxContent);
+                                    substitutionElement = wsxContent.WxsDocument.CreateElement("Substitution", WixFiles.WixNamespaceUri);
+                                    AddXmlAttribute(substitutionElement, "Table", "CustomAction", wsxContent);
+                                    AddXmlAttribute(substitutionElement, "Row", folderActionItem.Id, wsxContent);
+                                    AddXmlAttribute(substitutionElement, "Column", "Target", wsxContent);
+                                    AddXmlAttribute(substitutionElement, "Value", "[=config." + folderActionItem.Property + "]", wsxContent);
+                                    InsertBeforeNewXmlNode(node.ParentNode, customActionElement, substitutionElement, wsxContent);
                                 }
                             }
                         }
@@ -1104,32 +1104,32 @@ namespace ObroVik.Installer.VDProjToWiX
                             AddXmlAttribute(fsGroupElement, "Id", "FileSystemGroup", wsxContent);
                             InsertNewXmlNode(packageElement, fsGroupElement, wsxContent);
                             InsertCommentXmlNode(" The FileSystem group of the installation package. ", fsGroupElement, wsxContent);
-                            XmlElement ferElement;
-                            foreach (string kkey in projectList.Keys)
+                            XmlElement refElement;
+                            foreach (string key in projectList.Keys)
                             {
-                                FileProperties fP = projectList[kkey];
-                                ferElement = wsxContent.WxsDocument.CreateElement("ComponentGroupRef", WixFiles.WixNamespaceUri);
-                                AddXmlAttribute(ferElement, "Id", fP.ProjectReferenceName + "." + fP.ProjectOutputGroupValue.ToString(), wsxContent);
-                                InsertNewXmlNode(fsGroupElement, ferElement, wsxContent);
+                                FileProperties projectOutput = projectList[key];
+                                refElement = wsxContent.WxsDocument.CreateElement("ComponentGroupRef", WixFiles.WixNamespaceUri);
+                                AddXmlAttribute(refElement, "Id", projectOutput.ProjectReferenceName + "." + projectOutput.ProjectOutputGroupValue.ToString(), wsxContent);
+                                InsertNewXmlNode(fsGroupElement, refElement, wsxContent);
                             }
-                            foreach (string crKey in componentRefList)
+                            foreach (string componentId in componentRefList)
                             {
-                                ferElement = wsxContent.WxsDocument.CreateElement("ComponentRef", WixFiles.WixNamespaceUri);
-                                AddXmlAttribute(ferElement, "Id", crKey, wsxContent);
-                                InsertNewXmlNode(fsGroupElement, ferElement, wsxContent);
+                                refElement = wsxContent.WxsDocument.CreateElement("ComponentRef", WixFiles.WixNamespaceUri);
+                                AddXmlAttribute(refElement, "Id", componentId, wsxContent);
+                                InsertNewXmlNode(fsGroupElement, refElement, wsxContent);
                             }
                         }
                     }
                     else if (projectList.Count > 0)
                     {
-                        XmlElement ferElement;
-                        foreach (string kkey in projectList.Keys)
+                        XmlElement refElement;
+                        foreach (string key in projectList.Keys)
                         {
-                            FileProperties fP = projectList[kkey];
-                            ferElement = wsxContent.WxsDocument.CreateElement("ComponentGroupRef", WixFiles.WixNamespaceUri);
-                            AddXmlAttribute(ferElement, "Id", fP.ProjectReferenceName + "." + fP.ProjectOutputGroupValue.ToString(), wsxContent);
-                            InsertNewXmlNode(packageElement, ferElement, wsxContent);
-                            InsertCommentXmlNode(" The reference to the component group of the '" + fP.ProjectOutputNameOriginal + "' project output. ", ferElement, wsxContent);
+                            FileProperties projectOutput = projectList[key];
+                            refElement = wsxContent.WxsDocument.CreateElement("ComponentGroupRef", WixFiles.WixNamespaceUri);
+                            AddXmlAttribute(refElement, "Id", projectOutput.ProjectReferenceName + "." + projectOutput.ProjectOutputGroupValue.ToString(), wsxContent);
+                            InsertNewXmlNode(packageElement, refElement, wsxContent);
+                            InsertCommentXmlNode(" The reference to the component group of the '" + projectOutput.ProjectOutputNameOriginal + "' project output. ", refElement, wsxContent);
                         }
                     }
 
@@ -1149,87 +1149,87 @@ namespace ObroVik.Installer.VDProjToWiX
                         {
                             regGroupElement = targetDirElement;
                         }
-                        ArrayList transitivveSettings = new ArrayList();
+                        ArrayList transitiveValues = new ArrayList();
 
-                        XmlElement cElement;
-                        XmlElement rkElement;
-                        XmlElement rvElement;
-                        XmlElement coElement;
+                        XmlElement componentElement;
+                        XmlElement registryKeyElement;
+                        XmlElement regValueElement;
+                        XmlElement conditionElement;
                         foreach (RegistryKeyProperties prop in registryKeyList)
                         {                          
-                            transitivveSettings.Clear();
-                            cElement = wsxContent.WxsDocument.CreateElement("Component", WixFiles.WixNamespaceUri);
-                            AddXmlAttribute(cElement, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
-                            AddXmlAttribute(cElement, "Guid", CreateNewGuid(), wsxContent);                          
-                            AddXmlAttribute(cElement, "Transitive", prop.Transitive ? "yes" : "no", wsxContent);
+                            transitiveValues.Clear();
+                            componentElement = wsxContent.WxsDocument.CreateElement("Component", WixFiles.WixNamespaceUri);
+                            AddXmlAttribute(componentElement, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
+                            AddXmlAttribute(componentElement, "Guid", CreateNewGuid(), wsxContent);                          
+                            AddXmlAttribute(componentElement, "Transitive", prop.Transitive ? "yes" : "no", wsxContent);
                             if (projectType != "{06A35CCD-C46D-44D5-987B-CF40FF872267}")
                             {
-                                AddXmlAttribute(cElement, "Directory", "TARGETDIR", wsxContent);
+                                AddXmlAttribute(componentElement, "Directory", "TARGETDIR", wsxContent);
                             }
-                            InsertNewXmlNode(regGroupElement, cElement, wsxContent);
+                            InsertNewXmlNode(regGroupElement, componentElement, wsxContent);
                             if (!string.IsNullOrEmpty(prop.Condition))
                             {
-                                coElement = wsxContent.WxsDocument.CreateElement("Condition", WixFiles.WixNamespaceUri);
-                                coElement.AppendChild(wsxContent.WxsDocument.CreateCDataSection(prop.Condition));
-                                InsertNewXmlNode(cElement, coElement, wsxContent);
+                                conditionElement = wsxContent.WxsDocument.CreateElement("Condition", WixFiles.WixNamespaceUri);
+                                conditionElement.AppendChild(wsxContent.WxsDocument.CreateCDataSection(prop.Condition));
+                                InsertNewXmlNode(componentElement, conditionElement, wsxContent);
                             }
-                            rkElement = wsxContent.WxsDocument.CreateElement("RegistryKey", WixFiles.WixNamespaceUri);
-                            AddXmlAttribute(rkElement, "Root", prop.RootKeyName, wsxContent);
-                            AddXmlAttribute(rkElement, "Key", prop.Name, wsxContent);
-                            AddXmlAttribute(rkElement, "ForceCreateOnInstall", prop.AlwaysCreate ? "yes" : "no", wsxContent);                          
-                            AddXmlAttribute(rkElement, "ForceDeleteOnUninstall", prop.DeleteAtUninstall ? "yes" : "no", wsxContent);
-                            InsertNewXmlNode(cElement, rkElement, wsxContent);
+                            registryKeyElement = wsxContent.WxsDocument.CreateElement("RegistryKey", WixFiles.WixNamespaceUri);
+                            AddXmlAttribute(registryKeyElement, "Root", prop.RootKeyName, wsxContent);
+                            AddXmlAttribute(registryKeyElement, "Key", prop.Name, wsxContent);
+                            AddXmlAttribute(registryKeyElement, "ForceCreateOnInstall", prop.AlwaysCreate ? "yes" : "no", wsxContent);                          
+                            AddXmlAttribute(registryKeyElement, "ForceDeleteOnUninstall", prop.DeleteAtUninstall ? "yes" : "no", wsxContent);
+                            InsertNewXmlNode(componentElement, registryKeyElement, wsxContent);
 
                             foreach (RegistryValueProperties value in prop.ValueList)
                             {
                                 if (!value.Transitive && string.IsNullOrEmpty(value.Condition))
                                 {
-                                    rvElement = wsxContent.WxsDocument.CreateElement("RegistryValue", WixFiles.WixNamespaceUri);
-                                    AddXmlAttribute(rvElement, "Type", value.ValueType, wsxContent);
+                                    regValueElement = wsxContent.WxsDocument.CreateElement("RegistryValue", WixFiles.WixNamespaceUri);
+                                    AddXmlAttribute(regValueElement, "Type", value.ValueType, wsxContent);
                                     if (!string.IsNullOrEmpty(value.Name))
                                     {
-                                        AddXmlAttribute(rvElement, "Name", value.Name, wsxContent);
+                                        AddXmlAttribute(regValueElement, "Name", value.Name, wsxContent);
                                     }                               
-                                    AddXmlAttribute(rvElement, "Value", value.Value, wsxContent);                                   
-                                    InsertNewXmlNode(rkElement, rvElement, wsxContent);
+                                    AddXmlAttribute(regValueElement, "Value", value.Value, wsxContent);                                   
+                                    InsertNewXmlNode(registryKeyElement, regValueElement, wsxContent);
                                 }
                                 else
                                 {
-                                    transitivveSettings.Add(value);
+                                    transitiveValues.Add(value);
                                 }
                             }
-                            if (transitivveSettings.Count > 0)
+                            if (transitiveValues.Count > 0)
                             {
                                 RegistryValueProperties value;
-                                for (int i = 0; i < transitivveSettings.Count; i++)
+                                for (int i = 0; i < transitiveValues.Count; i++)
                                 {
-                                    value = transitivveSettings[i] as RegistryValueProperties;
+                                    value = transitiveValues[i] as RegistryValueProperties;
 
-                                    cElement = wsxContent.WxsDocument.CreateElement("Component", WixFiles.WixNamespaceUri);
-                                    AddXmlAttribute(cElement, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
-                                    AddXmlAttribute(cElement, "Guid", CreateNewGuid(), wsxContent);
-                                    AddXmlAttribute(cElement, "Transitive", value.Transitive ? "yes" : "no", wsxContent);
+                                    componentElement = wsxContent.WxsDocument.CreateElement("Component", WixFiles.WixNamespaceUri);
+                                    AddXmlAttribute(componentElement, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
+                                    AddXmlAttribute(componentElement, "Guid", CreateNewGuid(), wsxContent);
+                                    AddXmlAttribute(componentElement, "Transitive", value.Transitive ? "yes" : "no", wsxContent);
                                     if (projectType != "{06A35CCD-C46D-44D5-987B-CF40FF872267}")
                                     {
-                                        AddXmlAttribute(cElement, "Directory", "TARGETDIR", wsxContent);
+                                        AddXmlAttribute(componentElement, "Directory", "TARGETDIR", wsxContent);
                                     }
-                                    InsertNewXmlNode(regGroupElement, cElement, wsxContent);
+                                    InsertNewXmlNode(regGroupElement, componentElement, wsxContent);
                                     if (!string.IsNullOrEmpty(value.Condition))
                                     {
-                                        coElement = wsxContent.WxsDocument.CreateElement("Condition", WixFiles.WixNamespaceUri);
-                                        coElement.AppendChild(wsxContent.WxsDocument.CreateCDataSection(value.Condition));
-                                        InsertNewXmlNode(cElement, coElement, wsxContent);
+                                        conditionElement = wsxContent.WxsDocument.CreateElement("Condition", WixFiles.WixNamespaceUri);
+                                        conditionElement.AppendChild(wsxContent.WxsDocument.CreateCDataSection(value.Condition));
+                                        InsertNewXmlNode(componentElement, conditionElement, wsxContent);
                                     }
-                                    rvElement = wsxContent.WxsDocument.CreateElement("RegistryValue", WixFiles.WixNamespaceUri);                               
-                                    AddXmlAttribute(rvElement, "Root", prop.RootKeyName, wsxContent);
-                                    AddXmlAttribute(rvElement, "Key", prop.Name, wsxContent);
-                                    AddXmlAttribute(rvElement, "Type", value.ValueType, wsxContent);                              
+                                    regValueElement = wsxContent.WxsDocument.CreateElement("RegistryValue", WixFiles.WixNamespaceUri);                               
+                                    AddXmlAttribute(regValueElement, "Root", prop.RootKeyName, wsxContent);
+                                    AddXmlAttribute(regValueElement, "Key", prop.Name, wsxContent);
+                                    AddXmlAttribute(regValueElement, "Type", value.ValueType, wsxContent);                              
                                     if (!string.IsNullOrEmpty(value.Name))
                                     {
-                                        AddXmlAttribute(rvElement, "Name", value.Name, wsxContent);
+                                        AddXmlAttribute(regValueElement, "Name", value.Name, wsxContent);
                                     }
-                                    AddXmlAttribute(rvElement, "Value", value.Value, wsxContent);                                
-                                    InsertNewXmlNode(cElement, rvElement, wsxContent);
+                                    AddXmlAttribute(regValueElement, "Value", value.Value, wsxContent);                                
+                                    InsertNewXmlNode(componentElement, regValueElement, wsxContent);
                                 }                              
                             }
                         }
@@ -1300,17 +1300,17 @@ namespace ObroVik.Installer.VDProjToWiX
                     InsertNewXmlNode(packageElement, iesElement, wsxContent);
                     if (supportManagedCustomActions)
                     {
-                        XmlElement cuElement = wsxContent.WxsDocument.CreateElement("Custom", WixFiles.WixNamespaceUri);
-                        AddXmlAttribute(cuElement, "Action", "CA_CreateConfig", wsxContent);
+                        XmlElement sequenceElement = wsxContent.WxsDocument.CreateElement("Custom", WixFiles.WixNamespaceUri);
+                        AddXmlAttribute(sequenceElement, "Action", "CA_CreateConfig", wsxContent);
                         if (projectType != "{06A35CCD-C46D-44D5-987B-CF40FF872267}")
                         {
-                            AddXmlAttribute(cuElement, "Sequence", "1", wsxContent);
+                            AddXmlAttribute(sequenceElement, "Sequence", "1", wsxContent);
                         }
                         else
                         {
-                            AddXmlAttribute(cuElement, "Before", "CostInitialize", wsxContent);
+                            AddXmlAttribute(sequenceElement, "Before", "CostInitialize", wsxContent);
                         }
-                        InsertNewXmlNode(iesElement, cuElement, wsxContent);
+                        InsertNewXmlNode(iesElement, sequenceElement, wsxContent);
                     }
 
                     OutputWindowHelper.WriteLine("Populating install sequences...");

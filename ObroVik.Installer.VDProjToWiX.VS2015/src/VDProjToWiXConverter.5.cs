@@ -96,10 +96,10 @@ namespace ObroVik.Installer.VDProjToWiX
                 string customActionRef;
 
                 XmlElement customElem;
-                XmlElement propertyElem;
+                XmlElement setPropertyElem;
 
-                string customActionBefore = "StartServices";
-                string customActionAfter = "MsiUnpublishAssemblies";
+                string previousInstallAction = "StartServices";
+                string previousUninstallAction = "MsiUnpublishAssemblies";
 
                 foreach (CustomActionProperties customAction in customActionList.Values)
                 {
@@ -108,35 +108,35 @@ namespace ObroVik.Installer.VDProjToWiX
 
                     if (customAction.InstallerClass)
                     {
-                        propertyElem = wsxContent.WxsDocument.CreateElement("Custom",
+                        setPropertyElem = wsxContent.WxsDocument.CreateElement("Custom",
                                    WixFiles.WixNamespaceUri);
 
                         customActionRef = customAction.Identifier + "." + customAction.InstallAction +
                                           ".SetProperty";
 
-                        AddXmlAttribute(propertyElem, "Action", customActionRef,
+                        AddXmlAttribute(setPropertyElem, "Action", customActionRef,
                                         wsxContent);
 
                         if (customAction.InstallAction == "Uninstall")
                         {
-                            AddXmlAttribute(propertyElem, "After", customActionAfter,
+                            AddXmlAttribute(setPropertyElem, "After", previousUninstallAction,
                                             wsxContent);
 
-                            customActionAfter = customActionRef;
+                            previousUninstallAction = customActionRef;
                         }
                         else
                         {
-                            AddXmlAttribute(propertyElem, "After", customActionBefore,
+                            AddXmlAttribute(setPropertyElem, "After", previousInstallAction,
                                             wsxContent);
 
-                            customActionBefore = customActionRef;
+                            previousInstallAction = customActionRef;
                         }
 
-                        propertyElem.AppendChild(
+                        setPropertyElem.AppendChild(
                             wsxContent.WxsDocument.CreateCDataSection(customAction.Condition));
 
                         InsertNewXmlNode(sequenceElem,
-                                         propertyElem,
+                                         setPropertyElem,
                                          wsxContent);
 
                         customActionRef = customAction.Identifier + "." + customAction.InstallAction;
@@ -148,34 +148,34 @@ namespace ObroVik.Installer.VDProjToWiX
                         {
                             if (!string.IsNullOrEmpty(customAction.CustomActionData))
                             {
-                                propertyElem = wsxContent.WxsDocument.CreateElement("Custom",
+                                setPropertyElem = wsxContent.WxsDocument.CreateElement("Custom",
                                     WixFiles.WixNamespaceUri);
 
                                 customActionRef = customAction.Identifier + ".SetProperty";
 
-                                AddXmlAttribute(propertyElem, "Action", customActionRef,
+                                AddXmlAttribute(setPropertyElem, "Action", customActionRef,
                                                 wsxContent);
 
                                 if (customAction.InstallAction == "Uninstall")
                                 {
-                                    AddXmlAttribute(propertyElem, "After", customActionAfter,
+                                    AddXmlAttribute(setPropertyElem, "After", previousUninstallAction,
                                                     wsxContent);
 
-                                    customActionAfter = customActionRef;
+                                    previousUninstallAction = customActionRef;
                                 }
                                 else
                                 {
-                                    AddXmlAttribute(propertyElem, "After", customActionBefore,
+                                    AddXmlAttribute(setPropertyElem, "After", previousInstallAction,
                                                     wsxContent);
 
-                                    customActionBefore = customActionRef;
+                                    previousInstallAction = customActionRef;
                                 }
 
-                                propertyElem.AppendChild(
+                                setPropertyElem.AppendChild(
                                     wsxContent.WxsDocument.CreateCDataSection(customAction.Condition));
 
                                 InsertNewXmlNode(sequenceElem,
-                                                 propertyElem,
+                                                 setPropertyElem,
                                                  wsxContent);
                             }
                         }
@@ -188,17 +188,17 @@ namespace ObroVik.Installer.VDProjToWiX
 
                     if (customAction.InstallAction == "Uninstall")
                     {
-                        AddXmlAttribute(customElem, "After", customActionAfter,
+                        AddXmlAttribute(customElem, "After", previousUninstallAction,
                                         wsxContent);
 
-                        customActionAfter = customActionRef;
+                        previousUninstallAction = customActionRef;
                     }
                     else
                     {
-                        AddXmlAttribute(customElem, "After", customActionBefore,
+                        AddXmlAttribute(customElem, "After", previousInstallAction,
                                         wsxContent);
 
-                        customActionBefore = customActionRef;
+                        previousInstallAction = customActionRef;
                     }
 
                     customElem.AppendChild(wsxContent.WxsDocument.CreateCDataSection(customAction.Condition));
@@ -221,39 +221,39 @@ namespace ObroVik.Installer.VDProjToWiX
         private ArrayList ParseDefaultLocation(string defaultLocation)
         {
             var result = new ArrayList();
-            string[] resArr = defaultLocation.Split(new[] { '\\', '\\' });
+            string[] folderParts = defaultLocation.Split(new[] { '\\' });
 
-            if (resArr.Length != 0)
+            if (folderParts.Length != 0)
             {
-                string[] valArr;
+                string[] subFolderParts;
 
-                foreach (string val in resArr)
+                foreach (string folderPart in folderParts)
                 {
-                    valArr = val.Split(new[] { ']' });
-                    if (valArr.Length > 1)
+                    subFolderParts = folderPart.Split(new[] { ']' });
+                    if (subFolderParts.Length > 1)
                     {
-                        foreach (string valF in valArr)
+                        foreach (string subFolderPart in subFolderParts)
                         {
-                            if (!string.IsNullOrEmpty(valF))
+                            if (!string.IsNullOrEmpty(subFolderPart))
                             {
-                                if (valF.StartsWith("[Manufacturer", StringComparison.InvariantCultureIgnoreCase))
+                                if (subFolderPart.StartsWith("[Manufacturer", StringComparison.InvariantCultureIgnoreCase))
                                 {
                                     result.Add(manufacturer);
                                 }
-                                else if (valF.StartsWith("[ProductName", StringComparison.InvariantCultureIgnoreCase))
+                                else if (subFolderPart.StartsWith("[ProductName", StringComparison.InvariantCultureIgnoreCase))
                                 {
                                     result.Add(productName);
                                 }
                                 else
                                 {
-                                    result.Add(valF);
+                                    result.Add(subFolderPart);
                                 }
                             }
                         }
                     }
                     else
                     {
-                        result.Add(val);
+                        result.Add(folderPart);
                     }
                 }
             }
@@ -355,7 +355,7 @@ namespace ObroVik.Installer.VDProjToWiX
         private List<string> CreateDirectoryComponent(XmlElement directoryElem, string registryValue, bool userProfile, WixFiles wixOutput)
         {
             XmlAttribute compAttr;
-            bool componetExists = false;
+            bool componentExists = false;
             var resultList = new List<string>();
 
             string registryValueName;
@@ -370,17 +370,17 @@ namespace ObroVik.Installer.VDProjToWiX
 
             string compId = dirId.StartsWith("dir") ? "com_" + dirId : "com_dir" + dirId;
 
-            foreach (object subdirCompNodeObj in directoryElem.ChildNodes)
+            foreach (XmlNode subdirCompNode in directoryElem.ChildNodes)
             {
-                compAttr = ((XmlNode)(subdirCompNodeObj)).Attributes["Id"];
+                compAttr = subdirCompNode.Attributes["Id"];
                 if (compAttr != null && compAttr.Value.Equals(compId, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    componetExists = true;
+                    componentExists = true;
                     break;
                 }
             }
 
-            if (!componetExists)
+            if (!componentExists)
             {
                 XmlElement dirCompElem = wixOutput.WxsDocument.CreateElement("Component",
                     WixFiles.WixNamespaceUri);
@@ -462,19 +462,19 @@ namespace ObroVik.Installer.VDProjToWiX
             string dirName = directoryElem.Attributes["Name"].Value;
             var innerFileList = new List<FileProperties>();
 
-            string[] scKeysMainFiles = FindShortcuts(dirId);
+            string[] shortcutIds = FindShortcuts(dirId);
 
-            if (alwaysCreate || !string.IsNullOrEmpty(dirCondition) || transitive || scKeysMainFiles.Length != 0 ||
+            if (alwaysCreate || !string.IsNullOrEmpty(dirCondition) || transitive || shortcutIds.Length != 0 ||
                 isWebDir || (userProfile && !IsPreDefinedFolderId(dirId)))
             {
                 XmlAttribute compAttr;
                 string compId = "com_dir" + dirId;
-                foreach (object subdirCompNodeObj in directoryElem.ChildNodes)
+                foreach (XmlNode subdirCompNode in directoryElem.ChildNodes)
                 {
-                    compAttr = ((XmlNode)(subdirCompNodeObj)).Attributes["Id"];
+                    compAttr = subdirCompNode.Attributes["Id"];
                     if (compAttr != null && compAttr.Value.Equals(compId, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        directoryElem.RemoveChild((XmlNode)(subdirCompNodeObj));
+                        directoryElem.RemoveChild(subdirCompNode);
                         break;
                     }
                 }
@@ -548,88 +548,88 @@ namespace ObroVik.Installer.VDProjToWiX
                                      wixOutput);
                 }
 
-                if (scKeysMainFiles.Length != 0)
+                if (shortcutIds.Length != 0)
                 {
-                    foreach (string scKeyId in scKeysMainFiles)
+                    foreach (string shortcutId in shortcutIds)
                     {
-                        ShortcutProperties scKey = shortcutList[scKeyId];
-                        XmlElement scKeysElem = wixOutput.WxsDocument.CreateElement("Shortcut",
+                        ShortcutProperties shortcut = shortcutList[shortcutId];
+                        XmlElement shortcutElem = wixOutput.WxsDocument.CreateElement("Shortcut",
                                                                                         WixFiles.WixNamespaceUri);
 
-                        AddXmlAttribute(scKeysElem, "Id", scKey.Id, wixOutput);
-                        AddXmlAttribute(scKeysElem, "Name", scKey.Name, wixOutput);
-                        AddXmlAttribute(scKeysElem, "Show", scKey.ShowCmd, wixOutput);
-                        if (!string.IsNullOrEmpty(scKey.Description))
+                        AddXmlAttribute(shortcutElem, "Id", shortcut.Id, wixOutput);
+                        AddXmlAttribute(shortcutElem, "Name", shortcut.Name, wixOutput);
+                        AddXmlAttribute(shortcutElem, "Show", shortcut.ShowCmd, wixOutput);
+                        if (!string.IsNullOrEmpty(shortcut.Description))
                         {
-                            AddXmlAttribute(scKeysElem, "Description", scKey.Description, wixOutput);
+                            AddXmlAttribute(shortcutElem, "Description", shortcut.Description, wixOutput);
                         }
-                        AddXmlAttribute(scKeysElem, "WorkingDirectory", scKey.WorkingFolderProperty, wixOutput);
-                        if (!string.IsNullOrEmpty(scKey.Arguments))
+                        AddXmlAttribute(shortcutElem, "WorkingDirectory", shortcut.WorkingFolderProperty, wixOutput);
+                        if (!string.IsNullOrEmpty(shortcut.Arguments))
                         {
-                            AddXmlAttribute(scKeysElem, "Arguments", scKey.Arguments, wixOutput);
+                            AddXmlAttribute(shortcutElem, "Arguments", shortcut.Arguments, wixOutput);
                         }
 
-                        if (!string.IsNullOrEmpty(scKey.TargetFileId))
+                        if (!string.IsNullOrEmpty(shortcut.TargetFileId))
                         {
-                            if (fileList.ContainsKey(scKey.TargetFileId))
+                            if (fileList.ContainsKey(shortcut.TargetFileId))
                             {
-                                FileProperties fileRecord = fileList[scKey.TargetFileId];
+                                FileProperties fileRecord = fileList[shortcut.TargetFileId];
                                 //target="[INSTALLDIR]winmine.exe"
-                                AddXmlAttribute(scKeysElem, "Target", "[" + fileRecord.FolderProperty + "]" + fileRecord.TargetName, wixOutput);
+                                AddXmlAttribute(shortcutElem, "Target", "[" + fileRecord.FolderProperty + "]" + fileRecord.TargetName, wixOutput);
                             }
                         }
-                        else if (!string.IsNullOrEmpty(scKey.TargetFolderId))
+                        else if (!string.IsNullOrEmpty(shortcut.TargetFolderId))
                         {
-                            AddXmlAttribute(scKeysElem, "Target", "[" + scKey.TargetFolderId + "]", wixOutput);
+                            AddXmlAttribute(shortcutElem, "Target", "[" + shortcut.TargetFolderId + "]", wixOutput);
                         }
 
-                        if (!string.IsNullOrEmpty(scKey.IconId))
+                        if (!string.IsNullOrEmpty(shortcut.IconId))
                         {
-                            AddXmlAttribute(scKeysElem, "Icon", scKey.IconId, wixOutput);
+                            AddXmlAttribute(shortcutElem, "Icon", shortcut.IconId, wixOutput);
                         }
-                        else if (scKey.Icon != null)
+                        else if (shortcut.Icon != null)
                         {
                             XmlElement iconRecordElem = wixOutput.WxsDocument.CreateElement("Icon",
                                                                                             WixFiles.WixNamespaceUri);
-                            AddXmlAttribute(iconRecordElem, "Id", scKey.Id.Substring(scKey.Id.LastIndexOf('_')),
+                            AddXmlAttribute(iconRecordElem, "Id", shortcut.Id.Substring(shortcut.Id.LastIndexOf('_')),
                                             wixOutput);
 
-                            AddXmlAttribute(iconRecordElem, "SourceFile", scKey.Icon.SourcePath,
+                            AddXmlAttribute(iconRecordElem, "SourceFile", shortcut.Icon.SourcePath,
                                             wixOutput);
 
-                            InsertNewXmlNode(scKeysElem,
+                            InsertNewXmlNode(shortcutElem,
                                              iconRecordElem,
                                              wixOutput);
                         }
 
                         InsertNewXmlNode(dirCompElem,
-                                         scKeysElem,
+                                         shortcutElem,
                                          wixOutput);
                     }
                 }
             }
 
-            bool fileAlreadyasResult;
+            bool fileFound;
             foreach (FileProperties fileRecord in fileList.Values)
             {
                 if (!fileRecord.Exclude && string.IsNullOrEmpty(fileRecord.ProjectOutputGuid))
                 {
                     if (fileRecord.FolderProperty.Equals(dirId, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        fileAlreadyasResult = false;
+                        fileFound = false;
                         if (!string.IsNullOrEmpty(fileRecord.TargetName))
                         {
                             foreach (FileProperties resFile in innerFileList)
                             {
                                 if (resFile.TargetName.Equals(fileRecord.TargetName, StringComparison.InvariantCultureIgnoreCase))
                                 {
-                                    fileAlreadyasResult = true;
+                                    fileFound = true;
                                     break;
                                 }
                             }
                         }
 
-                        if (!fileAlreadyasResult)
+                        if (!fileFound)
                         {
                             innerFileList.Add(fileRecord);
                         }

@@ -51,22 +51,22 @@ namespace ObroVik.Installer.VDProjToWiX
             string property = string.Empty;
             string virtualDir = string.Empty;
 
-            oXmlAtt = (XmlAttribute)(folderNode.Attributes["AllowReadAccess"]);
+            oXmlAtt = folderNode.Attributes["AllowReadAccess"];
             // Only a case-insensitive TRUE gives yes. Any other value that is present, such as
             // False or an empty string, turns the flag to no rather than keeping the default.
             if (oXmlAtt != null) accessRead = oXmlAtt.Value.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) ? "yes" : "no";
-            oXmlAtt = (XmlAttribute)(folderNode.Attributes["AllowWriteAccess"]);
+            oXmlAtt = folderNode.Attributes["AllowWriteAccess"];
             if (oXmlAtt != null) accessWrite = oXmlAtt.Value.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) ? "yes" : "no";
-            oXmlAtt = (XmlAttribute)(folderNode.Attributes["LogVisits"]);
+            oXmlAtt = folderNode.Attributes["LogVisits"];
             if (oXmlAtt != null) logVisits = oXmlAtt.Value.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) ? "yes" : "no";
-            oXmlAtt = (XmlAttribute)(folderNode.Attributes["Index"]);
+            oXmlAtt = folderNode.Attributes["Index"];
             if (oXmlAtt != null) accessIndex = oXmlAtt.Value.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) ? "yes" : "no";
-            oXmlAtt = (XmlAttribute)(folderNode.Attributes["Property"]);
+            oXmlAtt = folderNode.Attributes["Property"];
             // Property names the folder and becomes the suffix of every Id built below. When it is
             // absent it stays empty, and the Ids end in a bare underscore, e.g. webdir_.
             if (oXmlAtt != null) property = oXmlAtt.Value;
 
-            oXmlAtt = (XmlAttribute)(folderNode.Attributes["ExecutePermissions"]);
+            oXmlAtt = folderNode.Attributes["ExecutePermissions"];
             // ExecutePermissions value 1 turns scripting off, and value 3 turns execution on while
             // keeping scripting. Any other value, including 2, keeps the defaults Script yes and
             // Execute no.
@@ -92,7 +92,7 @@ namespace ObroVik.Installer.VDProjToWiX
             // it, the WebSite attributes below are written with an empty value.
             if (parentWebSiteElem != null)
             {
-                oXmlAtt = (XmlAttribute)(parentWebSiteElem.Attributes["Id"]);
+                oXmlAtt = parentWebSiteElem.Attributes["Id"];
                 if (oXmlAtt != null)
                 {
                     siteId = parentWebSiteElem.Attributes["Id"].Value;
@@ -105,7 +105,7 @@ namespace ObroVik.Installer.VDProjToWiX
             if (folderType.Equals("{80453C8E-1031-40EC-8E7A-9762B297303A}") || folderType.Equals("{B217119D-EFCE-4DB2-B977-4E6C310987BC}"))
             {
                 bool isApplication = false;
-                oXmlAtt = (XmlAttribute)(folderNode.Attributes["IsApplication"]);
+                oXmlAtt = folderNode.Attributes["IsApplication"];
                 if (oXmlAtt != null)
                 {
                     isApplication = oXmlAtt.Value.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase);
@@ -119,19 +119,19 @@ namespace ObroVik.Installer.VDProjToWiX
 
                 string compId = parentComponentElem.ParentNode.Attributes["Id"].Value;
 
-                oXmlAtt = (XmlAttribute)(folderNode.Attributes["VirtualDirectory"]);
+                oXmlAtt = folderNode.Attributes["VirtualDirectory"];
                 if (oXmlAtt != null) virtualDir = oXmlAtt.Value;
 
-                oXmlAtt = (XmlAttribute)(folderNode.Attributes["VirtualDirectory"]);
+                oXmlAtt = folderNode.Attributes["VirtualDirectory"];
                 if (oXmlAtt != null) virtualDir = oXmlAtt.Value;
 
-                oXmlAtt = (XmlAttribute)(folderNode.Attributes["Port"]);
+                oXmlAtt = folderNode.Attributes["Port"];
                 if (oXmlAtt != null) port = oXmlAtt.Value;
 
-                oXmlAtt = (XmlAttribute)(folderNode.Attributes["DefaultDocument"]);
+                oXmlAtt = folderNode.Attributes["DefaultDocument"];
                 if (oXmlAtt != null) defDoc = oXmlAtt.Value;
 
-                oXmlAtt = (XmlAttribute)(folderNode.Attributes["ApplicationProtection"]);
+                oXmlAtt = folderNode.Attributes["ApplicationProtection"];
                 if (oXmlAtt != null)
                 {
                     isolationLevel = ApplicationProtection2Isolation(oXmlAtt.Value);
@@ -210,12 +210,12 @@ namespace ObroVik.Installer.VDProjToWiX
                         if (childNode.HasChildNodes && childNode.Name.Equals("ApplicationMappings", StringComparison.InvariantCultureIgnoreCase))
                         {
                             string executableFile, extension, verbs;
-                            foreach (XmlNode childNode1 in childNode.ChildNodes)
+                            foreach (XmlNode mappingNode in childNode.ChildNodes)
                             {
                                 // All three values are reset for each mapping so nothing carries
                                 // over from the previous one.
                                 extension = verbs = executableFile = string.Empty;
-                                oXmlAtt = (XmlAttribute)(childNode1.Attributes["Executable"]);
+                                oXmlAtt = mappingNode.Attributes["Executable"];
                                 if (oXmlAtt != null && !string.IsNullOrEmpty(oXmlAtt.Value))
                                 {
                                     // The mapping's Executable value is looked up in fileList. A
@@ -240,9 +240,9 @@ namespace ObroVik.Installer.VDProjToWiX
                                 }
                                 if (!string.IsNullOrEmpty(executableFile))
                                 {
-                                    oXmlAtt = (XmlAttribute)(childNode1.Attributes["Extension"]);
+                                    oXmlAtt = mappingNode.Attributes["Extension"];
                                     if (oXmlAtt != null) extension = oXmlAtt.Value;
-                                    oXmlAtt = (XmlAttribute)(childNode1.Attributes["Verbs"]);
+                                    oXmlAtt = mappingNode.Attributes["Verbs"];
                                     if (oXmlAtt != null) verbs = oXmlAtt.Value;
 
                                     oWebAppExt = wsxContent.WxsDocument.CreateElement("iis", "WebApplicationExtension", "http://schemas.microsoft.com/wix/IIsExtension");
@@ -269,7 +269,7 @@ namespace ObroVik.Installer.VDProjToWiX
             {
                 // A Virtual folder takes its path from its Name attribute, not from
                 // VirtualDirectory.
-                oXmlAtt = (XmlAttribute)(folderNode.Attributes["Name"]);
+                oXmlAtt = folderNode.Attributes["Name"];
                 if (oXmlAtt != null) virtualDir = oXmlAtt.Value;
 
                 oXmlElemWebVirtualDir = wsxContent.WxsDocument.CreateElement("iis", "WebDir", "http://schemas.microsoft.com/wix/IIsExtension");
@@ -318,36 +318,36 @@ namespace ObroVik.Installer.VDProjToWiX
             bool alwaysCreate = false;
             bool transitive = false;
             string folderName = string.Empty;
-            string guid = folderType;
+            string retargetableFolderType = folderType;
             string condition = string.Empty;
             string property = string.Empty;
             string defLocation = string.Empty;
 
-            oXmlAtt = (XmlAttribute)(folderNode.Attributes["DefaultLocation"]);
+            oXmlAtt = folderNode.Attributes["DefaultLocation"];
             if (oXmlAtt != null) defLocation = oXmlAtt.Value;
 
-            oXmlAtt = (XmlAttribute)(folderNode.Attributes["Name"]);
+            oXmlAtt = folderNode.Attributes["Name"];
             // The Name attribute is translated through GetFolderNameBySetupID. An empty result
             // causes the whole folder, including its subfolders, to be skipped by the check
             // further down.
             if (oXmlAtt != null) folderName = GetFolderNameBySetupID(oXmlAtt.Value);
 
-            oXmlAtt = (XmlAttribute)(folderNode.Attributes["AlwaysCreate"]);
+            oXmlAtt = folderNode.Attributes["AlwaysCreate"];
             if (oXmlAtt != null)
             {
                 alwaysCreate = oXmlAtt.Value.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase);
             }
 
-            oXmlAtt = (XmlAttribute)(folderNode.Attributes["Condition"]);
+            oXmlAtt = folderNode.Attributes["Condition"];
             if (oXmlAtt != null) condition = oXmlAtt.Value;
 
-            oXmlAtt = (XmlAttribute)(folderNode.Attributes["Transitive"]);
+            oXmlAtt = folderNode.Attributes["Transitive"];
             if (oXmlAtt != null)
             {
                 transitive = oXmlAtt.Value.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase);
             }
 
-            oXmlAtt = (XmlAttribute)(folderNode.Attributes["Property"]);
+            oXmlAtt = folderNode.Attributes["Property"];
             if (oXmlAtt != null) property = oXmlAtt.Value;
 
             // The default location of TARGETDIR is kept in the targetDirDefaultLocation field, and
@@ -366,7 +366,7 @@ namespace ObroVik.Installer.VDProjToWiX
             // neither this folder nor any folder beneath it is converted.
             if (!string.IsNullOrEmpty(folderName) && !string.IsNullOrEmpty(property))
             {
-                XmlElement oXmlElemWebDirProperties = null;
+                XmlElement dirCompElem = null;
 
                 // A folder whose location must be computed at install time, because it has a
                 // DefaultLocation or is of the first web folder type, gets a DIRCA_ custom action
@@ -408,10 +408,10 @@ namespace ObroVik.Installer.VDProjToWiX
                     if (projectType.Equals("{06A35CCD-C46D-44D5-987B-CF40FF872267}"))
                     {
                         customActionProps.BeforeActionName = "CostInitialize";
-                        if (guid.Equals("{F4FE1E22-A4D2-4EE8-9259-29A1CE8BB2FF}"))
+                        if (retargetableFolderType.Equals("{F4FE1E22-A4D2-4EE8-9259-29A1CE8BB2FF}"))
                         {
                             customActionProps.IsRetargetable = true;
-                            oXmlAtt = (XmlAttribute)(folderNode.Attributes["DisplayName"]);
+                            oXmlAtt = folderNode.Attributes["DisplayName"];
                             if (oXmlAtt != null)
                             {
                                 customActionProps.DisplayName = oXmlAtt.Value;
@@ -458,7 +458,7 @@ namespace ObroVik.Installer.VDProjToWiX
                         }
                         else
                         {
-                            oXmlAtt = (XmlAttribute)(oXmlElemDirectory.Attributes["Name"]);
+                            oXmlAtt = oXmlElemDirectory.Attributes["Name"];
                             if (oXmlAtt != null)
                             {
                                 if (!string.IsNullOrEmpty(folderName))
@@ -473,10 +473,10 @@ namespace ObroVik.Installer.VDProjToWiX
                     }
 
                     // CreateComponents is told here that the folder is not a user-profile folder.
-                    // Through oXmlElemWebDirProperties it may hand back the element that later
+                    // Through dirCompElem it may hand back the element that later
                     // receives the IIS entries. The returned component references are appended to
                     // the shared list.
-                    componentRefs.AddRange(CreateComponents((XmlElement)parentNode, alwaysCreate, condition, transitive, false, isWebFolder, wixOutput, ref oXmlElemWebDirProperties));
+                    componentRefs.AddRange(CreateComponents((XmlElement)parentNode, alwaysCreate, condition, transitive, false, isWebFolder, wixOutput, ref dirCompElem));
 
                     // Create components for Project Outputs under this folder
                     componentRefs.AddRange(CreateProjectOutputs((XmlElement)parentNode, wixOutput));
@@ -511,7 +511,7 @@ namespace ObroVik.Installer.VDProjToWiX
 
                     // In this branch the user-profile flag comes from IsUserProfileFolder for the
                     // element.
-                    componentRefs.AddRange(CreateComponents(oXmlElemDirectory, alwaysCreate, condition, transitive, IsUserProfileFolder(oXmlElemDirectory), isWebFolder, wixOutput, ref oXmlElemWebDirProperties));
+                    componentRefs.AddRange(CreateComponents(oXmlElemDirectory, alwaysCreate, condition, transitive, IsUserProfileFolder(oXmlElemDirectory), isWebFolder, wixOutput, ref dirCompElem));
 
                     // Create components for Project Outputs under this folder
                     componentRefs.AddRange(CreateProjectOutputs(oXmlElemDirectory, wixOutput));
@@ -519,9 +519,9 @@ namespace ObroVik.Installer.VDProjToWiX
 
                 // IIS entries are added only for web folders for which CreateComponents supplied
                 // an element to hold them.
-                if (isWebFolder && oXmlElemWebDirProperties != null)
+                if (isWebFolder && dirCompElem != null)
                 {
-                    ParseWebDirectories(oXmlElemWebDirProperties, parentWebSiteElem, folderNode, folderType, wixOutput);
+                    ParseWebDirectories(dirCompElem, parentWebSiteElem, folderNode, folderType, wixOutput);
                 }
 
                 // Subfolders live as children of a Folders element. A Folders element without
@@ -530,29 +530,29 @@ namespace ObroVik.Installer.VDProjToWiX
                 {
                     if (childNode.HasChildNodes && childNode.Name.Equals("Folders", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        bool isWebFolder2;
-                        string folderType2;
-                        foreach (XmlNode childNode1 in childNode.ChildNodes)
+                        bool isWebSubfolder;
+                        string subfolderType;
+                        foreach (XmlNode subfolderNode in childNode.ChildNodes)
                         {
-                            oXmlAtt = (XmlAttribute)(childNode1.Attributes["Type"]);
+                            oXmlAtt = subfolderNode.Attributes["Type"];
                             if (oXmlAtt != null)
                             {
                                 // The Type attribute is wrapped in braces so that it can be
                                 // compared with the braced type constants, e.g.
                                 // 4C6F2762-250E-4E7D-82DC-65B304135C98 becomes
                                 // {4C6F2762-250E-4E7D-82DC-65B304135C98}.
-                                folderType2 = "{" + oXmlAtt.Value + "}";
+                                subfolderType = "{" + oXmlAtt.Value + "}";
                                 // Web status is decided afresh for each subfolder from its own
                                 // type, not inherited from the parent. The three types tested are
                                 // the ones ParseWebDirectories handles.
-                                isWebFolder2 = folderType2.Equals("{80453C8E-1031-40EC-8E7A-9762B297303A}")
-                                               || folderType2.Equals("{B217119D-EFCE-4DB2-B977-4E6C310987BC}")
-                                               || folderType2.Equals("{4C6F2762-250E-4E7D-82DC-65B304135C98}");
+                                isWebSubfolder = subfolderType.Equals("{80453C8E-1031-40EC-8E7A-9762B297303A}")
+                                               || subfolderType.Equals("{B217119D-EFCE-4DB2-B977-4E6C310987BC}")
+                                               || subfolderType.Equals("{4C6F2762-250E-4E7D-82DC-65B304135C98}");
 
                                 // The recursion passes this folder's Directory as the parent,
                                 // together with the same WebSite element and componentRefs list,
                                 // so the whole tree shares them.
-                                ParseDirectories(parentNode, childNode1, folderType2, isWebFolder2, componentRefs, parentWebSiteElem, wixOutput);
+                                ParseDirectories(parentNode, subfolderNode, subfolderType, isWebSubfolder, componentRefs, parentWebSiteElem, wixOutput);
                             }
                         }
                     }
@@ -678,9 +678,9 @@ namespace ObroVik.Installer.VDProjToWiX
                         // upgrade code and the product name, in that order.
                         wsxContent = new WixFiles(string.Format(emptyWxs.Replace("$namespace$", WixFiles.WixNamespaceUri), productCode.ToUpper(), upgradeCode.ToUpper(), productName));
 
-                        wxsWixElem = (XmlElement)wsxContent.WxsDocument["Wix"];
+                        wxsWixElem = wsxContent.WxsDocument["Wix"];
 
-                        wsxProductElem = (XmlElement)wxsWixElem["Product"];
+                        wsxProductElem = wxsWixElem["Product"];
 
                         if (removePreviousVersions || detectNewerInstalledVersion)
                         {
@@ -698,7 +698,7 @@ namespace ObroVik.Installer.VDProjToWiX
                         wsxProductElem.Attributes["Name"].Value = productName;
                         wsxProductElem.Attributes["Version"].Value = productVersion;
 
-                        wxsPackageElem = (XmlElement)wsxProductElem["Package"];
+                        wxsPackageElem = wsxProductElem["Package"];
 
                         // Package attributes are appended through AddXmlAttribute. Comments and
                         // Keywords are written only when non-empty, while Description is always
@@ -806,9 +806,9 @@ namespace ObroVik.Installer.VDProjToWiX
                         // namespace placeholder is replaced.
                         wsxContent = new WixFiles(string.Format(emptyModuleWxs.Replace("$namespace$", WixFiles.WixNamespaceUri), moduleSignature));
 
-                        wxsWixElem = (XmlElement)wsxContent.WxsDocument["Wix"];
+                        wxsWixElem = wsxContent.WxsDocument["Wix"];
 
-                        wsxProductElem = (XmlElement)wxsWixElem["Module"];
+                        wsxProductElem = wxsWixElem["Module"];
 
                         // As in the product branch, these attributes must already exist in the
                         // template.
@@ -816,7 +816,7 @@ namespace ObroVik.Installer.VDProjToWiX
                         wsxProductElem.Attributes["Language"].Value = languageId;
                         wsxProductElem.Attributes["Version"].Value = productVersion;
 
-                        wxsPackageElem = (XmlElement)wsxProductElem["Package"];
+                        wxsPackageElem = wsxProductElem["Package"];
 
                         // testGuid is tried again here because the first attempt happens only when
                         // the signature contains a dot.

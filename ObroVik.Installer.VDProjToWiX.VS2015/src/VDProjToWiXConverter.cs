@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using System.Xml;
 
 namespace ObroVik.Installer.VDProjToWiX {
-	// クラス VDProjToWiXConverter 。
 	internal partial class VDProjToWiXConverter : IDisposable {
 
 		#region Private members
@@ -174,10 +173,8 @@ namespace ObroVik.Installer.VDProjToWiX {
 		}
 		#endregion // Properties
 
-		// メソッド「Convert」。
 		public string Convert() { return Convert(_vdProjFilePath); }
 
-		// メソッド「Convert」。
 		public string Convert(string fileName) {
 			this.ClearInternalData();
 
@@ -599,9 +596,9 @@ namespace ObroVik.Installer.VDProjToWiX {
 
 		// Insert WiX comment node
 		private XmlNode InsertCommentXmlNode(string text, XmlNode beforeElement, WixFiles wixOutput) {
-			XmlNode commElem = beforeElement.ParentNode;
+			XmlNode parent = beforeElement.ParentNode;
 			XmlComment xmlComm = wixOutput.WxsDocument.CreateComment(text);
-			commElem.InsertBefore(xmlComm, beforeElement);
+			parent.InsertBefore(xmlComm, beforeElement);
 			return xmlComm;
 		}
 
@@ -663,9 +660,9 @@ namespace ObroVik.Installer.VDProjToWiX {
 
 		// Verify that the folder is in the predefined Wix user profile folders list
 		private bool IsUserProfileFolder(string directoryLocation) {
-			ArrayList defLocStr = ParseDefaultLocation(directoryLocation);
-			if (defLocStr.Count > 0) {
-				string predefFolderName = (string)defLocStr[0];
+			ArrayList defPathElements = ParseDefaultLocation(directoryLocation);
+			if (defPathElements.Count > 0) {
+				string predefFolderName = (string)defPathElements[0];
 				if ((predefFolderName.StartsWith("[")) && (this.IsPreDefinedFolderId(predefFolderName = predefFolderName.Substring(1)))) {
 					if (predefFolderName.Equals("ProgramMenuFolder", StringComparison.InvariantCultureIgnoreCase) ||
 						predefFolderName.Equals("PersonalFolder", StringComparison.InvariantCultureIgnoreCase) ||
