@@ -20,19 +20,19 @@ namespace ObroVik.Installer.VDProjToWiX {
 				else if(node.Attributes["Name"].Value=="#1901") dlgGroupType="Progress";
 				else if(node.Attributes["Name"].Value=="#1902") dlgGroupType="End";
 			}
-			string group=string.Empty;
+			string parentGroupSequence=string.Empty;
 			if(node.HasAttribute("Sequence")) {
-				if(node.Attributes["Sequence"].Value=="1") group="Install";
-				else if(node.Attributes["Sequence"].Value=="2") group="Administrative Install";
+				if(node.Attributes["Sequence"].Value=="1") parentGroupSequence="Install";
+				else if(node.Attributes["Sequence"].Value=="2") parentGroupSequence="Administrative Install";
 			}
 			if(node.HasChildNodes) {
-				System.Xml.XmlElement xmlElem=node.ChildNodes[0] as System.Xml.XmlElement;
-				if(xmlElem!=null) {
-					if(xmlElem.HasChildNodes) {
-						retVal=xmlElem.ChildNodes.Count;
-						for(int j=0;j<xmlElem.ChildNodes.Count;j++) {
-							if(group=="Install") this.InstallDialogs.Add(new VSDialog(xmlElem.ChildNodes[j],language,dlgGroupType,InstallDialogs));
-							else this.AdminDialogs.Add(new VSDialog(xmlElem.ChildNodes[j],language,dlgGroupType,AdminDialogs));
+				System.Xml.XmlElement childNode=node.ChildNodes[0] as System.Xml.XmlElement;
+				if(childNode!=null) {
+					if(childNode.HasChildNodes) {
+						retVal=childNode.ChildNodes.Count;
+						for(int j=0;j<childNode.ChildNodes.Count;j++) {
+							if(parentGroupSequence=="Install") this.InstallDialogs.Add(new VSDialog(childNode.ChildNodes[j],language,dlgGroupType,InstallDialogs));
+							else this.AdminDialogs.Add(new VSDialog(childNode.ChildNodes[j],language,dlgGroupType,AdminDialogs));
 						}
 					}
 				}
@@ -49,8 +49,8 @@ namespace ObroVik.Installer.VDProjToWiX {
 			if(node.HasAttribute("SourcePath")) sourcePath=node.Attributes["SourcePath"].Value;
 			if(!string.IsNullOrEmpty(sourcePath)) {
 				if(sourcePath.ToLower().Contains("vsdbasicdialogs.wim")) {
-					string uiCompleteMsg=this.GetVsdBasicDialog(language);
-					if(!string.IsNullOrEmpty(uiCompleteMsg)) {
+					string strContent=this.GetVsdBasicDialog(language);
+					if(!string.IsNullOrEmpty(strContent)) {
 						if(!System.IO.Directory.Exists(System.IO.Path.Combine(this.WiXProjectDirectory,"Resources"))) System.IO.Directory.CreateDirectory(System.IO.Path.Combine(this.WiXProjectDirectory,"Resources"));
 						using(System.IO.FileStream fs = new System.IO.FileStream(System.IO.Path.Combine(this.WiXProjectDirectory,"Resources\\WiXUpFolderBtn.ico"), System.IO.FileMode.Create, System.IO.FileAccess.Write)) {
 							ResData.WiXUpFolderBtn.Save(fs);
@@ -60,25 +60,25 @@ namespace ObroVik.Installer.VDProjToWiX {
 							ResData.WiXNewFolderBtn.Save(fs);
 							fs.Close();
 						}
-						uiCompleteMsg=uiCompleteMsg.Replace("{0}","Resources\\WiXNewFolderBtn.ico");
-						uiCompleteMsg=uiCompleteMsg.Replace("{1}","Resources\\WiXUpFolderBtn.ico");
+						strContent=strContent.Replace("{0}","Resources\\WiXNewFolderBtn.ico");
+						strContent=strContent.Replace("{1}","Resources\\WiXUpFolderBtn.ico");
 						string productXml=this.wsxContent.WxsDocument.OuterXml;
 						int index=productXml.IndexOf("</Product>");
 						if(index>=0) {
-							productXml=productXml.Insert(index,uiCompleteMsg);
+							productXml=productXml.Insert(index,strContent);
 							this.wsxContent.WxsDocument.LoadXml(productXml);
 						}
 					}
 				} else if(sourcePath.ToLower().Contains("vsduserinterface.wim")) {
-					string uiCompleteMsg=this.GetVsdUserInterface(language);
-					if(!string.IsNullOrEmpty(uiCompleteMsg)) {
+					string strContent=this.GetVsdUserInterface(language);
+					if(!string.IsNullOrEmpty(strContent)) {
 						if(!System.IO.Directory.Exists(System.IO.Path.Combine(this.WiXProjectDirectory,"Resources"))) System.IO.Directory.CreateDirectory(System.IO.Path.Combine(this.WiXProjectDirectory,"Resources"));
 						ResData.WiXDefBannerBitmap.Save(System.IO.Path.Combine(this.WiXProjectDirectory,"Resources\\WiXDefBannerBitmap.bmp"));
-						uiCompleteMsg=uiCompleteMsg.Replace("{0}","Resources\\WiXDefBannerBitmap.bmp");
+						strContent=strContent.Replace("{0}","Resources\\WiXDefBannerBitmap.bmp");
 						string productXml=this.wsxContent.WxsDocument.OuterXml;
 						int index=productXml.IndexOf("</Product>");
 						if(index>=0) {
-							productXml=productXml.Insert(index,uiCompleteMsg);
+							productXml=productXml.Insert(index,strContent);
 							this.wsxContent.WxsDocument.LoadXml(productXml);
 						}
 					}
@@ -196,13 +196,13 @@ namespace ObroVik.Installer.VDProjToWiX {
 		/// <returns>A boolean value.</returns>
 		/// <remarks />
 		private bool TryConvertToBoolean(string value,bool defaultValue) {
-			bool protectorVar;
+			bool result;
 			try {
-				protectorVar=System.Convert.ToBoolean(value);
+				result=System.Convert.ToBoolean(value);
 			} catch {
 				return defaultValue;
 			}
-			return protectorVar;
+			return result;
 		}
 		/// <summary>
 		/// Converts a string integer to a numeric value, ignoring any conversion errors and returning the 
@@ -213,13 +213,13 @@ namespace ObroVik.Installer.VDProjToWiX {
 		/// <returns>An integer value.</returns>
 		/// <remarks />
 		private int TryConvertToInt(string value,int defaultValue) {
-			int protectorVar;
+			int result;
 			try {
-				protectorVar=System.Convert.ToInt32(value);
+				result=System.Convert.ToInt32(value);
 			} catch {
 				return defaultValue;
 			}
-			return protectorVar;
+			return result;
 		}
 		#endregion
 	}

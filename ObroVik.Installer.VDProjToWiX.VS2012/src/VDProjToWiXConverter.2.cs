@@ -263,7 +263,6 @@ namespace ObroVik.Installer.VDProjToWiX
         }
         private WiXProjectOutputGroups OutputGroupName2WiXValue(string groupName)
         {
-            WiXProjectOutputGroups result = WiXProjectOutputGroups.All;
             switch (groupName)
             {
                 case "LocalizedResourceDlls":
@@ -280,7 +279,7 @@ namespace ObroVik.Installer.VDProjToWiX
                 case "Documentation":
                     return WiXProjectOutputGroups.Documents;
             }
-            return result;
+            return WiXProjectOutputGroups.All;
         }
         private string GetProjectInfo(FileProperties projectOutput)
         {
@@ -340,22 +339,22 @@ namespace ObroVik.Installer.VDProjToWiX
         {
             refTag = string.Empty;
             int count = 0;
-            string temp = string.Empty;
+            string rootName = string.Empty;
 
             foreach (char ch in outputName)
             {
                 if (ch == '_' || ch == '.' || char.IsLetterOrDigit(ch))
                 {
-                    temp += ch;
+                    rootName += ch;
                 }
                 else
                 {
-                    temp += '_';
+                    rootName += '_';
                 }
             }
-            if (!temp.Equals(outputName))
+            if (!rootName.Equals(outputName))
             {
-                outputName = temp;
+                outputName = rootName;
             }
             foreach (FileProperties file in fileList.Values)
             {
@@ -511,7 +510,7 @@ namespace ObroVik.Installer.VDProjToWiX
         }
         private ArrayList GetReferenceList(string projectPath)
         {
-            ArrayList fl = new ArrayList();
+            ArrayList reflist = new ArrayList();
             XmlDocument xmlDoc = null;
             try
             {
@@ -536,7 +535,7 @@ namespace ObroVik.Installer.VDProjToWiX
 
                         if (!string.IsNullOrEmpty(path))
                         {
-                            fl.Add(path);
+                            reflist.Add(path);
                         }
                     }
                     
@@ -556,7 +555,7 @@ namespace ObroVik.Installer.VDProjToWiX
 
                             if (!string.IsNullOrEmpty(path))
                             {
-                                fl.Add(path);
+                                reflist.Add(path);
                             }
                         }
                     }
@@ -571,7 +570,7 @@ namespace ObroVik.Installer.VDProjToWiX
                         {
                             attr = nodes[i].Attributes["RelativePath"];
                             if (attr != null)
-                                fl.Add(attr.Value);
+                                reflist.Add(attr.Value);
                         }
                     }
                 }
@@ -583,12 +582,12 @@ namespace ObroVik.Installer.VDProjToWiX
             {
                 xmlDoc = null;
             }
-            return fl;
+            return reflist;
         }
         private bool IsFullyQualifiedName(string name)
         {
-            string[] ss = name.Split(new char[] { ',' });
-            return ss.Length > 1;
+            string[] parts = name.Split(new char[] { ',' });
+            return parts.Length > 1;
         }
         private bool ResolveFullyQualifiedName(string name, ref string sourcePath)
         {
@@ -600,17 +599,17 @@ namespace ObroVik.Installer.VDProjToWiX
                     sourcePath = asm.Location;
                     if (asm.GlobalAssemblyCache)
                     {
-                        int len = sourcePath.IndexOf("\\Microsoft.NET\\assembly", StringComparison.InvariantCultureIgnoreCase);
-                        if (len > 0)
+                        int index = sourcePath.IndexOf("\\Microsoft.NET\\assembly", StringComparison.InvariantCultureIgnoreCase);
+                        if (index > 0)
                         {
-                            sourcePath = "$(env.WinDir)" + sourcePath.Substring(len);
+                            sourcePath = "$(env.WinDir)" + sourcePath.Substring(index);
                         }
                         else
                         {
-                            len = sourcePath.IndexOf("\\assembly", StringComparison.InvariantCultureIgnoreCase);
-                            if (len > 0)
+                            index = sourcePath.IndexOf("\\assembly", StringComparison.InvariantCultureIgnoreCase);
+                            if (index > 0)
                             {
-                                sourcePath = "$(env.WinDir)" + sourcePath.Substring(len);
+                                sourcePath = "$(env.WinDir)" + sourcePath.Substring(index);
                             }
                         }
                     }
@@ -623,26 +622,26 @@ namespace ObroVik.Installer.VDProjToWiX
 
             try
             {
-                string n = name;
-                string[] parts = n.Split(new char[] { ',' });
+                string fileName = name;
+                string[] parts = fileName.Split(new char[] { ',' });
                 if (parts.Length > 0)
-                    n = parts[0].Trim();
+                    fileName = parts[0].Trim();
 
-                string[] files = AssemblyResolver.FindGlobalAssembly(n);
+                string[] files = AssemblyResolver.FindGlobalAssembly(fileName);
                 if (files.Length > 0)
                 {
                     sourcePath = files[files.Length - 1];
-                    int len = sourcePath.IndexOf("\\Microsoft.NET\\assembly", StringComparison.InvariantCultureIgnoreCase);
-                    if (len > 0)
+                    int index = sourcePath.IndexOf("\\Microsoft.NET\\assembly", StringComparison.InvariantCultureIgnoreCase);
+                    if (index > 0)
                     {
-                        sourcePath = "$(env.WinDir)" + sourcePath.Substring(len);
+                        sourcePath = "$(env.WinDir)" + sourcePath.Substring(index);
                     }
                     else
                     {
-                        len = sourcePath.IndexOf("\\assembly", StringComparison.InvariantCultureIgnoreCase);
-                        if (len > 0)
+                        index = sourcePath.IndexOf("\\assembly", StringComparison.InvariantCultureIgnoreCase);
+                        if (index > 0)
                         {
-                            sourcePath = "$(env.WinDir)" + sourcePath.Substring(len);
+                            sourcePath = "$(env.WinDir)" + sourcePath.Substring(index);
                         }
                     }
                     return true;
@@ -657,10 +656,10 @@ namespace ObroVik.Installer.VDProjToWiX
 
         private string GetAssemblyNameFromFQN(string assemblyName)
         {
-            string[] ss = assemblyName.Split(new char[] { ',' });
-            if (ss.Length > 0)
+            string[] assemblyNameParts = assemblyName.Split(new char[] { ',' });
+            if (assemblyNameParts.Length > 0)
             {
-                return ss[0].Trim();
+                return assemblyNameParts[0].Trim();
             }
             return string.Empty;
         }

@@ -213,16 +213,16 @@ namespace ObroVik.Installer.VDProjToWiX
                     XmlAttribute attr = root.Attributes["Name"];
                     if (attr != null)
                     {
-                        string productName = attr.Value.Trim();
-                        if (!string.IsNullOrEmpty(productName))
+                        string resName = attr.Value.Trim();
+                        if (!string.IsNullOrEmpty(resName))
                         {
-                            XmlElement ndRoot = root["Strings"];
-                            if (ndRoot != null)
+                            XmlElement resourceElement = root["Strings"];
+                            if (resourceElement != null)
                             {
-                                if (ndRoot.HasChildNodes)
+                                if (resourceElement.HasChildNodes)
                                 {
                                     XmlNode node;
-                                    XmlNodeList nodes = ndRoot.ChildNodes;
+                                    XmlNodeList nodes = resourceElement.ChildNodes;
                                     for (int i = 0; i < nodes.Count; i++)
                                     {
                                         node = nodes[i];
@@ -231,7 +231,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                             attr = node.Attributes["Name"];
                                             if (attr != null)
                                             {
-                                                if (attr.Value.Trim().Equals(productName, StringComparison.InvariantCultureIgnoreCase))
+                                                if (attr.Value.Trim().Equals(resName, StringComparison.InvariantCultureIgnoreCase))
                                                     return node.FirstChild.Value.Trim();
                                             }
                                         }
@@ -280,10 +280,10 @@ namespace ObroVik.Installer.VDProjToWiX
                     for (int i = 0; i < bootstrapperLocations.Count; i++)
                     {
                         count = -1;
-                        string boostrapperPath = bootstrapperLocations[i];
-                        if (Directory.Exists(boostrapperPath))
+                        string bootstrapperPath = bootstrapperLocations[i];
+                        if (Directory.Exists(bootstrapperPath))
                         {
-                            files = Directory.GetFiles(boostrapperPath, "product.xml", SearchOption.AllDirectories);
+                            files = Directory.GetFiles(bootstrapperPath, "product.xml", SearchOption.AllDirectories);
                             if (files.Length > 0)
                             {
                                 count = prerequisites.Count;
@@ -326,7 +326,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                                         if (code.Equals((string)prerequisites[prerequisiteName], StringComparison.InvariantCultureIgnoreCase))
                                                         {
                                                             if (--count == 0)
-                                                                return boostrapperPath;
+                                                                return bootstrapperPath;
                                                             else
                                                             {
                                                                 needBreak = true;

@@ -28,18 +28,18 @@ namespace ObroVik.Installer.VDProjToWiX {
             ParseLocators();
             if (locatorList.Count > 0) {
               foreach (LocatorProperties locatorItem in locatorList) {
-                XmlElement propertyElement1 = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
-                AddXmlAttribute(propertyElement1, "Id", locatorItem.Property, wsxContent);
-                InsertNewXmlNode(packageElement, propertyElement1, wsxContent);
+                XmlElement locatorPropertyElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
+                AddXmlAttribute(locatorPropertyElement, "Id", locatorItem.Property, wsxContent);
+                InsertNewXmlNode(packageElement, locatorPropertyElement, wsxContent);
                 if (locatorItem.Type.Equals("{B8A5E33E-1082-4FE2-AC2E-1197791E9409}", StringComparison.InvariantCultureIgnoreCase)) {
-                  InsertCommentXmlNode(" The '" + locatorItem.Name + "' Windows Installer Search. ", propertyElement1, wsxContent);
+                  InsertCommentXmlNode(" The '" + locatorItem.Name + "' Windows Installer Search. ", locatorPropertyElement, wsxContent);
                   XmlElement searchElement = wsxContent.WxsDocument.CreateElement("ComponentSearch", WixFiles.WixNamespaceUri);
                   AddXmlAttribute(searchElement, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
                   AddXmlAttribute(searchElement, "Guid", locatorItem.ComponentId, wsxContent);
-                  InsertNewXmlNode(propertyElement1, searchElement, wsxContent);
+                  InsertNewXmlNode(locatorPropertyElement, searchElement, wsxContent);
                 }
                 else if (locatorItem.Type.Equals("{CF66B7F7-B7DA-4B08-A67A-233430638C9C}", StringComparison.InvariantCultureIgnoreCase)) {
-                  InsertCommentXmlNode(" The '" + locatorItem.Name + "' Registry Search. ", propertyElement1, wsxContent);
+                  InsertCommentXmlNode(" The '" + locatorItem.Name + "' Registry Search. ", locatorPropertyElement, wsxContent);
                   XmlElement searchElement = wsxContent.WxsDocument.CreateElement("RegistrySearch", WixFiles.WixNamespaceUri);
                   AddXmlAttribute(searchElement, "Id", "_" + CreateNewGuid().Replace("-", "_"),
                     wsxContent);
@@ -47,15 +47,15 @@ namespace ObroVik.Installer.VDProjToWiX {
                   AddXmlAttribute(searchElement, "Key", locatorItem.RegKey, wsxContent);
                   AddXmlAttribute(searchElement, "Name", locatorItem.Value, wsxContent);
                   AddXmlAttribute(searchElement, "Type", "raw", wsxContent);
-                  InsertNewXmlNode(propertyElement1, searchElement, wsxContent);
+                  InsertNewXmlNode(locatorPropertyElement, searchElement, wsxContent);
                 }
                 else if (locatorItem.Type.Equals("{39E1837C-0DB9-45A2-89C8-438377A77565}", StringComparison.InvariantCultureIgnoreCase)) {
-                  InsertCommentXmlNode(" The '" + locatorItem.Name + "' File Search. ", propertyElement1, wsxContent);
+                  InsertCommentXmlNode(" The '" + locatorItem.Name + "' File Search. ", locatorPropertyElement, wsxContent);
                   XmlElement searchDirectoryElement = wsxContent.WxsDocument.CreateElement("DirectorySearch", WixFiles.WixNamespaceUri);
                   AddXmlAttribute(searchDirectoryElement, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
                   AddXmlAttribute(searchDirectoryElement, "Depth", locatorItem.Depth, wsxContent);
                   AddXmlAttribute(searchDirectoryElement, "Path", locatorItem.Folder, wsxContent);
-                  InsertNewXmlNode(propertyElement1, searchDirectoryElement, wsxContent);
+                  InsertNewXmlNode(locatorPropertyElement, searchDirectoryElement, wsxContent);
                   XmlElement searchFileElement = wsxContent.WxsDocument.CreateElement("FileSearch", WixFiles.WixNamespaceUri);
                   AddXmlAttribute(searchFileElement, "Name", locatorItem.FileName, wsxContent);
                   if (!string.IsNullOrEmpty(locatorItem.MinVesion)) {
@@ -181,7 +181,7 @@ namespace ObroVik.Installer.VDProjToWiX {
             OutputWindowHelper.WriteLine("Parsing file types...");
             ParseFileTypes();
             OutputWindowHelper.WriteLine("Resolving project references...");
-            FileProperties fileAdd;
+            FileProperties ownerFile;
             foreach (FileProperties fileItem in fileList.Values) {
               if (!string.IsNullOrEmpty(fileItem.ProjectOutputGuid)) {
                 OutputWindowHelper.WriteLine(string.Format("Processing the project output with the Id={0} and OutputGroupName={1}...",
@@ -263,18 +263,18 @@ namespace ObroVik.Installer.VDProjToWiX {
               foreach (FileProperties fileItem in fileList.Values) {
                 if (fileItem.IsDependency) {
                   for (int i = 0; i < hierarchyElement.ChildNodes.Count; i++) {
-                    string tempKey = NormalizeId(GetXmlAttributeValue((XmlElement)hierarchyElement.ChildNodes[i], "MsmKey"));
-                    if (fileItem.Id.Equals(tempKey, StringComparison.InvariantCultureIgnoreCase)) {
+                    string msmKey = NormalizeId(GetXmlAttributeValue((XmlElement)hierarchyElement.ChildNodes[i], "MsmKey"));
+                    if (fileItem.Id.Equals(msmKey, StringComparison.InvariantCultureIgnoreCase)) {
                       string entryKey = NormalizeId(GetXmlAttributeValue((XmlElement)hierarchyElement.ChildNodes[i], "OwnerKey"));
                       if (!entryKey.Equals("_UNDEFINED", StringComparison.InvariantCultureIgnoreCase)) {
                         if (fileList.ContainsKey(entryKey)) {
-                          fileAdd = fileList[entryKey];
-                          if (fileAdd != null) {
-                            fileItem.Owner = fileAdd;
-                            if (fileAdd.Dependencies == null) {
-                              fileAdd.Dependencies = new List<FileProperties>();
+                          ownerFile = fileList[entryKey];
+                          if (ownerFile != null) {
+                            fileItem.Owner = ownerFile;
+                            if (ownerFile.Dependencies == null) {
+                              ownerFile.Dependencies = new List<FileProperties>();
                             }
-                            fileAdd.Dependencies.Add(fileItem);
+                            ownerFile.Dependencies.Add(fileItem);
                             break;
                           }
                         }
@@ -393,10 +393,10 @@ namespace ObroVik.Installer.VDProjToWiX {
                   }
                 }
                 if (!string.IsNullOrEmpty(productIconRefId)) {
-                  XmlElement propertyElement1 = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
-                  AddXmlAttribute(propertyElement1, "Id", "ARPPRODUCTICON", wsxContent);
-                  propertyElement1.AppendChild(wsxContent.WxsDocument.CreateTextNode(productIconRefId));
-                  InsertNewXmlNode(packageElement, propertyElement1, wsxContent);
+                  XmlElement propertyElement = wsxContent.WxsDocument.CreateElement("Property", WixFiles.WixNamespaceUri);
+                  AddXmlAttribute(propertyElement, "Id", "ARPPRODUCTICON", wsxContent);
+                  propertyElement.AppendChild(wsxContent.WxsDocument.CreateTextNode(productIconRefId));
+                  InsertNewXmlNode(packageElement, propertyElement, wsxContent);
                 }
               }
             }
@@ -409,12 +409,12 @@ namespace ObroVik.Installer.VDProjToWiX {
               }
             }
           }
-          XmlElement customActionSearchElement;
+          XmlElement actionElement;
           if (detectNewerInstalledVersion) {
-            customActionSearchElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-            AddXmlAttribute(customActionSearchElement, "Id", "PreventDowngrading", wsxContent);
-            AddXmlAttribute(customActionSearchElement, "Error", "Newer version already installed.", wsxContent);
-            InsertNewXmlNode(packageElement, customActionSearchElement, wsxContent);
+            actionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+            AddXmlAttribute(actionElement, "Id", "PreventDowngrading", wsxContent);
+            AddXmlAttribute(actionElement, "Error", "Newer version already installed.", wsxContent);
+            InsertNewXmlNode(packageElement, actionElement, wsxContent);
           }
           if (isWebType) {
             string resourcesBinaryDir = Path.Combine("Resources", "Binary");
@@ -428,33 +428,33 @@ namespace ObroVik.Installer.VDProjToWiX {
             }
             InsertNewXmlNode(packageElement, binaryElement, wsxContent);
             InsertCommentXmlNode(" The web site custom actions. ", binaryElement, wsxContent);
-            customActionSearchElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-            AddXmlAttribute(customActionSearchElement, "Id", "WEBCA_GatherWebSites", wsxContent);
-            AddXmlAttribute(customActionSearchElement, "BinaryKey", "ADXDPCADLL", wsxContent);
-            AddXmlAttribute(customActionSearchElement, "DllEntry", "GatherWebSites", wsxContent);
-            InsertNewXmlNode(packageElement, customActionSearchElement, wsxContent);
-            customActionSearchElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-            AddXmlAttribute(customActionSearchElement, "Id", "WEBCA_GatherAppPools", wsxContent);
-            AddXmlAttribute(customActionSearchElement, "BinaryKey", "ADXDPCADLL", wsxContent);
-            AddXmlAttribute(customActionSearchElement, "DllEntry", "GatherAppPools", wsxContent);
-            InsertNewXmlNode(packageElement, customActionSearchElement, wsxContent);
-            customActionSearchElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-            AddXmlAttribute(customActionSearchElement, "Id", "WEBCA_CreateURLs", wsxContent);
-            AddXmlAttribute(customActionSearchElement, "BinaryKey", "ADXDPCADLL", wsxContent);
-            AddXmlAttribute(customActionSearchElement, "DllEntry", "CreateURLs", wsxContent);
-            InsertNewXmlNode(packageElement, customActionSearchElement, wsxContent);
-            customActionSearchElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-            AddXmlAttribute(customActionSearchElement, "Id", "WEBCA_SetTARGETSITE", wsxContent);
-            AddXmlAttribute(customActionSearchElement, "BinaryKey", "ADXDPCADLL", wsxContent);
-            AddXmlAttribute(customActionSearchElement, "DllEntry", "SetTARGETSITE", wsxContent);
-            AddXmlAttribute(customActionSearchElement, "Execute", "firstSequence", wsxContent);
-            InsertNewXmlNode(packageElement, customActionSearchElement, wsxContent);
-            customActionSearchElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-            AddXmlAttribute(customActionSearchElement, "Id", "WEBCA_SetTARGETAPPPOOL", wsxContent);
-            AddXmlAttribute(customActionSearchElement, "BinaryKey", "ADXDPCADLL", wsxContent);
-            AddXmlAttribute(customActionSearchElement, "DllEntry", "SetTARGETAPPPOOL", wsxContent);
-            AddXmlAttribute(customActionSearchElement, "Execute", "firstSequence", wsxContent);
-            InsertNewXmlNode(packageElement, customActionSearchElement, wsxContent);
+            actionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+            AddXmlAttribute(actionElement, "Id", "WEBCA_GatherWebSites", wsxContent);
+            AddXmlAttribute(actionElement, "BinaryKey", "ADXDPCADLL", wsxContent);
+            AddXmlAttribute(actionElement, "DllEntry", "GatherWebSites", wsxContent);
+            InsertNewXmlNode(packageElement, actionElement, wsxContent);
+            actionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+            AddXmlAttribute(actionElement, "Id", "WEBCA_GatherAppPools", wsxContent);
+            AddXmlAttribute(actionElement, "BinaryKey", "ADXDPCADLL", wsxContent);
+            AddXmlAttribute(actionElement, "DllEntry", "GatherAppPools", wsxContent);
+            InsertNewXmlNode(packageElement, actionElement, wsxContent);
+            actionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+            AddXmlAttribute(actionElement, "Id", "WEBCA_CreateURLs", wsxContent);
+            AddXmlAttribute(actionElement, "BinaryKey", "ADXDPCADLL", wsxContent);
+            AddXmlAttribute(actionElement, "DllEntry", "CreateURLs", wsxContent);
+            InsertNewXmlNode(packageElement, actionElement, wsxContent);
+            actionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+            AddXmlAttribute(actionElement, "Id", "WEBCA_SetTARGETSITE", wsxContent);
+            AddXmlAttribute(actionElement, "BinaryKey", "ADXDPCADLL", wsxContent);
+            AddXmlAttribute(actionElement, "DllEntry", "SetTARGETSITE", wsxContent);
+            AddXmlAttribute(actionElement, "Execute", "firstSequence", wsxContent);
+            InsertNewXmlNode(packageElement, actionElement, wsxContent);
+            actionElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+            AddXmlAttribute(actionElement, "Id", "WEBCA_SetTARGETAPPPOOL", wsxContent);
+            AddXmlAttribute(actionElement, "BinaryKey", "ADXDPCADLL", wsxContent);
+            AddXmlAttribute(actionElement, "DllEntry", "SetTARGETAPPPOOL", wsxContent);
+            AddXmlAttribute(actionElement, "Execute", "firstSequence", wsxContent);
+            InsertNewXmlNode(packageElement, actionElement, wsxContent);
             FolderCustomActionProperties customActionFolder = new FolderCustomActionProperties();
             customActionFolder.Id = "WEBCA_SetTARGETSITE";
             customActionFolder.BinaryKey = "ADXDPCADLL";
@@ -488,11 +488,11 @@ namespace ObroVik.Installer.VDProjToWiX {
                     if (_dteMajorVersion >= 10) {
                       managedRuntimeVersion = "v4.0";
                     }
-                    XmlElement binaryElement1 = wsxContent.WxsDocument.CreateElement("Binary", WixFiles.WixNamespaceUri);
-                    AddXmlAttribute(binaryElement1, "Id", "InstallUtil", wsxContent);
-                    AddXmlAttribute(binaryElement1, "SourceFile", Path.Combine(resourcesBinaryDir, "InstallUtil"), wsxContent);
-                    InsertNewXmlNode(packageElement, binaryElement1, wsxContent);
-                    InsertCommentXmlNode(" The support for managed custom actions. ", binaryElement1, wsxContent);
+                    XmlElement installUtilBinaryElement = wsxContent.WxsDocument.CreateElement("Binary", WixFiles.WixNamespaceUri);
+                    AddXmlAttribute(installUtilBinaryElement, "Id", "InstallUtil", wsxContent);
+                    AddXmlAttribute(installUtilBinaryElement, "SourceFile", Path.Combine(resourcesBinaryDir, "InstallUtil"), wsxContent);
+                    InsertNewXmlNode(packageElement, installUtilBinaryElement, wsxContent);
+                    InsertCommentXmlNode(" The support for managed custom actions. ", installUtilBinaryElement, wsxContent);
                     XmlElement binaryElement = wsxContent.WxsDocument.CreateElement("Binary", WixFiles.WixNamespaceUri);
                     AddXmlAttribute(binaryElement, "Id", "InstallUtilConfig", wsxContent);
                     AddXmlAttribute(binaryElement, "SourceFile", Path.Combine(resourcesBinaryDir, "InstallUtilConfig"), wsxContent);
@@ -532,7 +532,7 @@ namespace ObroVik.Installer.VDProjToWiX {
             foreach (CustomActionProperties customItem in customActionList.Values) {
               if (fileList.ContainsKey(customItem.Object)) {
                 customFileItem = fileList[customItem.Object];
-                XmlElement tempElement = null;
+                XmlElement setPropertyElement = null;
                 string binaryKey;
                 string propKey;
                 if (!string.IsNullOrEmpty(customFileItem.ProjectOutputGuid)) {
@@ -617,10 +617,10 @@ namespace ObroVik.Installer.VDProjToWiX {
                       AddXmlAttribute(customActionElement, "BinaryKey", "InstallUtil", wsxContent);
                       AddXmlAttribute(customActionElement, "DllEntry", "ManagedInstall", wsxContent);
                       AddXmlAttribute(customActionElement, "Impersonate", "no", wsxContent);
-                      tempElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                      AddXmlAttribute(tempElement, "Id", customItem.Identifier +
+                      setPropertyElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                      AddXmlAttribute(setPropertyElement, "Id", customItem.Identifier +
                         "." + customItem.InstallAction + ".SetProperty", wsxContent);
-                      AddXmlAttribute(tempElement, "Property", customItem.Identifier +
+                      AddXmlAttribute(setPropertyElement, "Property", customItem.Identifier +
                         "." + customItem.InstallAction, wsxContent);
                       string customData = customItem.CustomActionData.Trim();
                       string commandData = "/installtype=notransaction /action={0} /LogFile= {1}\"[#{2}]\" \"[VSDFxConfigFile]\"";
@@ -633,8 +633,8 @@ namespace ObroVik.Installer.VDProjToWiX {
                         parameterData = string.Empty;
                       }
                       string commandText = string.Format(commandData, commandAction, parameterData, binaryKey);
-                      AddXmlAttribute(tempElement, "Value", commandText, wsxContent);
-                      InsertNewXmlNode(packageElement, tempElement, wsxContent);
+                      AddXmlAttribute(setPropertyElement, "Value", commandText, wsxContent);
+                      InsertNewXmlNode(packageElement, setPropertyElement, wsxContent);
                     }
                     else {
                       if (customItem.FileType == "DLL") {
@@ -642,12 +642,12 @@ namespace ObroVik.Installer.VDProjToWiX {
                         AddXmlAttribute(customActionElement, "Impersonate", "no", wsxContent);
                         string customData = customItem.CustomActionData.Trim();
                         if (!string.IsNullOrEmpty(customData)) {
-                          tempElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                          AddXmlAttribute(tempElement, "Id", customItem.Identifier +
+                          setPropertyElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                          AddXmlAttribute(setPropertyElement, "Id", customItem.Identifier +
                             ".SetProperty", wsxContent);
-                          AddXmlAttribute(tempElement, "Property", customItem.Identifier, wsxContent);
-                          AddXmlAttribute(tempElement, "Value", customData, wsxContent);
-                          InsertNewXmlNode(packageElement, tempElement, wsxContent);
+                          AddXmlAttribute(setPropertyElement, "Property", customItem.Identifier, wsxContent);
+                          AddXmlAttribute(setPropertyElement, "Value", customData, wsxContent);
+                          InsertNewXmlNode(packageElement, setPropertyElement, wsxContent);
                         }
                       }
                       else {
@@ -661,12 +661,12 @@ namespace ObroVik.Installer.VDProjToWiX {
                         }
                         string customData = customItem.CustomActionData.Trim();
                         if (!string.IsNullOrEmpty(customData)) {
-                          tempElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                          AddXmlAttribute(tempElement, "Id", customItem.Identifier +
+                          setPropertyElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                          AddXmlAttribute(setPropertyElement, "Id", customItem.Identifier +
                             ".SetProperty", wsxContent);
-                          AddXmlAttribute(tempElement, "Property", customItem.Identifier, wsxContent);
-                          AddXmlAttribute(tempElement, "Value", customData, wsxContent);
-                          InsertNewXmlNode(packageElement, tempElement, wsxContent);
+                          AddXmlAttribute(setPropertyElement, "Property", customItem.Identifier, wsxContent);
+                          AddXmlAttribute(setPropertyElement, "Value", customData, wsxContent);
+                          InsertNewXmlNode(packageElement, setPropertyElement, wsxContent);
                         }
                       }
                     }
@@ -681,12 +681,12 @@ namespace ObroVik.Installer.VDProjToWiX {
                     }
                     AddXmlAttribute(customActionElement, "Impersonate", "no", wsxContent);
                     if (!string.IsNullOrEmpty(customItem.CustomActionData)) {
-                      tempElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
-                      AddXmlAttribute(tempElement, "Id", customItem.Identifier +
+                      setPropertyElement = wsxContent.WxsDocument.CreateElement("CustomAction", WixFiles.WixNamespaceUri);
+                      AddXmlAttribute(setPropertyElement, "Id", customItem.Identifier +
                         ".SetProperty", wsxContent);
-                      AddXmlAttribute(tempElement, "Property", customItem.Identifier, wsxContent);
-                      AddXmlAttribute(tempElement, "Value", customItem.CustomActionData, wsxContent);
-                      InsertNewXmlNode(packageElement, tempElement, wsxContent);
+                      AddXmlAttribute(setPropertyElement, "Property", customItem.Identifier, wsxContent);
+                      AddXmlAttribute(setPropertyElement, "Value", customItem.CustomActionData, wsxContent);
+                      InsertNewXmlNode(packageElement, setPropertyElement, wsxContent);
                     }
                     break;
                 }
@@ -765,11 +765,11 @@ namespace ObroVik.Installer.VDProjToWiX {
                     }
                   }
                   if (vdirPropertyElement != null) {
-                    XmlAttribute attribute = ((XmlElement)folderNode).Attributes["Type"];
+                    XmlAttribute attribute = folderNode.Attributes["Type"];
                     if (attribute != null) {
                       string typeValue = "{" + attribute.Value + "}";
                       if (typeValue.Equals("{80453C8E-1031-40EC-8E7A-9762B297303A}")) {
-                        attribute = ((XmlElement)folderNode).Attributes["VirtualDirectory"];
+                        attribute = folderNode.Attributes["VirtualDirectory"];
                         if (attribute != null) {
                           if (vdirPropertyElement != null) {
                             vdirPropertyElement.Attributes["Value"].Value = attribute.Value;
@@ -875,27 +875,27 @@ namespace ObroVik.Installer.VDProjToWiX {
               AddXmlAttribute(fileSystemGroupElement, "Id", "FileSystemGroup", wsxContent);
               InsertNewXmlNode(packageElement, fileSystemGroupElement, wsxContent);
               InsertCommentXmlNode(" The FileSystem group of the installation package. ", fileSystemGroupElement, wsxContent);
-              foreach (string tempKey in projectReferenceList.Keys) {
-                FileProperties fileAdd = projectReferenceList[tempKey];
-                XmlElement refElement0 = wsxContent.WxsDocument.CreateElement("ComponentGroupRef", WixFiles.WixNamespaceUri);
-                AddXmlAttribute(refElement0, "Id", fileAdd.ProjectReferenceName + "." + fileAdd.ProjectOutputGroupValue.ToString(), wsxContent);
-                InsertNewXmlNode(fileSystemGroupElement, refElement0, wsxContent);
+              foreach (string referenceName in projectReferenceList.Keys) {
+                FileProperties projectOutput = projectReferenceList[referenceName];
+                XmlElement refElement = wsxContent.WxsDocument.CreateElement("ComponentGroupRef", WixFiles.WixNamespaceUri);
+                AddXmlAttribute(refElement, "Id", projectOutput.ProjectReferenceName + "." + projectOutput.ProjectOutputGroupValue.ToString(), wsxContent);
+                InsertNewXmlNode(fileSystemGroupElement, refElement, wsxContent);
               }
               foreach (string componentItem in componentIdList) {
-                XmlElement refElement0 = wsxContent.WxsDocument.CreateElement("ComponentRef", WixFiles.WixNamespaceUri);
-                AddXmlAttribute(refElement0, "Id", componentItem, wsxContent);
-                InsertNewXmlNode(fileSystemGroupElement, refElement0, wsxContent);
+                XmlElement refElement = wsxContent.WxsDocument.CreateElement("ComponentRef", WixFiles.WixNamespaceUri);
+                AddXmlAttribute(refElement, "Id", componentItem, wsxContent);
+                InsertNewXmlNode(fileSystemGroupElement, refElement, wsxContent);
               }
             }
           }
           else if (projectReferenceList.Count > 0) {
-            foreach (string tempKey in projectReferenceList.Keys) {
-              FileProperties fileAdd = projectReferenceList[tempKey];
-              XmlElement refElement0 = wsxContent.WxsDocument.CreateElement("ComponentGroupRef", WixFiles.WixNamespaceUri);
-              AddXmlAttribute(refElement0, "Id", fileAdd.ProjectReferenceName + "." + fileAdd.ProjectOutputGroupValue.ToString(), wsxContent);
-              InsertNewXmlNode(packageElement, refElement0, wsxContent);
-              InsertCommentXmlNode(" The reference to the component group of the '" + fileAdd.ProjectOutputNameOriginal + "' project output. ",
-                refElement0, wsxContent);
+            foreach (string referenceName in projectReferenceList.Keys) {
+              FileProperties projectOutput = projectReferenceList[referenceName];
+              XmlElement refElement = wsxContent.WxsDocument.CreateElement("ComponentGroupRef", WixFiles.WixNamespaceUri);
+              AddXmlAttribute(refElement, "Id", projectOutput.ProjectReferenceName + "." + projectOutput.ProjectOutputGroupValue.ToString(), wsxContent);
+              InsertNewXmlNode(packageElement, refElement, wsxContent);
+              InsertCommentXmlNode(" The reference to the component group of the '" + projectOutput.ProjectOutputNameOriginal + "' project output. ",
+                refElement, wsxContent);
             }
           }
           OutputWindowHelper.WriteLine("Parsing registry...");
@@ -911,28 +911,28 @@ namespace ObroVik.Installer.VDProjToWiX {
             else {
               registryGroupElement = targetDirElement;
             }
-            ArrayList nameArray = new ArrayList();
+            ArrayList transitiveValues = new ArrayList();
             foreach (RegistryKeyProperties regKeyItem in registryKeyList) {
-              nameArray.Clear();
-              XmlElement componentElement1 = wsxContent.WxsDocument.CreateElement("Component", WixFiles.WixNamespaceUri);
-              AddXmlAttribute(componentElement1, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
-              AddXmlAttribute(componentElement1, "Guid", CreateNewGuid(), wsxContent);
-              AddXmlAttribute(componentElement1, "Transitive", regKeyItem.Transitive ? "yes" : "no", wsxContent);
+              transitiveValues.Clear();
+              XmlElement componentElement = wsxContent.WxsDocument.CreateElement("Component", WixFiles.WixNamespaceUri);
+              AddXmlAttribute(componentElement, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
+              AddXmlAttribute(componentElement, "Guid", CreateNewGuid(), wsxContent);
+              AddXmlAttribute(componentElement, "Transitive", regKeyItem.Transitive ? "yes" : "no", wsxContent);
               if (projectType != "{06A35CCD-C46D-44D5-987B-CF40FF872267}") {
-                AddXmlAttribute(componentElement1, "Directory", "TARGETDIR", wsxContent);
+                AddXmlAttribute(componentElement, "Directory", "TARGETDIR", wsxContent);
               }
-              InsertNewXmlNode(registryGroupElement, componentElement1, wsxContent);
+              InsertNewXmlNode(registryGroupElement, componentElement, wsxContent);
               if (!string.IsNullOrEmpty(regKeyItem.Condition)) {
                 XmlElement conditionElement = wsxContent.WxsDocument.CreateElement("Condition", WixFiles.WixNamespaceUri);
                 conditionElement.AppendChild(wsxContent.WxsDocument.CreateCDataSection(regKeyItem.Condition));
-                InsertNewXmlNode(componentElement1, conditionElement, wsxContent);
+                InsertNewXmlNode(componentElement, conditionElement, wsxContent);
               }
               XmlElement registryKeyElement = wsxContent.WxsDocument.CreateElement("RegistryKey", WixFiles.WixNamespaceUri);
               AddXmlAttribute(registryKeyElement, "Root", regKeyItem.RootKeyName, wsxContent);
               AddXmlAttribute(registryKeyElement, "Key", regKeyItem.Name, wsxContent);
               AddXmlAttribute(registryKeyElement, "ForceCreateOnInstall", regKeyItem.AlwaysCreate ? "yes" : "no", wsxContent);
               AddXmlAttribute(registryKeyElement, "ForceDeleteOnUninstall", regKeyItem.DeleteAtUninstall ? "yes" : "no", wsxContent);
-              InsertNewXmlNode(componentElement1, registryKeyElement, wsxContent);
+              InsertNewXmlNode(componentElement, registryKeyElement, wsxContent);
               foreach (RegistryValueProperties regValueItem in regKeyItem.ValueList) {
                 if (!regValueItem.Transitive && string.IsNullOrEmpty(regValueItem.Condition)) {
                   XmlElement regValueElement = wsxContent.WxsDocument.CreateElement("RegistryValue", WixFiles.WixNamespaceUri);
@@ -944,24 +944,24 @@ namespace ObroVik.Installer.VDProjToWiX {
                   InsertNewXmlNode(registryKeyElement, regValueElement, wsxContent);
                 }
                 else {
-                  nameArray.Add(regValueItem);
+                  transitiveValues.Add(regValueItem);
                 }
               }
-              if (nameArray.Count > 0) {
-                for (int i = 0; i < nameArray.Count; i++) {
-                  RegistryValueProperties item = nameArray[i] as RegistryValueProperties;
-                  componentElement1 = wsxContent.WxsDocument.CreateElement("Component", WixFiles.WixNamespaceUri);
-                  AddXmlAttribute(componentElement1, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
-                  AddXmlAttribute(componentElement1, "Guid", CreateNewGuid(), wsxContent);
-                  AddXmlAttribute(componentElement1, "Transitive", item.Transitive ? "yes" : "no", wsxContent);
+              if (transitiveValues.Count > 0) {
+                for (int i = 0; i < transitiveValues.Count; i++) {
+                  RegistryValueProperties item = transitiveValues[i] as RegistryValueProperties;
+                  componentElement = wsxContent.WxsDocument.CreateElement("Component", WixFiles.WixNamespaceUri);
+                  AddXmlAttribute(componentElement, "Id", "_" + CreateNewGuid().Replace("-", "_"), wsxContent);
+                  AddXmlAttribute(componentElement, "Guid", CreateNewGuid(), wsxContent);
+                  AddXmlAttribute(componentElement, "Transitive", item.Transitive ? "yes" : "no", wsxContent);
                   if (projectType != "{06A35CCD-C46D-44D5-987B-CF40FF872267}") {
-                    AddXmlAttribute(componentElement1, "Directory", "TARGETDIR", wsxContent);
+                    AddXmlAttribute(componentElement, "Directory", "TARGETDIR", wsxContent);
                   }
-                  InsertNewXmlNode(registryGroupElement, componentElement1, wsxContent);
+                  InsertNewXmlNode(registryGroupElement, componentElement, wsxContent);
                   if (!string.IsNullOrEmpty(item.Condition)) {
                     XmlElement conditionElement = wsxContent.WxsDocument.CreateElement("Condition", WixFiles.WixNamespaceUri);
                     conditionElement.AppendChild(wsxContent.WxsDocument.CreateCDataSection(item.Condition));
-                    InsertNewXmlNode(componentElement1, conditionElement, wsxContent);
+                    InsertNewXmlNode(componentElement, conditionElement, wsxContent);
                   }
                   XmlElement regValueElement = wsxContent.WxsDocument.CreateElement("RegistryValue", WixFiles.WixNamespaceUri);
                   AddXmlAttribute(regValueElement, "Root", regKeyItem.RootKeyName, wsxContent);
@@ -971,7 +971,7 @@ namespace ObroVik.Installer.VDProjToWiX {
                     AddXmlAttribute(regValueElement, "Name", item.Name, wsxContent);
                   }
                   AddXmlAttribute(regValueElement, "Value", item.Value, wsxContent);
-                  InsertNewXmlNode(componentElement1, regValueElement, wsxContent);
+                  InsertNewXmlNode(componentElement, regValueElement, wsxContent);
                 }
               }
             }
@@ -984,14 +984,14 @@ namespace ObroVik.Installer.VDProjToWiX {
             InsertNewXmlNode(packageElement, featureElement, wsxContent);
             InsertCommentXmlNode(" The composite feature of the installation package. ", featureElement, wsxContent);
             if (fileSystemGroupElement != null) {
-              XmlElement refElement0 = wsxContent.WxsDocument.CreateElement("ComponentGroupRef", WixFiles.WixNamespaceUri);
-              AddXmlAttribute(refElement0, "Id", "FileSystemGroup", wsxContent);
-              InsertNewXmlNode(featureElement, refElement0, wsxContent);
+              XmlElement refElement = wsxContent.WxsDocument.CreateElement("ComponentGroupRef", WixFiles.WixNamespaceUri);
+              AddXmlAttribute(refElement, "Id", "FileSystemGroup", wsxContent);
+              InsertNewXmlNode(featureElement, refElement, wsxContent);
             }
             if (registryGroupElement != null) {
-              XmlElement refElement0 = wsxContent.WxsDocument.CreateElement("ComponentGroupRef", WixFiles.WixNamespaceUri);
-              AddXmlAttribute(refElement0, "Id", "RegistryGroup", wsxContent);
-              InsertNewXmlNode(featureElement, refElement0, wsxContent);
+              XmlElement refElement = wsxContent.WxsDocument.CreateElement("ComponentGroupRef", WixFiles.WixNamespaceUri);
+              AddXmlAttribute(refElement, "Id", "RegistryGroup", wsxContent);
+              InsertNewXmlNode(featureElement, refElement, wsxContent);
             }
             if (mergeIdList.Count > 0) {
               foreach (string mergeItem in mergeIdList) {

@@ -196,15 +196,15 @@ namespace ObroVik.Installer.VDProjToWiX
             List<string> dependentComponentList;
 
             found = false;
-            string action;
+            string dirId;
             string valueName = registryValue;
 
             dependentComponentList = new List<string>();
-            action = directoryElem.Attributes["Id"].Value;
+            dirId = directoryElem.Attributes["Id"].Value;
             if (string.IsNullOrEmpty(registryValue) && directoryElem.HasAttribute("Name"))
                 valueName = "'" + directoryElem.Attributes["Name"].Value + "' directory";
-            string componentId = action.StartsWith("dir", StringComparison.InvariantCulture) ?
-                                    "com_" + action : "com_dir" + action;
+            string componentId = dirId.StartsWith("dir", StringComparison.InvariantCulture) ?
+                                    "com_" + dirId : "com_dir" + dirId;
 
             foreach (XmlNode node in directoryElem.ChildNodes)
             {
@@ -250,14 +250,14 @@ namespace ObroVik.Installer.VDProjToWiX
         private List<string> CreateComponents(XmlElement directoryElem, bool alwaysCreate, string dirCondition, bool transitive, bool userProfile, bool isWebDir, WixFiles wixOutput, ref XmlElement dirCompElem)
         {
             List<string> componentIdList;
-            List<FileProperties> fileList;
+            List<FileProperties> innerFileList;
 
             componentIdList = new List<string>();
 
             string dirId, dirName;
             dirId = directoryElem.Attributes["Id"].Value;
             dirName = directoryElem.Attributes["Name"].Value;
-            fileList = new List<FileProperties>();
+            innerFileList = new List<FileProperties>();
             string[] shortcutIdList = FindShortcuts(dirId);
 
             bool forceDirCompCreation = alwaysCreate || !string.IsNullOrEmpty(dirCondition) || transitive || shortcutIdList.Length > 0 ? true : isWebDir;
@@ -363,22 +363,22 @@ namespace ObroVik.Installer.VDProjToWiX
                     {
                         bool fileFound = false;
                         if (!string.IsNullOrEmpty(file.TargetName))
-                            foreach (FileProperties fp in fileList)
+                            foreach (FileProperties fp in innerFileList)
                                 if (fp.TargetName.Equals(file.TargetName, StringComparison.InvariantCultureIgnoreCase))
                                 {
                                     fileFound = true;
                                     break;
                                 }
                         if (!fileFound)
-                            fileList.Add(file);
+                            innerFileList.Add(file);
                     }
             }
 
-            if (fileList.Count > 0)
+            if (innerFileList.Count > 0)
             {
                 XmlElement condElem, fileElem;
 
-                foreach (FileProperties file in fileList)
+                foreach (FileProperties file in innerFileList)
                 {
                     file.IsInUserProfile = userProfile;
                     string componentId;

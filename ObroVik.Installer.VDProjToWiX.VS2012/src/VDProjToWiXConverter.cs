@@ -17,7 +17,7 @@ namespace ObroVik.Installer.VDProjToWiX
         private bool _isDisposed;
         private string _vdProjFilePath = string.Empty;
         private string _projectOutputName = string.Empty;
-        // vdproj json content
+        // lines of the .vdproj file
         private List<string> vdProjContent = new List<string>();
         private int _dteMajorVersion = 0;
         private bool supportManagedCustomActions = false;
@@ -167,11 +167,11 @@ namespace ObroVik.Installer.VDProjToWiX
             if (File.Exists(_vdProjFilePath))
             {
                 vdProjContent.AddRange(File.ReadAllLines(_vdProjFilePath));
-                // step 1
+                // Transform the VS Deployment Project content into XML format for easier work
                 CreateXmlContent(); // xmlContent field is updated
-                // step 2
+                // Parse the XML content for UI, Custom Actions and other important project file details
                 ParseXmlContent();
-                // step 3
+                // Create WiX XML content
                 return CreateWixProject();
             }
             return string.Empty;
@@ -300,8 +300,8 @@ namespace ObroVik.Installer.VDProjToWiX
                 if (res.StartsWith("_"))
                 {
                     Guid guidValue;
-                    string sRes = res.Substring(1);
-                    if (TryParse(sRes, out guidValue))
+                    string id = res.Substring(1);
+                    if (TryParse(id, out guidValue))
                         res = "_" + guidValue.ToString("D").ToUpperInvariant().Replace("-", "_");
                 }
                 return res;
@@ -313,8 +313,8 @@ namespace ObroVik.Installer.VDProjToWiX
             if (value.StartsWith("_"))
             {
                 Guid guidValue;
-                string sRes = value.Substring(1);
-                if (TryParse(sRes, out guidValue))
+                string id = value.Substring(1);
+                if (TryParse(id, out guidValue))
                     value = "_" + guidValue.ToString("D").ToUpperInvariant().Replace("-", "_");
             }
             return value;
@@ -347,8 +347,8 @@ namespace ObroVik.Installer.VDProjToWiX
         }
         private void CreateXmlContent()
         {
-            string[] items;
-            string strElementName, strValue, attrName, sNewname1, sNewname2;
+            string[] valPair;
+            string nextLine, currentLine, attrName, elementValue, elementId;
             XmlElement rootElem = null, childElem = null;
             XmlAttribute attrElem = null;
             configCounter = 0;
@@ -357,23 +357,23 @@ namespace ObroVik.Installer.VDProjToWiX
             
             for(int i = 0; i < vdProjContent.Count; i++)
             {
-                strValue = RemoveQuotes(vdProjContent[i]);
-                switch(strValue)
+                currentLine = RemoveQuotes(vdProjContent[i]);
+                switch(currentLine)
                 {
                     case "DeployProject":
-                        rootElem = xmlContent.CreateElement(strValue);
+                        rootElem = xmlContent.CreateElement(currentLine);
                         xmlContent.AppendChild(rootElem);
                         do
                         {
-                            strElementName = RemoveUndesirableSymbols(vdProjContent[i + 1]);
-                            if (IsOpenElement(strElementName) || string.IsNullOrEmpty(strElementName))
+                            nextLine = RemoveUndesirableSymbols(vdProjContent[i + 1]);
+                            if (IsOpenElement(nextLine) || string.IsNullOrEmpty(nextLine))
                                 i++;
-                            else if (strElementName.Contains("="))
+                            else if (nextLine.Contains("="))
                             {
                                 i++;
-                                items = strElementName.Split('=');
-                                attrElem = xmlContent.CreateAttribute(items[0].Trim());
-                                attrElem.Value = NormalizeValue(strElementName);
+                                valPair = nextLine.Split('=');
+                                attrElem = xmlContent.CreateAttribute(valPair[0].Trim());
+                                attrElem.Value = NormalizeValue(nextLine);
                                 rootElem.Attributes.Append(attrElem);
                             }
                             else
@@ -387,73 +387,73 @@ namespace ObroVik.Installer.VDProjToWiX
                             continue;
                         int elementCounter = 0;
                         parentStack.Clear();
-                        childElem = xmlContent.CreateElement(strValue);
+                        childElem = xmlContent.CreateElement(currentLine);
                         rootElem.AppendChild(childElem);
                         do
                         {
-                            strElementName = RemoveUndesirableSymbols(vdProjContent[i + 1]);
-                            if(string.IsNullOrEmpty(strElementName))
+                            nextLine = RemoveUndesirableSymbols(vdProjContent[i + 1]);
+                            if(string.IsNullOrEmpty(nextLine))
                                 i++;
-                            else if (IsOpenElement(strElementName))
+                            else if (IsOpenElement(nextLine))
                             {
                                 i++;
                                 elementCounter++;
                             }
-                            else if (IsCloseElement(strElementName))
+                            else if (IsCloseElement(nextLine))
                             {
                                 i++;
                                 childElem = PopElement();
                                 if (--elementCounter == 0)
                                     break;
                             }
-                            else if (strElementName.Contains("=") && !strElementName.StartsWith("{") && childElem != null)
+                            else if (nextLine.Contains("=") && !nextLine.StartsWith("{") && childElem != null)
                             {
                                 i++;
-                                items = strElementName.Split('=');
-                                attrName = items[0].Trim();
+                                valPair = nextLine.Split('=');
+                                attrName = valPair[0].Trim();
                                 if (childElem.HasAttribute(attrName))
                                 {
                                     attrElem = childElem.Attributes[attrName];
                                     if (!string.IsNullOrEmpty(attrElem.Value))
                                         attrElem.Value += ";";
-                                    attrElem.Value += NormalizeValue(strElementName);
+                                    attrElem.Value += NormalizeValue(nextLine);
                                 }
                                 else
                                 {
                                     attrElem = xmlContent.CreateAttribute(attrName);
-                                    attrElem.Value = NormalizeValue(strElementName);
+                                    attrElem.Value = NormalizeValue(nextLine);
                                     childElem.Attributes.Append(attrElem);
                                 }
                             }
                             else if (childElem != null)
                             {
                                 XmlElement newElem = null;
-                                if (strElementName.Contains(":"))
+                                if (nextLine.Contains(":"))
                                 {
-                                    sNewname1 = strElementName.Substring(0, strElementName.IndexOf(":"));
-                                    sNewname2 = strElementName.Substring(strElementName.IndexOf(":") + 1);
-                                    if (!sNewname2.StartsWith("{") && !sNewname2.StartsWith("_"))
+                                    elementValue = nextLine.Substring(0, nextLine.IndexOf(":"));
+                                    elementId = nextLine.Substring(nextLine.IndexOf(":") + 1);
+                                    if (!elementId.StartsWith("{") && !elementId.StartsWith("_"))
                                     {
-                                        strElementName = sNewname1;
-                                        sNewname1 = sNewname2;
-                                        sNewname2 = strElementName;
+                                        nextLine = elementValue;
+                                        elementValue = elementId;
+                                        elementId = nextLine;
                                     }
-                                    sNewname1 = sNewname1.Replace("{", string.Empty).Replace("}", string.Empty);
-                                    sNewname2 = sNewname2.Replace("{", string.Empty).Replace("}", string.Empty);
-                                    newElem = xmlContent.CreateElement(sNewname2);
+                                    elementValue = elementValue.Replace("{", string.Empty).Replace("}", string.Empty);
+                                    elementId = elementId.Replace("{", string.Empty).Replace("}", string.Empty);
+                                    newElem = xmlContent.CreateElement(elementId);
                                     attrElem = xmlContent.CreateAttribute("Type");
-                                    attrElem.Value = NormalizeValue(sNewname1);
+                                    attrElem.Value = NormalizeValue(elementValue);
                                     newElem.Attributes.Append(attrElem);
                                 }
-                                else if (strValue.Equals("Configurations", StringComparison.InvariantCultureIgnoreCase) && !strElementName.Equals("Items"))
+                                else if (currentLine.Equals("Configurations", StringComparison.InvariantCultureIgnoreCase) && !nextLine.Equals("Items"))
                                 {
                                     configCounter++;
                                     newElem = xmlContent.CreateElement("Config" + configCounter.ToString());
                                 }
                                 else
                                 {
-                                    strElementName = strElementName.Replace("{", string.Empty).Replace("}", string.Empty);
-                                    newElem = xmlContent.CreateElement(strElementName);                                    
+                                    nextLine = nextLine.Replace("{", string.Empty).Replace("}", string.Empty);
+                                    newElem = xmlContent.CreateElement(nextLine);                                    
                                 }
                                 childElem.AppendChild(newElem);
                                 PushElement(childElem);
@@ -528,9 +528,6 @@ namespace ObroVik.Installer.VDProjToWiX
 
         private void InsertNewXmlNode(XmlNode parentElement, XmlNode beforeElement, XmlNode newElement, WixFiles wixOutput)
         {
-            string sElemName = newElement.Name;
-            if (sElemName.IndexOf(":") < 0)
-                sElemName = "wix:" + newElement.Name;
             if (beforeElement != null && beforeElement.ParentNode == parentElement)
                 parentElement.InsertBefore(newElement, beforeElement);
             else
@@ -559,9 +556,6 @@ namespace ObroVik.Installer.VDProjToWiX
         }
         private void InsertBeforeNewXmlNode(XmlNode parentElement, XmlNode beforeElement, XmlNode newElement, WixFiles wixOutput)
         {
-            string sElemName = newElement.Name;
-            if (sElemName.IndexOf(":") < 0)
-                sElemName = "wix:" + newElement.Name;
             if (beforeElement != null && beforeElement.ParentNode == parentElement)
                 parentElement.InsertBefore(newElement, beforeElement);
             else
@@ -569,9 +563,6 @@ namespace ObroVik.Installer.VDProjToWiX
         }
         private void InsertAfterNewXmlNode(XmlNode parentElement, XmlNode afterElement, XmlNode newElement, WixFiles wixOutput)
         {
-            string sElemName = newElement.Name;
-            if (sElemName.IndexOf(":") < 0)
-                sElemName = "wix:" + newElement.Name;
             if (afterElement != null && afterElement.ParentNode == parentElement)
                 parentElement.InsertAfter(newElement, afterElement);
             else
@@ -580,7 +571,6 @@ namespace ObroVik.Installer.VDProjToWiX
         private XmlNode InsertCommentXmlNode(string text, XmlNode beforeElement, WixFiles wixOutput)
         {
             XmlNode parent = beforeElement.ParentNode;
-            StringBuilder sbText = new StringBuilder(" " + text);
             XmlComment newNode = wixOutput.WxsDocument.CreateComment(text);
             parent.InsertBefore(newNode, beforeElement);
             return newNode;
@@ -640,22 +630,22 @@ namespace ObroVik.Installer.VDProjToWiX
             ArrayList defPathElements = ParseDefaultLocation(directoryLocation);
             if (defPathElements.Count > 0)
             {
-                string str0 = (string)defPathElements[0];
-                if (str0.StartsWith("["))
+                string predefinedId = (string)defPathElements[0];
+                if (predefinedId.StartsWith("["))
                 {
-                    str0 = str0.Substring(1);
-                    if (IsPreDefinedFolderId(str0))
+                    predefinedId = predefinedId.Substring(1);
+                    if (IsPreDefinedFolderId(predefinedId))
                     {
-                        if (str0.Equals("ProgramMenuFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("PersonalFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("StartMenuFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("TemplateFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("SendToFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("DesktopFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("AppDataFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("LocalAppDataFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("FavoritesFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("StartupFolder", StringComparison.InvariantCultureIgnoreCase) )
+                        if (predefinedId.Equals("ProgramMenuFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("PersonalFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("StartMenuFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("TemplateFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("SendToFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("DesktopFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("AppDataFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("LocalAppDataFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("FavoritesFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("StartupFolder", StringComparison.InvariantCultureIgnoreCase) )
                             return true;
                     }
                 }
@@ -701,24 +691,24 @@ namespace ObroVik.Installer.VDProjToWiX
             ArrayList defPathElements = ParseDefaultLocation(directoryLocation);
             if (defPathElements.Count > 0)
             {
-                string str0 = (string)defPathElements[0];
-                if (str0.StartsWith("["))
+                string predefinedId = (string)defPathElements[0];
+                if (predefinedId.StartsWith("["))
                 {
-                    str0 = str0.Substring(1);
-                    if (IsPreDefinedFolderId(str0))
+                    predefinedId = predefinedId.Substring(1);
+                    if (IsPreDefinedFolderId(predefinedId))
                     {
-                        if (str0.Equals("AdminToolsFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("CommonFiles64Folder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("CommonFilesFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("FontsFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("ProgramFiles64Folder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("ProgramFilesFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("System16Folder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("System64Folder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("SystemFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("WindowsFolder", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("WindowsVolume", StringComparison.InvariantCultureIgnoreCase) ||
-                            str0.Equals("GAC", StringComparison.InvariantCultureIgnoreCase) )
+                        if (predefinedId.Equals("AdminToolsFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("CommonFiles64Folder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("CommonFilesFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("FontsFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("ProgramFiles64Folder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("ProgramFilesFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("System16Folder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("System64Folder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("SystemFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("WindowsFolder", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("WindowsVolume", StringComparison.InvariantCultureIgnoreCase) ||
+                            predefinedId.Equals("GAC", StringComparison.InvariantCultureIgnoreCase) )
                             return true;
                     }
                 }
