@@ -295,7 +295,7 @@ namespace ObroVik.Installer.VDProjToWiX {
 			public string Folder=string.Empty;
 			public string Depth=string.Empty;
 			public string FileName=string.Empty;
-			public string MinVesion=string.Empty;
+			public string MinVersion=string.Empty;
 			public string MaxVersion=string.Empty;
 			public string MinSize=string.Empty;
 			public string MaxSize=string.Empty;

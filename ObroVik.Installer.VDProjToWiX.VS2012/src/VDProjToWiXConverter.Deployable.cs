@@ -560,7 +560,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                     xmlAttribute = locatorNode.Attributes["MinVersion"];
                                     if (xmlAttribute != null)
                                     {
-                                        locProps.MinVesion = xmlAttribute.Value;
+                                        locProps.MinVersion = xmlAttribute.Value;
                                     }
                                     xmlAttribute = locatorNode.Attributes["MaxVersion"];
                                     if (xmlAttribute != null)

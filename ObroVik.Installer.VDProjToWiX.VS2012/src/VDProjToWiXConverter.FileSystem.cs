@@ -58,8 +58,8 @@ namespace ObroVik.Installer.VDProjToWiX {
                   InsertNewXmlNode(locatorPropertyElement, searchDirectoryElement, wsxContent);
                   XmlElement searchFileElement = wsxContent.WxsDocument.CreateElement("FileSearch", WixFiles.WixNamespaceUri);
                   AddXmlAttribute(searchFileElement, "Name", locatorItem.FileName, wsxContent);
-                  if (!string.IsNullOrEmpty(locatorItem.MinVesion)) {
-                    AddXmlAttribute(searchFileElement, "MinVersion", locatorItem.MinVesion, wsxContent);
+                  if (!string.IsNullOrEmpty(locatorItem.MinVersion)) {
+                    AddXmlAttribute(searchFileElement, "MinVersion", locatorItem.MinVersion, wsxContent);
                   }
                   if (!string.IsNullOrEmpty(locatorItem.MaxVersion)) {
                     AddXmlAttribute(searchFileElement, "MaxVersion", locatorItem.MaxVersion, wsxContent);

@@ -675,7 +675,7 @@ namespace ObroVik.Installer.VDProjToWiX
                                         prop.FileName = attrib.Value;
                                     attrib = itemNode.Attributes["MinVersion"];
                                     if (attrib != null)
-                                        prop.MinVesion = attrib.Value;
+                                        prop.MinVersion = attrib.Value;
                                     attrib = itemNode.Attributes["MaxVersion"];
                                     if (attrib != null)
                                         prop.MaxVersion = attrib.Value;

@@ -79,9 +79,9 @@ namespace ObroVik.Installer.VDProjToWiX
                                     InsertNewXmlNode(locatorPropertyElement, searchElement, wsxContent);
                                     fileSearchElement = wsxContent.WxsDocument.CreateElement("FileSearch", WixFiles.WixNamespaceUri);
                                     AddXmlAttribute(fileSearchElement, "Name", prop.FileName, wsxContent);
-                                    if (!string.IsNullOrEmpty(prop.MinVesion))
+                                    if (!string.IsNullOrEmpty(prop.MinVersion))
                                     {
-                                        AddXmlAttribute(fileSearchElement, "MinVersion", prop.MinVesion, wsxContent);
+                                        AddXmlAttribute(fileSearchElement, "MinVersion", prop.MinVersion, wsxContent);
                                     }
                                     if (!string.IsNullOrEmpty(prop.MaxVersion))
                                     {
