@@ -87,7 +87,7 @@ namespace ObroVik.Installer.VDProjToWiX
 
         private void MenuCommand_Callback(object sender, EventArgs e)
         {
-            ProcessButtonClick(256);
+            ProcessButtonClick(PkgCmdIDList.cmdidConvertToWiXProject);
         }
 
         private void licenseTimer_Tick(object sender, EventArgs e)
@@ -125,7 +125,7 @@ namespace ObroVik.Installer.VDProjToWiX
             try
             {
                 OleMenuCommandService mcs = GetService(typeof(IMenuCommandService)) as OleMenuCommandService;
-                MenuCommand menuItem = mcs.FindCommand(new CommandID(GuidList.guidVDProjToWiXPackageCmdSet, 256));
+                MenuCommand menuItem = mcs.FindCommand(new CommandID(GuidList.guidVDProjToWiXPackageCmdSet, (int)PkgCmdIDList.cmdidConvertToWiXProject));
                 if (menuItem != null)
                 {
                     menuItem.Visible = visible;
@@ -224,12 +224,12 @@ namespace ObroVik.Installer.VDProjToWiX
                     object[] activeProjects = (object[])application.ActiveSolutionProjects;
                     if (activeProjects.Length == 1)
                     {
-                        Project prj3 = activeProjects[0] as Project;
-                        if (prj3 != null)
+                        Project activeProject = activeProjects[0] as Project;
+                        if (activeProject != null)
                         {
-                            if (prj3.Kind == "{67294A52-A4F0-11D2-AA88-00C04F688DDE}")
+                            if (activeProject.Kind == "{67294A52-A4F0-11D2-AA88-00C04F688DDE}")
                             {
-                                string projectFullName = prj3.UniqueName;
+                                string projectFullName = activeProject.UniqueName;
                                 if (!Path.IsPathRooted(projectFullName))
                                 {
                                     projectFullName = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(application.Solution.FullName), projectFullName));
@@ -1519,7 +1519,7 @@ namespace ObroVik.Installer.VDProjToWiX
             }
             OLECMDF cmdf = OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_INVISIBLE;
             uint cmdID = prgCmds[0].cmdID;
-            if (cmdID == 256)
+            if (cmdID == PkgCmdIDList.cmdidConvertToWiXProject)
             {
                 Array activeProjects = null;
                 prevVisibilityState = false;
@@ -1560,7 +1560,7 @@ namespace ObroVik.Installer.VDProjToWiX
             {
                 switch (nCmdID)
                 {
-                    case 256:
+                    case PkgCmdIDList.cmdidConvertToWiXProject:
                         if (!trialPeriodExpired)
                         {
                             ProcessButtonClick(nCmdID);

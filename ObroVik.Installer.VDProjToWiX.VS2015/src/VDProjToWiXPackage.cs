@@ -85,7 +85,7 @@ namespace ObroVik.Installer.VDProjToWiX {
     #region Command handlers
 
     private void MenuCommand_Callback(object sender, EventArgs e) {
-      ProcessButtonClick(256);
+      ProcessButtonClick(PkgCmdIDList.cmdidConvertToWiXProject);
     }
 
     #endregion
@@ -126,7 +126,7 @@ namespace ObroVik.Installer.VDProjToWiX {
 
       try {
         OleMenuCommandService mcs = GetService(typeof(IMenuCommandService)) as OleMenuCommandService;
-        MenuCommand command = mcs.FindCommand(new CommandID(GuidList.guidVDProjToWiXPackageCmdSet, 256));
+        MenuCommand command = mcs.FindCommand(new CommandID(GuidList.guidVDProjToWiXPackageCmdSet, (int)PkgCmdIDList.cmdidConvertToWiXProject));
         if (null != command) {
           command.Visible = bVisible;
           command.Enabled = bEnabled;
@@ -223,10 +223,10 @@ namespace ObroVik.Installer.VDProjToWiX {
             if (1 == array.Length) {
               Project activeProject = array.GetValue(0) as Project;
               if (null != activeProject && activeProject.Kind == "{67294A52-A4F0-11D2-AA88-00C04F688DDE}") {
-                string configFileName = (string)activeProject.UniqueName;
-                if (!Path.IsPathRooted(configFileName))
-                  configFileName = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(application.Solution.FullName), configFileName));
-                if (File.Exists(configFileName) && Path.GetExtension(configFileName).Equals(".vdproj", StringComparison.InvariantCultureIgnoreCase))
+                string projectFullName = activeProject.UniqueName;
+                if (!Path.IsPathRooted(projectFullName))
+                  projectFullName = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(application.Solution.FullName), projectFullName));
+                if (File.Exists(projectFullName) && Path.GetExtension(projectFullName).Equals(".vdproj", StringComparison.InvariantCultureIgnoreCase))
                   return true;
               }
             }
@@ -1353,7 +1353,7 @@ namespace ObroVik.Installer.VDProjToWiX {
 
       uint cmdId = prgCmds[0].cmdID;
 
-      if (cmdId == 256) {
+      if (cmdId == PkgCmdIDList.cmdidConvertToWiXProject) {
         Array projects = null;
 
         prevVisibilityState = false;
@@ -1398,7 +1398,7 @@ namespace ObroVik.Installer.VDProjToWiX {
 
       int nResult = VS_UNKNOWN_GROUP;
       if (pguidCmdGroup == GuidList.guidVDProjToWiXPackageCmdSet || pguidCmdGroup == VSConstants.GUID_VSStandardCommandSet97) {
-        if (nCmdID == 256) {
+        if (nCmdID == PkgCmdIDList.cmdidConvertToWiXProject) {
           if (!this.trialPeriodExpired)
             this.ProcessButtonClick(nCmdID);
           nResult = VSConstants.S_OK;
