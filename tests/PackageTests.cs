@@ -14,8 +14,8 @@ using Xunit;
 
 namespace VDProjToWiX.Tests
 {
-    /// <summary>One test a job of the package, each in both editions, through the Visual Studio stand-in.</summary>
-    public class JobTests
+    /// <summary>One test for each thing the package does, in both editions, through the Visual Studio stand-in.</summary>
+    public class PackageTests
     {
         [Theory, InlineData("2012"), InlineData("2015")]
         public void Load_joins_the_host(string edition)

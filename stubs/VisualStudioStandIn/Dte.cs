@@ -66,7 +66,7 @@ namespace VisualStudioStandIn
                 solution.File.Save();
                 return;
             }
-            throw new COMException("Command \"" + CommandName + "\" is not available.", unchecked((int)0x80004005));
+            throw new COMException("Command \"" + CommandName + "\" is not available.", Microsoft.VisualStudio.VSConstants.E_FAIL);
         }
 
         public int QueryService(ref Guid guidService, ref Guid riid, out IntPtr ppvObject)
