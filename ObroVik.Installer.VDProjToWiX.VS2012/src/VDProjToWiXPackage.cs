@@ -184,21 +184,21 @@ namespace ObroVik.Installer.VDProjToWiX
 
         private bool IsSupportedProject(SelectedItem item, Project prj)
         {
-            Project prj2 = prj;
-            if ((prj2 == null) && (item != null))
+            Project project = prj;
+            if ((project == null) && (item != null))
             {
-                prj2 = item.Project;
+                project = item.Project;
             }
 
-            if (prj2 != null)
+            if (project != null)
             {
-                if (prj2.Kind == "{06A35CCD-C46D-44D5-987B-CF40FF872267}" || prj2.Kind == "{54435603-DBB4-11D2-8724-00A0C9A8B90C}")
+                if (project.Kind == "{06A35CCD-C46D-44D5-987B-CF40FF872267}" || project.Kind == "{54435603-DBB4-11D2-8724-00A0C9A8B90C}")
                 {
                     return true;
                 }
-                else if(prj2.Kind == "{67294A52-A4F0-11D2-AA88-00C04F688DDE}")
+                else if(project.Kind == "{67294A52-A4F0-11D2-AA88-00C04F688DDE}")
                 {
-                    string projectFullName = prj2.UniqueName;
+                    string projectFullName = project.UniqueName;
                     if (!Path.IsPathRooted(projectFullName))
                     {
                         projectFullName = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(application.Solution.FullName), projectFullName));

@@ -590,10 +590,10 @@ namespace ObroVik.Installer.VDProjToWiX {
       if (project == null)
         return true;
 
-      object highObj = project.Object;
+      object projectObject = project.Object;
 
-      if (highObj != null && !IsVSDeploymentProject(project)) {
-        bool webK;
+      if (projectObject != null && !IsVSDeploymentProject(project)) {
+        bool webProject;
         string guid;
         string projName = project.Name, configFile = string.Empty, primaryOutput = string.Empty;
 
@@ -646,7 +646,7 @@ namespace ObroVik.Installer.VDProjToWiX {
             object vsPrjRefs = null;
             
             try {
-              vsPrjRefs = highObj.GetType().InvokeMember("References", BindingFlags.GetProperty, null, highObj, null);
+              vsPrjRefs = projectObject.GetType().InvokeMember("References", BindingFlags.GetProperty, null, projectObject, null);
             } catch (Exception) {
             }
             
@@ -712,14 +712,14 @@ namespace ObroVik.Installer.VDProjToWiX {
           //
           // Gets the GUID of a project from its configuration file
           //
-          guid = GetProjectGuid(configFile, out webK);
+          guid = GetProjectGuid(configFile, out webProject);
           OutputWindowHelper.WriteLine(string.Format("The GUID of the '{0}' project: {1}", projName, guid));
 
           //
           // Writes a project reference info to the internal list
           //
           if (!string.IsNullOrEmpty(guid))
-            projectPathList[guid] = projName + ";" + configFile + ";" + primaryOutput + ";" + refs + ";" + (webK ? "web" : "desktop");
+            projectPathList[guid] = projName + ";" + configFile + ";" + primaryOutput + ";" + refs + ";" + (webProject ? "web" : "desktop");
           else
             OutputWindowHelper.WriteLine("Could not find the guid of the '" + projName + "' project.");
         } finally {
